@@ -1,0 +1,385 @@
+using Avalonia;
+using Avalonia.Collections;
+using Concentus.Enums;
+using Concentus.Structs;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Platform;
+using BelneTor.Client.Services;
+using BelneTor.Core.ConnectionCode;
+using BelneTor.Core.Models;
+using BelneTor.Core.Launcher;
+using BelneTor.Core.Protocol;
+using BelneTor.Core.Security;
+using BelneTor.Core.Settings;
+using BelneTor.Core.Updates;
+using BelneTor.Network;
+using BelneTor.Client.Diagnostics;
+using BelneTor.Client.Models;
+using System.ComponentModel;
+using BelneTor.Client.Views.Dialogs;
+using System.Timers;
+using Control = Avalonia.Controls.Control;
+using Timer = System.Timers.Timer;
+using System.IO;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using BelneTor.Client.Diagnostics;
+using System.Threading;
+using Avalonia.Controls;
+using Avalonia.Media;
+using Avalonia.Threading;
+using MessagePack;
+using BelneTor.Capture;
+using BelneTor.Client.Diagnostics;
+using BelneTor.Client.Services;
+using BelneTor.Core.Clipboard;
+using BelneTor.Core.Models;
+using BelneTor.Core.Protocol;
+using BelneTor.Core.Security;
+using BelneTor.Input;
+using BelneTor.Network;
+using System.Security.Cryptography;
+
+namespace BelneTor.Client.Views;
+
+public partial class MainWindow : Window
+{
+    private enum PageType { Home, Remote, Devices, Recent, Files, Recorder, Stream, Settings, Help }
+
+    // --------------------------------------------------------------- //
+    //  TEST MODE                                                       //
+    // --------------------------------------------------------------- //
+
+    private async void TestModeBtn_Click(object? sender, RoutedEventArgs e)
+    {
+        if (!DeveloperTestMode) return;
+        // Only one session is allowed at a time, whether test, viewer or host.
+        if (_testModeActive || _viewerSession != null || !_hostSessions.IsEmpty)
+        {
+            AddLog("Zaten aktif bir oturum var — önce bağlantıyı kesin");
+            return;
+        }
+        // Port 0 means the listener has not been bound yet.
+        if (_listener.Port == 0)
+        {
+            AddLog("P2P dinleyici henüz hazır değil");
+            return;
+        }
+
+        _testModeActive = true;
+        TestModeBtn.IsEnabled = false;
+        AddLog("Test modu başlatılıyor (loopback)…");
+
+        var testPeerId = "TEST00000";
+        var sessionId = Guid.NewGuid().ToString("N");
+
+        try
+        {
+            // Registers the session id and key as pre-approved so the listener accepts the
+            // loopback join. The catch block revokes it if any later step throws.
+            if (!_pendingApprovals.TryIssue(sessionId, testPeerId,
+                ConnectionPermissions.View | ConnectionPermissions.RemoteControl |
+                ConnectionPermissions.AudioCapture | ConnectionPermissions.FileTransfer |
+                ConnectionPermissions.ClipboardSync | ConnectionPermissions.Chat,
+                out var sessionKeyArray))
+            {
+                throw new InvalidOperationException("Oturum anahtarı oluşturulamadı");
+            }
+
+            // Connects to this process's own listener and passes the listener's certificate hash
+            // to the connect call.
+            var stream = await PeerListener.ConnectAsync("127.0.0.1", _listener.Port, _listener.CertificateSha256);
+            var joinPayload = MessagePackSerializer.Serialize(new SessionJoinMessage
+            {
+                DeviceId = testPeerId,
+                SessionId = sessionId,
+                DisplayName = DisplayNameSanitizer.Sanitize($"{_settings.DeviceName} (test)"),
+                SessionKey = sessionKeyArray,
+            }, MsgPackOptions);
+
+            await stream.SendAsync(MessageType.SessionJoin, joinPayload);
+            // The key has already been sent in the join message, so the local copy is wiped.
+            CryptographicOperations.ZeroMemory(sessionKeyArray);
+
+            _viewerSession = new RemoteSession(stream, sessionId, testPeerId,
+                ConnectionPermissions.View | ConnectionPermissions.RemoteControl |
+                ConnectionPermissions.AudioCapture | ConnectionPermissions.FileTransfer |
+                ConnectionPermissions.ClipboardSync | ConnectionPermissions.Chat);
+
+            _sessionHistory.AddEntry(testPeerId, SessionDirection.Outgoing);
+
+            RemoteWindow? viewer = null;
+            var testSession = _viewerSession;
+            var viewerFailed = false;
+            // Log messages are marshalled to the UI thread because frame events can arrive off it.
+            var frameStats = new ViewerFrameStats(message => Dispatcher.UIThread.Post(() => AddLog(message)));
+            var presentQueued = 0;
+
+            testSession.ScreenUpdated += fb =>
+            {
+                frameStats.Record(fb);
+                // Only one UI post is outstanding at a time. Frames that arrive while one is
+                // queued are still counted by frameStats, but they are not presented.
+                if (Interlocked.Exchange(ref presentQueued, 1) != 0)
+                {
+                    return;
+                }
+
+                Dispatcher.UIThread.Post(() =>
+                {
+                    try
+                    {
+                        if (viewerFailed)
+                        {
+                            return;
+                        }
+                        if (viewer == null)
+                        {
+                            try
+                            {
+                                viewer = new RemoteWindow();
+                                viewer.Show();
+                            }
+                            catch (InvalidOperationException ex)
+                            {
+                                viewerFailed = true;
+                                AddLog($"Görüntüleyici açılamadı: {ex.Message}");
+                                return;
+                            }
+                        }
+
+                        // The viewer window can hold a different session, so frames are shown only
+                        // while it holds this test session.
+                        if (!ReferenceEquals(viewer.GetSession(), testSession))
+                        {
+                            return;
+                        }
+
+                        frameStats.MarkUiPresent(fb.FrameIndex);
+                        viewer.UpdateFramebuffer(fb);
+                    }
+                    finally
+                    {
+                        // Reset in finally so every early return above still lets the next frame
+                        // be posted.
+                        Interlocked.Exchange(ref presentQueued, 0);
+                    }
+                });
+            };
+            _viewerSession.LatencyMeasured += rtt => Dispatcher.UIThread.Post(() => UpdateLatencyLabel(rtt));
+            _viewerSession.AudioReceived += data => Dispatcher.UIThread.Post(() => _viewerWindow?.EnqueueAudio(data.Pcm));
+            WireFileTransferEvents(_viewerSession);
+            var cameraDecoder = WireViewerCamera(testSession);
+            WireRemoteMic(testSession, FormatDeviceId(testSession.PeerId));
+            AddSpeaker(testSession, FormatDeviceId(testSession.PeerId), $"{_settings.DeviceName} (test)");
+            // All teardown runs on the UI thread because it touches controls and UI-owned fields.
+            testSession.Closed += () => Dispatcher.UIThread.Post(() =>
+            {
+                _remoteMic?.Stop();
+                _remoteMic = null;
+                RemoveSpeaker(testSession);
+                if (testSession.CameraActive)
+                {
+                    RemoveCameraTile(testSession.PeerId);
+                }
+                cameraDecoder.Dispose();
+                FileTransferWindowRef?.NotifyPeerLeft();
+                // The local camera is stopped only when it was tied to this test peer.
+                if (string.Equals(_currentSessionPeerId, testSession.PeerId, StringComparison.OrdinalIgnoreCase))
+                {
+                    _ = StopCameraCoreAsync("Test modu sonlandı");
+                }
+                viewer?.Close();
+                TryCloseViewerWindow(testSession);
+                _viewerSession = null;
+                UpdateStreamingIndicator();
+                NavigateTo(PageType.Home);
+                ReadyDot.Fill = FindBrush("SuccessBrush");
+                ReadyText.Text = "Hazır";
+                AddLog("Test modu sonlandı");
+            });
+
+            _viewerSession.Start();
+            ReadyDot.Fill = FindBrush("SuccessBrush");
+            ReadyText.Text = "Test modu aktif (loopback)";
+            _clipboardService.Start(this);
+            StartSessionTimeoutTimer();
+            StartStatsTimer();
+
+            NavigateTo(PageType.Remote);
+            UpdateRemotePage();
+            AddLog("Test modu başlatıldı — tüm özellikler aktif");
+        }
+        catch (Exception ex)
+        {
+            _pendingApprovals.Revoke(sessionId);
+            AddLog($"Test modu başlatılamadı: {ex.Message}");
+            _testModeActive = false;
+            TestModeBtn.IsEnabled = true;
+        }
+    }
+
+    private async Task ToggleCameraAsync()
+    {
+        // The await points below can span user clicks. This flag drops repeated toggles until the
+        // current one finishes.
+        if (_cameraBusy)
+        {
+            return;
+        }
+        _cameraBusy = true;
+        try
+        {
+            if (_camera != null)
+            {
+                StopCamera("Kamera kapatıldı");
+                return;
+            }
+
+            if (!_featureGate.CanUseVideoCall())
+            {
+                AddLog("Görüntülü konuşma (kamera) Pro planında. Planlar: vendor.example/fiyatlar");
+                _viewerWindow?.ShowNotice("Görüntülü konuşma Pro planında · vendor.example/fiyatlar");
+                return;
+            }
+            if (!HasAnySession())
+            {
+                AddLog("Kamera yalnızca bir oturum sırasında açılabilir");
+                return;
+            }
+
+            var ffmpeg = FfmpegRecorder.FindFfmpeg() ?? await AskDownloadFfmpegForCameraAsync();
+            if (ffmpeg == null)
+            {
+                return;
+            }
+            if (!_cameraDevicesLoaded)
+            {
+                await LoadCameraDevicesAsync();
+            }
+
+            var index = CameraDeviceCombo.SelectedIndex;
+            if (index < 0 || index >= _cameraDevices.Count)
+            {
+                AddLog("Kamera seçilmedi");
+                return;
+            }
+
+            var device = _cameraDevices[index];
+            // Checked again because downloading ffmpeg or loading devices may outlast the session.
+            if (!HasAnySession())
+            {
+                return;
+            }
+
+            var camera = new CameraCapture(ffmpeg, device);
+            camera.FrameReady += OnLocalCameraFrame;
+            camera.Faulted += message => Dispatcher.UIThread.Post(() =>
+            {
+                // A fault from a camera that is no longer current is ignored, so it cannot stop a
+                // newer one.
+                if (_camera == camera)
+                {
+                    StopCamera($"Kamera durdu: {message}");
+                }
+            });
+            try
+            {
+                camera.Start();
+            }
+            catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+            {
+                // _camera is still unset here, so a later toggle can try again.
+                camera.Dispose();
+                AddLog($"Kamera başlatılamadı: {ex.Message}");
+                return;
+            }
+
+            // Assigned only after Start succeeds, so a non-null _camera always means a running
+            // capture.
+            _camera = camera;
+            _selfCameraDecoder = new CameraFrameDecoder(ShowSelfCameraFrame);
+            UpdateCameraUi();
+            AddLog($"Kamera açıldı: {device.DisplayName}");
+
+            // The local UI shows the camera before peers are told it is on.
+            await BroadcastCameraStateAsync(true);
+        }
+        finally
+        {
+            _cameraBusy = false;
+        }
+    }
+
+    private async void UpdateNowBtn_Click(object? sender, RoutedEventArgs e)
+    {
+        // Snapshots are taken before any await, so later changes to the fields cannot affect this
+        // run.
+        var offer = _updateOffer;
+        var client = _updateClient;
+        if (offer == null || client == null || _updateBusy)
+        {
+            return;
+        }
+        // Without the executable path the installer has nothing to relaunch, so the update is
+        // skipped.
+        var appPath = Environment.ProcessPath;
+        if (appPath == null)
+        {
+            return;
+        }
+
+        // Confirmation is asked only when an open session would be lost.
+        if (HasAnySession())
+        {
+            var confirmation = new ConfirmDialog(
+                "Güncelleme",
+                "BelneTor güncellenip yeniden açılacak; açık oturumlar kapanacak. Devam edilsin mi?",
+                [new ConfirmChoice("cancel", "Vazgeç", false), new ConfirmChoice("update", "Güncelle", true)]);
+            if (await confirmation.ShowDialog<string>(this) != "update")
+            {
+                return;
+            }
+        }
+
+        _updateBusy = true;
+        UpdateNowBtn.IsEnabled = false;
+        UpdateLaterBtn.IsEnabled = false;
+        UpdateProgress.Value = 0;
+        UpdateProgress.IsVisible = true;
+        UpdateDetail.Text = "İndiriliyor…";
+        AddLog($"[Güncelleme] {offer.Version} indiriliyor");
+        try
+        {
+            // Progress<T> captures the UI synchronization context here, so the callback can set
+            // the bar directly.
+            var progress = new Progress<double>(percent => UpdateProgress.Value = percent);
+            var verified = await client.DownloadAsync(offer, progress);
+            UpdateDetail.Text = "Doğrulandı. BelneTor yeniden açılıyor…";
+            AddLog($"[Güncelleme] {offer.Version} doğrulandı (SHA-256 {offer.Sha256[..12]}…); kuruluyor");
+            // The installer receives the verified download and the path to restart. This window
+            // then closes so the running app can exit.
+            UpdateInstaller.Launch(verified, appPath);
+            Close();
+        }
+        catch (Exception ex) when (ex is UpdateRejectedException or HttpRequestException
+            or IOException or UnauthorizedAccessException or InvalidOperationException
+            or System.ComponentModel.Win32Exception or TaskCanceledException)
+        {
+            UpdateDetail.Text = $"Güncelleme kurulamadı: {ex.Message}. Daha sonra yeniden denenecek.";
+            AddLog($"[Güncelleme] Kurulamadı: {ex.GetType().Name}: {ex.Message}");
+        }
+        finally
+        {
+            // Runs on success too, which re-enables the buttons while the window is closing.
+            _updateBusy = false;
+            UpdateNowBtn.IsEnabled = true;
+            UpdateLaterBtn.IsEnabled = true;
+            UpdateProgress.IsVisible = false;
+        }
+    }
+}
