@@ -3,6 +3,7 @@ using Concentus.Enums;
 using Concentus.Structs;
 using NAudio.CoreAudioApi;
 using NAudio.CoreAudioApi.Interfaces;
+using NAudio.Wasapi.CoreAudioApi.Interfaces;
 using NAudio.Wave;
 using BelneTor.Core.Abstractions;
 
@@ -451,6 +452,16 @@ internal sealed class ExcludeSelfLoopbackCapture : IDisposable
         _captureClient?.Dispose();
         _client?.Dispose();
         _dataReady?.Dispose();
+    }
+
+    /// <summary>
+    /// Marks the handler as free-threaded for COM (NAudio's own declaration is internal).
+    /// </summary>
+    [ComImport]
+    [Guid("94ea2b94-e9cc-49e0-c0ff-ee64ca8f5b90")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    private interface IAgileObject
+    {
     }
 
     /// <summary>

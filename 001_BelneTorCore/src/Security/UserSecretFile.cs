@@ -14,7 +14,7 @@ internal static class UserSecretFile
         return ProtectedFile.Write(path, data, entropy);
     }
 
-    public static byte[]? Read(string path, byte[] entropy, int maxBytes)
+    public static byte[]? Read(string path, byte[] entropy, int maxBytes = 4096)
     {
         if (OperatingSystem.IsWindows()) return ProtectedFile.Read(path, entropy, maxBytes);
         // Off Windows the bytes come back exactly as stored, under the same size bound as the

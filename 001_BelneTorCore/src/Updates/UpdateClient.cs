@@ -371,7 +371,7 @@ public sealed class UpdateClient : IDisposable
         }
     }
 
-    public void RemoveOldFiles(string? keep)
+    public void RemoveOldFiles(string? keep = null)
     {
         if (!Directory.Exists(_directory))
         {
