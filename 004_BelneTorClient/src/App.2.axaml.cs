@@ -13,14 +13,6 @@ namespace BelneTor.Client;
 
 public partial class App : Avalonia.Application
 {
-    public override void Initialize()
-    {
-        AvaloniaXamlLoader.Load(this);
-        // This runs after the XAML load, so these entries replace any XAML resources with the same
-        // keys.
-        AddThemeResources(Resources);
-    }
-
     static SolidColorBrush Solid(uint argb) => new(Color.FromUInt32(argb));
 
     // Theme palette, fonts and the flat content template shared by the views.

@@ -13,6 +13,9 @@ public partial class App : Application
         // MapFluentControlBrushes reads. If the order were swapped, every MapBrush lookup would
         // miss and only the fixed white and transparent brushes would be written.
         AvaloniaXamlLoader.Load(this);
+        // The remaining palette, fonts and templates go in before the mapping, so the Fluent keys
+        // share the same brush instances that ApplyPalette recolours.
+        AddThemeResources(Resources);
         MapFluentControlBrushes();
     }
 
