@@ -204,106 +204,25 @@ public partial class MainWindow : Window
             // reads it.
             CryptographicOperations.ZeroMemory(route.SessionKey);
 
-            var session = new RemoteSession(conn, route.SessionId, "remote-host", FullPermissions, isInitiator: false);
+            var session = new RemoteSession(conn, route.SessionId, route.TargetDeviceId, FullPermissions, isHost: false);
             _viewerSession = session;
-            Dispatcher.UIThread.Post(() => _recentlyUsed.RecordPeerUsed(route.TargetDeviceId));
+            Dispatcher.UIThread.Post(() => _deviceManager.UpdateLastConnected(route.TargetDeviceId));
 
-            var frameStats = new ViewerFrameStats(message => Dispatcher.UIThread.Post(() => AddLog(message)));
-            Avalonia.Threading.DispatcherOperation? pendingPresent = null;
-            int presentQueued = 0;
-            session.ScreenUpdated += OnViewerFrame;
-            void OnViewerFrame(RemoteFramebuffer fb)
-            {
-                // FrameLock is taken both here and in the UI callback, so building a frame and
-                // drawing one never overlap.
-                lock (session.FrameLock)
-                {
-                    try
-                    {
-                        var bmp = frameStats.Observe(fb);
-                        if (bmp is null)
-                        {
-                            return;
-                        }
-
-                        // presentQueued is a 0/1 flag meaning a present is already posted; if one
-                        // is still pending it is aborted, so a slow UI thread shows only the
-                        // newest frame instead of working through a backlog.
-                        if (Interlocked.CompareExchange(ref presentQueued, 1, 0) != 0)
-                        {
-                            try { pendingPresent!.Abort(); } catch (Exception ex) { _log.LogDebug(ex, "Abort of superseded frame present failed"); }
-                        }
-                        pendingPresent = Dispatcher.UIThread.InvokeAsync(() =>
-                        {
-                            // The flag is cleared before taking FrameLock, so a frame arriving
-                            // during this present queues a new one rather than aborting a present
-                            // that has already started.
-                            Interlocked.Exchange(ref presentQueued, 0);
-                            lock (session.FrameLock)
-                            {
-                                try
-                                {
-                                    _viewerWindow?.UpdateFrame(bmp);
-                                    if (_miniFloat is { } mf)
-                                    {
-                                        mf.UpdateThumbnail(bmp);
-                                        mf.NarrowerWhenOnViewer();
-                                    }
-                                }
-                                finally
-                                {
-                                    bmp.Dispose();
-                                }
-                            }
-                        });
-                    }
-                    catch (Exception ex) when (ex is InvalidOperationException or System.ObjectDisposedException or IndexOutOfRangeException or ArgumentException)
-                    {
-                        _log.LogDebug(ex, "Viewer frame build/post skipped");
-                    }
-                }
-            }
-
+            WireViewerWindow(session);
             session.LatencyMeasured += OnViewerLatency;
-            session.AudioReceived += OnViewerAudio;
+            session.AudioReceived += msg => PlayRemoteAudio(msg, loopbackTest: false);
             WireFileTransferEvents(session);
-            ViewerCameraDecoder? cameraDecoder = WireViewerCamera(session);
+            CameraFrameDecoder? cameraDecoder = WireViewerCamera(session);
             void OnViewerLatency(double ms)
             {
-                if (_viewerWindow is not ViewerWindow vw)
+                _connectionStats.RecordLatency(ms);
+                if (_viewerWindow is not { } vw)
                 {
                     return;
                 }
 
                 string text = $"Gecikme: {ms:F0} ms";
-                // CPU and memory are sampled at most once every 10 seconds; in between, the cached
-                // values are reused. A value of -1 means no sample has been taken yet.
-                if ((DateTime.UtcNow - _activitySampleAt).TotalSeconds >= 10)
-                {
-                    var (cpu, mem) = _activitySampler.Sample();
-                    _activitySampleAt = DateTime.UtcNow;
-                    _activityCpu = cpu;
-                    _activityMem = mem;
-                    text += $"  |  CPU %{cpu}  Bellek %{mem}";
-                }
-                else if (_activityCpu >= 0)
-                {
-                    text += $"  |  CPU %{_activityCpu}  Bellek %{_activityMem}";
-                }
-
                 Dispatcher.UIThread.Post(() => vw.SetLatency(text));
-            }
-
-            void OnViewerAudio(AudioDataMessage msg)
-            {
-                try
-                {
-                    _audioPlayback.PlayOpus(msg.Data);
-                }
-                catch (Exception ex)
-                {
-                    _log.LogWarning(ex, "Viewer audio play threw (dropped this packet)");
-                }
             }
 
             var peerHost = ViewerHostName();
@@ -314,34 +233,12 @@ public partial class MainWindow : Window
             // thread.
             void OnViewerClosed()
             {
-                CancelContextMenu();
-                _bandwidthAdapter?.Dispose();
-                _bandwidthAdapter = null;
-                _availableRemoteScreens = 1;
-                _viewerMultiView = false;
                 _viewerSession = null;
-                try { _miniFloat?.Close(); } catch (Exception ex) { _log.LogDebug(ex, "Mini float close failed"); }
-                _miniFloat = null;
                 cameraDecoder?.Dispose();
-                if (_viewerCameraWindow is not null)
-                {
-                    try { _viewerCameraWindow.Close(); } catch (Exception ex) { _log.LogDebug(ex, "Viewer camera window close failed"); }
-                    _viewerCameraWindow = null;
-                }
-                _activitySampler.Reset();
-                _activityCpu = -1;
-                _activityMem = -1;
+                StopRemoteAudio();
                 Dispatcher.UIThread.Post(() =>
                 {
-                    // The windows are captured and the fields cleared before closing, so code
-                    // running during Close sees no viewer window.
-                    var endedViewer = _viewerWindow;
-                    var endedFrame = _viewerFrame;
-                    MiniSnap.Forget(endedViewer);
-                    _viewerWindow = null;
-                    _viewerFrame = null;
-                    endedViewer?.Close();
-                    endedFrame?.Close();
+                    TryCloseViewerWindow(session);
                     ReadyText.Text = "Çevrimiçi";
                     UpdateRemotePage();
                 });
@@ -356,8 +253,9 @@ public partial class MainWindow : Window
                 // "Ağ yok" is kept so a connected session does not hide the loss of network.
                 if (ReadyText.Text != "Ağ yok")
                     ReadyText.Text = "Bağlandı";
-                if (SettingsStore.IsEffectivelyOn(_settings.ShowQuickBar))
-                    ShowMiniControl();
+                _clipboardService.Start(this);
+                StartSessionTimeoutTimer();
+                StartStatsTimer();
             });
         }
         catch (PeerCertificateMismatchException)
@@ -366,8 +264,7 @@ public partial class MainWindow : Window
             _auditLogger.LogUnauthorizedPeer("relay", null, "CertificatePinMismatch");
             Dispatcher.UIThread.Post(() =>
             {
-                AddLog($"[GÜVENLİK] P2P sertifika parmak izi uyuşmazlığı (aktarıcı devri): beklenen {route.CertificateSha256.ToHex()}");
-                SetStatus("central", "[ERROR] Disconnected");
+                AddLog($"[GÜVENLİK] P2P sertifika parmak izi uyuşmazlığı (aktarıcı devri): beklenen {Convert.ToHexString(route.CertificateSha256)}");
                 // Only reset the status when no viewer session exists; an existing session keeps
                 // its own status.
                 if (_viewerSession is null)
@@ -380,7 +277,6 @@ public partial class MainWindow : Window
             Dispatcher.UIThread.Post(() =>
             {
                 AddLog(ex.Message);
-                SetStatus("central", "[WARN] Direct link failed");
                 if (_viewerSession is null)
                     ReadyText.Text = "Çevrimiçi";
             });
@@ -391,7 +287,6 @@ public partial class MainWindow : Window
             Dispatcher.UIThread.Post(() =>
             {
                 AddLog($"P2P bağlantı hatası: {ex.Message}");
-                SetStatus("central", "[ERROR] Disconnected");
                 if (_viewerSession is null)
                     ReadyText.Text = "Çevrimiçi";
             });
@@ -525,20 +420,20 @@ public partial class MainWindow : Window
             foreach (var session in _hostSessions.Values)
                 session.UpdatePermissions(perms);
 
-            if (!perms.HasFlag(ConnectionPermissions.RemoteCursor))
+            if (!perms.HasFlag(ConnectionPermissions.MouseControl))
                 _remoteCursors.HideAll();
 
-            bool screenOn = perms.HasFlag(ConnectionPermissions.ScreenControl);
-            bool audioOn = perms.HasFlag(ConnectionPermissions.AudioStream);
+            bool screenOn = perms.HasFlag(ConnectionPermissions.ViewScreen);
+            bool audioOn = perms.HasFlag(ConnectionPermissions.Audio);
             // Turning off screen or audio permission pauses the broadcaster instead of disposing
             // it, so it can be resumed.
             if (_broadcaster != null) _broadcaster.Paused = !screenOn;
             if (_audioBroadcaster != null) _audioBroadcaster.Paused = !audioOn;
 
             // The log records only flags that actually changed.
-            if (screenOn != oldPerms.HasFlag(ConnectionPermissions.ScreenControl))
+            if (screenOn != oldPerms.HasFlag(ConnectionPermissions.ViewScreen))
                 AddLog(screenOn ? "Ekran paylaşımı sürdürüldü" : "Ekran paylaşımı durduruldu");
-            if (audioOn != oldPerms.HasFlag(ConnectionPermissions.AudioStream))
+            if (audioOn != oldPerms.HasFlag(ConnectionPermissions.Audio))
                 AddLog(audioOn ? "Sistem sesi paylaşımı açıldı" : "Sistem sesi paylaşımı kapatıldı");
 
             AddLog("İzinler güncellendi (tüm cihazlar)");

@@ -111,7 +111,7 @@ public partial class MainWindow : Window
                               dur.TotalMinutes >= 1 ? $"{(int)dur.TotalMinutes}dk {dur.Seconds}sn" :
                               $"{(int)dur.TotalSeconds}sn";
             }
-            else if (entry.Result == SessionResult.Connected)
+            else if (entry.Result == SessionResult.Active)
             {
                 durationStr = "Aktif";
             }
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
             // Unknown results get a muted "Bilinmiyor" badge instead of throwing.
             var (resultLabel, resultBrush) = entry.Result switch
             {
-                SessionResult.Connected => ("Aktif", "SuccessBrush"),
+                SessionResult.Active => ("Aktif", "SuccessBrush"),
                 SessionResult.Completed => ("Tamamlandı", "SuccessBrush"),
                 SessionResult.Rejected => ("Reddedildi", "WarningBrush"),
                 SessionResult.Failed => ("Başarısız", "DangerBrush"),

@@ -91,7 +91,7 @@ namespace BelneTor.Client.Views
                     OutgoingFileTicket ticket = await _fileTransfer.SendFileAsync(session.Connection, sourcePath, localDeviceId);
                     // The window is registered under ticket.LocalKey, so the progress and
                     // completion handlers must receive that same key to find it.
-                    ShowTransferWindow(ticket.LocalKey, ticket.FileName, ticket.FileSize, isOutgoing: true);
+                    ShowTransferWindow(ticket.LocalKey, ticket.FileName, ticket.FileSize, isSending: true);
                     AddLog("Dosya gönderimi başlatıldı: " + ticket.FileName + " -> " + FormatDeviceId(session.PeerId));
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ObjectDisposedException or InvalidOperationException)
@@ -107,9 +107,9 @@ namespace BelneTor.Client.Views
 
             foreach (RemoteSession session in _hostSessions.Values)
             {
-                // All bits of CanShareClipboard must be set. A session with only some of them is
+                // The Clipboard permission must be set. A session without it is
                 // skipped.
-                if (!((session.Permissions & ConnectionPermissions.CanShareClipboard) == ConnectionPermissions.CanShareClipboard))
+                if (!((session.Permissions & ConnectionPermissions.Clipboard) == ConnectionPermissions.Clipboard))
                 {
                     continue;
                 }
@@ -119,7 +119,7 @@ namespace BelneTor.Client.Views
 
             if (_viewerSession is not null)
             {
-                if ((_viewerSession.Permissions & ConnectionPermissions.CanShareClipboard) == ConnectionPermissions.CanShareClipboard)
+                if ((_viewerSession.Permissions & ConnectionPermissions.Clipboard) == ConnectionPermissions.Clipboard)
                 {
                     _ = _viewerSession.SendClipboardAsync(text, localDeviceId);
                 }
@@ -132,7 +132,7 @@ namespace BelneTor.Client.Views
 
             foreach (RemoteSession session in _hostSessions.Values)
             {
-                if (!((session.Permissions & ConnectionPermissions.CanShareClipboard) == ConnectionPermissions.CanShareClipboard))
+                if (!((session.Permissions & ConnectionPermissions.Clipboard) == ConnectionPermissions.Clipboard))
                 {
                     continue;
                 }
@@ -142,7 +142,7 @@ namespace BelneTor.Client.Views
             }
 
             if (_viewerSession is not null
-                && (_viewerSession.Permissions & ConnectionPermissions.CanShareClipboard) == ConnectionPermissions.CanShareClipboard)
+                && (_viewerSession.Permissions & ConnectionPermissions.Clipboard) == ConnectionPermissions.Clipboard)
             {
                 _ = SendClipboardImageQuietlyAsync(_viewerSession, image, localDeviceId);
             }
@@ -459,7 +459,7 @@ namespace BelneTor.Client.Views
         /// </summary>
         private void FillConnectInput(string deviceId)
         {
-            RemoteIdInput.Text = BelneTor.Client.Services.SignalingClient.FormatDeviceId(deviceId);
+            RemoteIdInput.Text = FormatDeviceId(deviceId);
             RemoteIdInput.Focus();
             // Puts the caret after the filled id. A null text gives position 0.
             RemoteIdInput.CaretIndex = RemoteIdInput.Text?.Length ?? 0;

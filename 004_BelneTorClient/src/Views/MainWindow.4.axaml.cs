@@ -42,9 +42,9 @@ public partial class MainWindow : Window
         var (resultLabel, resultBrushKey, resultSoftKey) = entry.Result switch
         {
             SessionResult.Active => ("Aktif", "AccentBrush", "AccentSoftBrush"),
-            SessionResult.Ok => ("Tamamlandı", "SuccessBrush", "SuccessSoftBrush"),
-            SessionResult.Denied => ("Reddedildi", "WarningBrush", "WarningSoftBrush"),
-            SessionResult.Error => ("Başarısız", "DangerBrush", "DangerSoftBrush"),
+            SessionResult.Completed => ("Tamamlandı", "SuccessBrush", "SuccessSoftBrush"),
+            SessionResult.Rejected => ("Reddedildi", "WarningBrush", "WarningSoftBrush"),
+            SessionResult.Failed => ("Başarısız", "DangerBrush", "DangerSoftBrush"),
             _ => ("—", "TextSecondaryBrush", "ElevatedBrush"),
         };
         var idHuman = FormatDeviceId(entry.DeviceId);
@@ -450,6 +450,96 @@ public partial class MainWindow : Window
         if (_selfCameraBitmap != null)
             window.ShowSelfPreview(_selfCameraBitmap);
         AttachViewerMeeting(window, session);
+    }
+
+    /// <summary>
+    /// Shows a viewer session's frames: the viewer window opens on the first frame (route path and
+    /// test mode alike), and the remote-session recorder gets every frame while it records.
+    /// </summary>
+    private void WireViewerWindow(RemoteSession session)
+    {
+        // Log messages are marshalled to the UI thread because frame events arrive off it.
+        var frameStats = new ViewerFrameStats(message => Dispatcher.UIThread.Post(() => AddLog(message)));
+        var viewerFailed = false;
+        var presentQueued = 0;
+
+        session.ScreenUpdated += fb =>
+        {
+            frameStats.Record(fb);
+            _connectionStats.RecordFrame();
+            if (_recorder is { IsRecording: true } recorder)
+                recorder.WriteFrame(fb.Snapshot(), fb.Width, fb.Height);
+            // Only one UI post is outstanding at a time. Frames that arrive while one is queued
+            // are still counted by frameStats, but they are not presented.
+            if (Interlocked.Exchange(ref presentQueued, 1) != 0)
+            {
+                return;
+            }
+
+            Dispatcher.UIThread.Post(() =>
+            {
+                try
+                {
+                    if (viewerFailed || !ReferenceEquals(_viewerSession, session))
+                    {
+                        return;
+                    }
+                    if (_viewerWindow == null)
+                    {
+                        try
+                        {
+                            var window = new RemoteViewerWindow(session);
+                            AttachViewerWindow(window, session);
+                            // Closing the window by hand ends the session it still shows.
+                            window.Closed += (_, _) =>
+                            {
+                                if (!ReferenceEquals(_viewerWindow, window)) return;
+                                _viewerWindow = null;
+                                _viewerSession = null;
+                                _ = EndSessionQuietlyAsync(session);
+                            };
+                            window.Show();
+                        }
+                        catch (InvalidOperationException ex)
+                        {
+                            viewerFailed = true;
+                            AddLog($"Görüntüleyici açılamadı: {ex.Message}");
+                            return;
+                        }
+                    }
+
+                    // The viewer window can hold a different session, so frames are shown only
+                    // while it holds this one.
+                    if (!ReferenceEquals(_viewerWindow.GetSession(), session))
+                    {
+                        return;
+                    }
+
+                    frameStats.MarkUiPresent();
+                    _viewerWindow.UpdateFramebuffer(fb);
+                }
+                finally
+                {
+                    // Reset in finally so every early return above still lets the next frame be
+                    // posted.
+                    Interlocked.Exchange(ref presentQueued, 0);
+                }
+            });
+        };
+    }
+
+    /// <summary>
+    /// Closes the viewer window when it shows the given session. The field is cleared first, so
+    /// code running during Close sees no viewer window.
+    /// </summary>
+    private void TryCloseViewerWindow(RemoteSession session)
+    {
+        if (_viewerWindow is not { } window || !ReferenceEquals(window.GetSession(), session))
+        {
+            return;
+        }
+        _viewerWindow = null;
+        window.Close();
     }
 
     /// <summary>

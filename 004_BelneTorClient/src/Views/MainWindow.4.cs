@@ -682,7 +682,7 @@ public partial class MainWindow
     /// Bir katılımcıyı herkes için sessize alır ya da açar: sesi diğer katılımcılara iletilmez
     /// ve durum katılımcı listesiyle herkese bildirilir.
     /// </summary>
-    private void SetMutedForAll(string peerId, bool muted, string? by)
+    private void SetMutedForAll(string peerId, bool muted, string? by = null)
     {
         // Peers that are no longer connected are ignored.
         if (!_hostSessions.TryGetValue(peerId, out var session)) { return; }

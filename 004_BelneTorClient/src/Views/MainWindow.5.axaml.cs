@@ -251,10 +251,6 @@ public partial class MainWindow : Window
             session.QueueMicAudio(frame);
     }
 
-    // Son UI güncellemesinden beri gelen en yüksek mikrofon seviyesi
-    private float _micLevelPeak;
-    private int _micLevelPostPending;
-
     // Seviye UI'a seyrekleştirilerek aktarılır; çubukta karekök ölçeği kullanılır
     private void OnLocalMicLevel(float level)
     {
@@ -499,7 +495,7 @@ public partial class MainWindow : Window
         window.Closed += (_, _) =>
         {
             _accountLinkWindow = null;
-            if (window.Result is { Status: DeviceLinkStatus.Accepted } result)
+            if (window.Result is { Status: DeviceLinkStatus.Linked } result)
             {
                 var account = result.AccountEmail;
                 AddLog(account is { Length: > 0 }

@@ -81,11 +81,7 @@ public partial class MainWindow : Window
         {
             // Registers the session id and key as pre-approved so the listener accepts the
             // loopback join. The catch block revokes it if any later step throws.
-            if (!_pendingApprovals.TryIssue(sessionId, testPeerId,
-                ConnectionPermissions.View | ConnectionPermissions.RemoteControl |
-                ConnectionPermissions.AudioCapture | ConnectionPermissions.FileTransfer |
-                ConnectionPermissions.ClipboardSync | ConnectionPermissions.Chat,
-                out var sessionKeyArray))
+            if (!_pendingApprovals.TryIssue(sessionId, testPeerId, FullPermissions, out var sessionKeyArray))
             {
                 throw new InvalidOperationException("Oturum anahtarı oluşturulamadı");
             }
@@ -105,73 +101,14 @@ public partial class MainWindow : Window
             // The key has already been sent in the join message, so the local copy is wiped.
             CryptographicOperations.ZeroMemory(sessionKeyArray);
 
-            _viewerSession = new RemoteSession(stream, sessionId, testPeerId,
-                ConnectionPermissions.View | ConnectionPermissions.RemoteControl |
-                ConnectionPermissions.AudioCapture | ConnectionPermissions.FileTransfer |
-                ConnectionPermissions.ClipboardSync | ConnectionPermissions.Chat);
+            _viewerSession = new RemoteSession(stream, sessionId, testPeerId, FullPermissions, isHost: false);
 
             _sessionHistory.AddEntry(testPeerId, SessionDirection.Outgoing);
 
-            RemoteWindow? viewer = null;
             var testSession = _viewerSession;
-            var viewerFailed = false;
-            // Log messages are marshalled to the UI thread because frame events can arrive off it.
-            var frameStats = new ViewerFrameStats(message => Dispatcher.UIThread.Post(() => AddLog(message)));
-            var presentQueued = 0;
-
-            testSession.ScreenUpdated += fb =>
-            {
-                frameStats.Record(fb);
-                // Only one UI post is outstanding at a time. Frames that arrive while one is
-                // queued are still counted by frameStats, but they are not presented.
-                if (Interlocked.Exchange(ref presentQueued, 1) != 0)
-                {
-                    return;
-                }
-
-                Dispatcher.UIThread.Post(() =>
-                {
-                    try
-                    {
-                        if (viewerFailed)
-                        {
-                            return;
-                        }
-                        if (viewer == null)
-                        {
-                            try
-                            {
-                                viewer = new RemoteWindow();
-                                viewer.Show();
-                            }
-                            catch (InvalidOperationException ex)
-                            {
-                                viewerFailed = true;
-                                AddLog($"Görüntüleyici açılamadı: {ex.Message}");
-                                return;
-                            }
-                        }
-
-                        // The viewer window can hold a different session, so frames are shown only
-                        // while it holds this test session.
-                        if (!ReferenceEquals(viewer.GetSession(), testSession))
-                        {
-                            return;
-                        }
-
-                        frameStats.MarkUiPresent(fb.FrameIndex);
-                        viewer.UpdateFramebuffer(fb);
-                    }
-                    finally
-                    {
-                        // Reset in finally so every early return above still lets the next frame
-                        // be posted.
-                        Interlocked.Exchange(ref presentQueued, 0);
-                    }
-                });
-            };
-            _viewerSession.LatencyMeasured += rtt => Dispatcher.UIThread.Post(() => UpdateLatencyLabel(rtt));
-            _viewerSession.AudioReceived += data => Dispatcher.UIThread.Post(() => _viewerWindow?.EnqueueAudio(data.Pcm));
+            WireViewerWindow(testSession);
+            _viewerSession.LatencyMeasured += rtt => _connectionStats.RecordLatency(rtt);
+            _viewerSession.AudioReceived += data => PlayRemoteAudio(data, loopbackTest: true);
             WireFileTransferEvents(_viewerSession);
             var cameraDecoder = WireViewerCamera(testSession);
             WireRemoteMic(testSession, FormatDeviceId(testSession.PeerId));
@@ -179,24 +116,12 @@ public partial class MainWindow : Window
             // All teardown runs on the UI thread because it touches controls and UI-owned fields.
             testSession.Closed += () => Dispatcher.UIThread.Post(() =>
             {
-                _remoteMic?.Stop();
-                _remoteMic = null;
-                RemoveSpeaker(testSession);
-                if (testSession.CameraActive)
-                {
-                    RemoveCameraTile(testSession.PeerId);
-                }
                 cameraDecoder.Dispose();
-                FileTransferWindowRef?.NotifyPeerLeft();
-                // The local camera is stopped only when it was tied to this test peer.
-                if (string.Equals(_currentSessionPeerId, testSession.PeerId, StringComparison.OrdinalIgnoreCase))
-                {
-                    _ = StopCameraCoreAsync("Test modu sonlandı");
-                }
-                viewer?.Close();
+                StopCamera("Test modu sonlandı");
+                StopRemoteAudio();
                 TryCloseViewerWindow(testSession);
                 _viewerSession = null;
-                UpdateStreamingIndicator();
+                UpdateRemotePage();
                 NavigateTo(PageType.Home);
                 ReadyDot.Fill = FindBrush("SuccessBrush");
                 ReadyText.Text = "Hazır";

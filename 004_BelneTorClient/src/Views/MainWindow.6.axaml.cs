@@ -203,7 +203,7 @@ public partial class MainWindow : Window
             return;
         }
         _updateClient = new UpdateClient(null);
-        _updateClient.RemoveOldFiles();
+        _updateClient.RemoveOldFiles(Environment.ProcessPath);
         _updateCts = new CancellationTokenSource();
         AboutUpdateText.Text = "Otomatik";
         _ = UpdateLoopAsync(_updateCts.Token);
@@ -255,8 +255,8 @@ public partial class MainWindow : Window
         }
         switch (result.Kind)
         {
-            case UpdateCheckKind.None:
-                // A None result also clears an earlier mandatory offer, which lifts
+            case UpdateCheckKind.UpToDate:
+                // An UpToDate result also clears an earlier mandatory offer, which lifts
                 // UpdateBlocksSessions.
                 _updateOffer = null;
                 _updateMandatory = false;
@@ -268,7 +268,7 @@ public partial class MainWindow : Window
             case UpdateCheckKind.Available:
                 ShowUpdateOffer(result.Offer, manual);
                 break;
-            case UpdateCheckKind.RateLimited:
+            case UpdateCheckKind.RetryLater:
                 // A server RetryAfter is used only when it exceeds MinUpdateRetry.
                 var retry = result.RetryAfter is { } delay && delay > MinUpdateRetry ? delay : MinUpdateRetry;
                 // Rounded up, e.g. a 90-second wait is logged as 2 minutes.

@@ -19,7 +19,7 @@ namespace BelneTor.Client.Views;
 public partial class MainWindow : Window
 {
     // ===== CONNECT TO REMOTE =====
-    private async void OnConnectToRemote(object? sender, RoutedEventArgs e)
+    private async void ConnectButton_Click(object? sender, RoutedEventArgs e)
     {
         // Normalises the typed ID, so "ab1 23-4" becomes "AB1234". An empty result does nothing.
         var remoteId = (RemoteIdInput.Text ?? "").Trim().ToUpper().Replace(" ", "").Replace("-", "");
@@ -37,7 +37,7 @@ public partial class MainWindow : Window
         {
             ConnectErrorText.Text = "Deneme süren doldu. Bağlanmak için bu bilgisayarı BelneTor hesabına bağla.";
             ConnectErrorText.IsVisible = true;
-            ShowAccountLinkWindow(upgrade: true);
+            ShowAccountLinkWindow(trialEnded: true);
             return;
         }
         // Open sessions in both directions count toward the cap. For example, two host sessions
@@ -233,7 +233,7 @@ public partial class MainWindow : Window
     /// sunumun bittiğini bildirir.
     /// <paramref name="notifyPresenter"/> false ise sunana ayrıca bildirim gönderilmez.
     /// </summary>
-    private async Task StopPresenterHandoverAsync(string reason, bool notifyPresenter = true)
+    private async Task EndRelayAsync(string reason, bool notifyPresenter = true)
     {
         // End() returns null when no handover was active, which makes a repeated call a no-op.
         var presenterId = _handover.End();
@@ -241,7 +241,7 @@ public partial class MainWindow : Window
             return; // zaten devredilmiş değil
 
         // presenter stays null if that session has already gone. That skips both the re-add and
-        // the Stopped message.
+        // the Stop message.
         if (_hostSessions.TryGetValue(presenterId, out var presenter))
             presenter.ReverseScreen = false;
 
@@ -268,13 +268,13 @@ public partial class MainWindow : Window
         foreach (var session in _hostSessions.Values)
             session.InputSuspended = false;
 
-        // A presenter that is still connected also gets the Ended message from the loop below.
+        // A presenter that is still connected also gets the Changed message from the loop below.
         // Neither send is awaited.
         if (notifyPresenter && presenter != null)
-            SendPresenterQuietlyAsync(presenter, new PresenterMessage { Action = PresenterAction.Stopped });
+            SendPresenterQuietlyAsync(presenter, new PresenterMessage { Action = PresenterAction.Stop });
 
-        // Tüm client'ları sunum bitmiş hakkında bilgilendir
-        var endedToAll = new PresenterMessage { Action = PresenterAction.Ended };
+        // Tüm client'ları sunum bitmiş hakkında bilgilendir: boş sunan, ev sahibi yeniden sunuyor demek.
+        var endedToAll = new PresenterMessage { Action = PresenterAction.Changed, PresenterDeviceId = null };
         foreach (var session in _hostSessions.Values)
             SendPresenterQuietlyAsync(session, endedToAll);
 

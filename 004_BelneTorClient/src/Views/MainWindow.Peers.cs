@@ -630,7 +630,7 @@ public partial class MainWindow
             var perms = _hostPermissions;
             // The broadcaster is shared, so this pause state applies to every connected viewer,
             // based on the host permissions at the moment this viewer joins.
-            _broadcaster.Paused = !perms.HasFlag(ConnectionPermissions.Screen);
+            _broadcaster.Paused = !perms.HasFlag(ConnectionPermissions.ViewScreen);
             _broadcaster.AddClient(peerId, conn);
 
             if (_audioBroadcaster == null)
@@ -728,7 +728,7 @@ public partial class MainWindow
         }
 
         // The history entry is completed even when no session was found for this peer.
-        _sessionHistory.CompleteEntry(peerId, SessionResult.Closed);
+        _sessionHistory.CompleteEntry(peerId, SessionResult.Completed);
 
         _broadcaster?.RemoveClient(peerId);
         _audioBroadcaster?.RemoveClient(peerId);
@@ -754,7 +754,7 @@ public partial class MainWindow
             if (_hostSessions.IsEmpty)
             {
                 // The next viewer gets the defaults back, not whatever this one was denied.
-                _hostPermissions = ConnectionPermissions.DefaultGrant;
+                _hostPermissions = ConnectionPermissions.All;
                 HideSessionPanel();
                 CloseSpeakerOverlay();
                 // A meeting has nobody left to serve.

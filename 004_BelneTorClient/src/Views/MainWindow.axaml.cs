@@ -322,8 +322,6 @@ public partial class MainWindow : Window
         }
     }
 
-    private VideoViewerWindow? _viewerWindow;
-
     private void ApplyTheme(string theme)
     {
         // Unknown theme names are stored as "dark", so the saved setting always stays within the

@@ -158,8 +158,9 @@ public partial class MainWindow : Window
     private bool _micBusy;
     private bool _micDevicesLoaded;
     private bool _populatingMicCombo;
-    private List<(int, string)> _micDevices;
+    private List<(int DeviceNumber, string Name)> _micDevices;
     private readonly ConcurrentDictionary<RemoteSession, string> _remoteMicsOn;
+    // Son UI güncellemesinden beri gelen en yüksek mikrofon seviyesi
     private float _micLevelPeak;
     private int _micLevelPostPending;
     private readonly ConcurrentDictionary<RemoteSession, AudioPlayer> _micPlayers;
