@@ -25,7 +25,8 @@ public static class DisplayNameSanitizer
             // Works one UTF-16 unit at a time. Dropping surrogates removes every character outside
             // the BMP, such as emoji, entirely.
             var cat = char.GetUnicodeCategory(ch);
-            if (char.IsControl(ch)
+            // Control characters that are white space (tab, newline) fall through to the run rule below.
+            if ((char.IsControl(ch) && !char.IsWhiteSpace(ch))
                 || cat is UnicodeCategory.Format
                     or UnicodeCategory.Surrogate
                     or UnicodeCategory.PrivateUse

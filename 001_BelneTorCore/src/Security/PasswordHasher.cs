@@ -29,8 +29,17 @@ public static class PasswordHasher
         var parts = stored.Split(':');
         if (parts.Length != 2) return false;
 
-        var salt = Convert.FromBase64String(parts[0]);
-        var expectedHash = Convert.FromBase64String(parts[1]);
+        byte[] salt, expectedHash;
+        try
+        {
+            salt = Convert.FromBase64String(parts[0]);
+            expectedHash = Convert.FromBase64String(parts[1]);
+        }
+        catch (FormatException)
+        {
+            // A stored value that is not base64 is malformed, like one without exactly one ':'.
+            return false;
+        }
 
         var actualHash = await ComputeHashAsync(password, salt, ct).ConfigureAwait(false);
         // Comparison time does not depend on where the bytes differ. A length mismatch returns
