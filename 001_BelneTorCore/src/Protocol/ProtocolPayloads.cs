@@ -10,6 +10,9 @@ public static class SignalingProtocol
     public const int DeviceSecretSize = 32;
     public const int MaxLanAddresses = 8;
 
+    /// <summary>Where the server maps the signalling hub, under the server's base URL.</summary>
+    public const string HubPath = "/hub";
+
     public const string RegisterDeviceMethod = "RegisterDevice";
     public const string PublishEndpointsMethod = "PublishEndpoints";
     public const string PeerRouteEvent = "PeerRoute";

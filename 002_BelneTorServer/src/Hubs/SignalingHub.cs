@@ -86,32 +86,51 @@ public sealed class SignalingHub : Hub
 
     public async Task<DeviceRegistrationResponse> RegisterDevice(DeviceRegistrationRequest request)
     {
-        var outcome = _devices.Register(
-            Context.ConnectionId, request, Observed, request?.ProtocolVersion ?? 1);
-
-        if (outcome.Response.Accepted)
+        // A secret is either absent (empty) or exactly DeviceSecretSize bytes.
+        if (request?.DeviceSecret is not { Length: 0 or SignalingProtocol.DeviceSecretSize })
         {
-            _logger.LogInformation(
-                "Device registered: {DeviceId} resumed={Resumed} v{Protocol}",
-                request!.DeviceId, outcome.Resumed, request.ProtocolVersion);
-
-            // Peers already connected under this id, relying on our
-            // announcement, should re-learn the endpoint rather than wait.
-            if (outcome.Resumed is { ProtocolVersion: >= 2 } other &&
-                _devices.Resolve(request.DeviceId, request.ProtocolVersion) is { } endpoints)
-            {
-                // Only connections at protocol 2 or later get this message, with the endpoints
-                // shaped for that connection's own observed address.
-                await Clients.Client(other.ConnectionId)
-                    .SendAsync("PeerEndpointChanged", endpoints.ForPeer(other.ObservedAddress));
-            }
-        }
-        else
-        {
-            _logger.LogWarning("Device registration rejected: {Reason}", outcome.Response.Reason);
+            return RegistrationFailed(RegistrationErrors.InvalidRequest);
         }
 
-        return outcome.Response;
+        if (request.DeviceSecret.Length == 0 && !_devices.AllowLegacyRegistration)
+        {
+            return RegistrationFailed(RegistrationErrors.LegacyRegistrationDisabled);
+        }
+
+        var outcome = _devices.Register(new DeviceRegistration(
+            Context.ConnectionId,
+            request.PreferredId,
+            request.DeviceSecret.Length == 0 ? null : request.DeviceSecret,
+            request.ProtocolVersion,
+            Observed,
+            Context.Abort));
+
+        if (!outcome.Success)
+        {
+            _logger.LogWarning("Device registration rejected: {Reason}", outcome.Error);
+            return RegistrationFailed(outcome.Error);
+        }
+
+        _logger.LogInformation(
+            "Device registered: {DeviceId} resumed={Resumed} v{Protocol}",
+            outcome.DeviceId, outcome.SupersededConnectionId is not null, request.ProtocolVersion);
+
+        // The connection that held this id before is told why, then cut.
+        if (outcome.SupersededConnectionId is { } previous)
+        {
+            await Clients.Client(previous).SendAsync(SignalingProtocol.SupersededEvent);
+            outcome.SupersededAbort?.Invoke();
+        }
+
+        return new DeviceRegistrationResponse
+        {
+            Success = true,
+            DeviceId = outcome.DeviceId,
+            PreferredIdRejected = outcome.PreferredIdRejected,
+            ObservedAddress = Observed?.ToString(),
+            RelayAvailable = _relay is not null,
+            ProtocolVersion = SignalingProtocol.Version,
+        };
     }
 
     /// <summary>
@@ -330,7 +349,7 @@ public sealed class SignalingHub : Hub
             if (tickets is { } issued)
             {
                 await Clients.Client(host.ConnectionId)
-                    .SendAsync("RelayTicket", issued.ForHost, Context.ConnectionAborted);
+                    .SendAsync("RelayTicket", issued.Host, Context.ConnectionAborted);
             }
 
             await Clients.Caller.SendAsync("PeerRoute", new PeerRouteMessage
@@ -339,7 +358,7 @@ public sealed class SignalingHub : Hub
                 SessionKey = sessionKey,
                 CertificateSha256 = certificatePin,
                 Candidates = candidates,
-                Relay = tickets?.ForViewer,
+                Relay = tickets?.Viewer,
                 SameNetwork = sameNetwork,
             }, Context.ConnectionAborted);
         }
@@ -495,5 +514,11 @@ public sealed class SignalingHub : Hub
     {
         Accepted = false,
         Reason = reason,
+    };
+
+    private static DeviceRegistrationResponse RegistrationFailed(string? error) => new()
+    {
+        Success = false,
+        Error = error,
     };
 }
