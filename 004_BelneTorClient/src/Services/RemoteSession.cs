@@ -249,7 +249,7 @@ public sealed class RemoteSession : IAsyncDisposable
                         if (_isHost && !ReverseScreen) break; // unrequested → discard
                         HandleScreenUpdate(payload);
                         break;
-                    case MessageType.RequestScreen:
+                    case MessageType.ScreenRefreshRequest:
                         if (!_isHost && !ReverseScreen) break; // unrequested → discard
                         if (ScreenRefreshRequested != null)
                             ScreenRefreshRequested();
@@ -312,7 +312,7 @@ public sealed class RemoteSession : IAsyncDisposable
                             .Deserialize<MicStateMessage>(payload, MsgPackOptions, default).Enabled);
                         break;
                     }
-                    case MessageType.RelayedMic:
+                    case MessageType.MicRelay:
                         if (!_isHost) HandleRelayedMic(payload); // ignore forgeries arriving at the host
                         break;
                     case MessageType.PeerProfile:
@@ -321,7 +321,7 @@ public sealed class RemoteSession : IAsyncDisposable
                     case MessageType.MeetingRoster:
                         if (!_isHost) HandleRoster(payload); // room state arrives only from the host
                         break;
-                    case MessageType.RelayedCamera:
+                    case MessageType.CameraRelay:
                         if (!_isHost) HandleRelayedCamera(payload); // ignore forgeries arriving at the host
                         break;
                     case MessageType.Moderation:
@@ -387,17 +387,17 @@ public sealed class RemoteSession : IAsyncDisposable
             ? 1048576 : 0,
         // RequestScreen is a tiny nudge: the host always accepts it; the viewer only inside
         // the reverse-share window.
-        MessageType.RequestScreen => (_isHost || ReverseScreenReadable) ? 16 : 0,
+        MessageType.ScreenRefreshRequest => (_isHost || ReverseScreenReadable) ? 16 : 0,
         MessageType.PeerProfile => 1024, // name only
         MessageType.Presenter => 1024,  // PresenterMessage includes the presenter's name
         MessageType.MeetingRoster => 4096, // up to 16 entries × (64 name + ID + state)
         MessageType.Moderation => 256, // device ID only
-        MessageType.RelayedCamera => 262272,
+        MessageType.CameraRelay => 262272,
         MessageType.MeetingView => 64, // a single flag (discarded for non-consenting peers but capped first)
         MessageType.ChatMessage => 16384, // caps chat at 4000 characters; small even with margin
         MessageType.ClipboardImage => 8388864,
         // RelayedMic = DeviceId + AudioDataMessage fields + MessagePack headers (a small constant).
-        MessageType.RelayedMic => 4224,
+        MessageType.MicRelay => 4224,
         _ => 16777216
     };
 
@@ -442,8 +442,8 @@ public sealed class RemoteSession : IAsyncDisposable
     {
         try
         {
-            // MessageType.RequestScreen — asks the host for a full frame.
-            await _connection.SendAsync(MessageType.RequestScreen, [], _cts.Token).ConfigureAwait(false);
+            // MessageType.ScreenRefreshRequest — asks the host for a full frame.
+            await _connection.SendAsync(MessageType.ScreenRefreshRequest, [], _cts.Token).ConfigureAwait(false);
         }
         catch (Exception e)
             when (e is OperationCanceledException or IOException or ObjectDisposedException
@@ -643,14 +643,14 @@ public sealed class RemoteSession : IAsyncDisposable
         // Only the kinds that may come from this peer are accepted; anything else is ignored.
         // Announcements arriving at the host are treated as invalid (tampering is ineffective).
         var sane = _isHost
-            ? msg.Action is PresenterAction.Request or PresenterAction.Cancel or PresenterAction.End
-            : msg.Action is PresenterAction.Grant or PresenterAction.End or PresenterAction.Announce;
+            ? msg.Action is PresenterAction.Accept or PresenterAction.Decline or PresenterAction.Stop
+            : msg.Action is PresenterAction.Offer or PresenterAction.Stop or PresenterAction.Changed;
         if (!sane) return;
 
         // Announcement sanitization before exposing the presenter's identifier and name to the UI.
-        if (msg.Action == PresenterAction.Announce)
+        if (msg.Action == PresenterAction.Changed)
         {
-            // A null device ID is let through on Announce; a non-null one must be a device number
+            // A null device ID is let through on Changed; a non-null one must be a device number
             // or the whole message is dropped.
             if (msg.PresenterDeviceId != null && !IsDeviceNumber(msg.PresenterDeviceId)) return;
             msg.PresenterName = DisplayNameSanitizer.Sanitize(msg.PresenterName);
@@ -752,7 +752,7 @@ public sealed class RemoteSession : IAsyncDisposable
         {
             var payload = MessagePackSerializer.Serialize(
                 new RelayedCameraMessage { SourceDeviceId = sourceDeviceId, Jpeg = jpeg }, MsgPackOptions);
-            await _connection.SendAsync(MessageType.RelayedCamera, payload, _cts.Token).ConfigureAwait(false);
+            await _connection.SendAsync(MessageType.CameraRelay, payload, _cts.Token).ConfigureAwait(false);
         }
         catch (Exception e) when (e is OperationCanceledException or IOException or ObjectDisposedException
                                       or InvalidOperationException)
@@ -793,7 +793,7 @@ public sealed class RemoteSession : IAsyncDisposable
             // Same single-reader pump as the mic. The queue holds 48 frames because several
             // participants share it.
             await foreach (var payload in _relayQueue.Reader.ReadAllAsync(_cts.Token).ConfigureAwait(false))
-                await _connection.SendAsync(MessageType.RelayedMic, payload, _cts.Token).ConfigureAwait(false);
+                await _connection.SendAsync(MessageType.MicRelay, payload, _cts.Token).ConfigureAwait(false);
         }
         catch (Exception e) when (e is OperationCanceledException or IOException or ObjectDisposedException
                                       or InvalidOperationException)

@@ -475,7 +475,7 @@ public sealed partial class ScreenBroadcaster : IAsyncDisposable
             };
             var bytes = MessagePackSerializer.Serialize(message, MsgPackOptions);
             total += bytes.Length;
-            await viewer.Connection.SendAsync(MessageType.Screen, bytes, ct).ConfigureAwait(false);
+            await viewer.Connection.SendAsync(MessageType.ScreenUpdate, bytes, ct).ConfigureAwait(false);
             batch.Clear();
             batchBytes = 0;
         }
