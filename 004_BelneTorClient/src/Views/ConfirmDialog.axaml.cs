@@ -14,6 +14,22 @@ public partial class ConfirmDialog : Window
         InitializeComponent();
     }
 
+    /// <summary>Her seçim bir düğmedir; pencere seçilenin Key değeriyle kapanır.</summary>
+    public ConfirmDialog(string title, string message, ConfirmChoice[] choices)
+    {
+        InitializeComponent();
+        TitleText.Text = title;
+        MessageText.Text = message;
+        foreach (var choice in choices)
+        {
+            var button = new Button { Content = choice.Label };
+            if (choice.IsPrimary) button.Classes.Add("primary");
+            button.Click += (_, _) => Close(choice.Key);
+            ButtonPanel.Children.Add(button);
+        }
+        KeyDown += ConfirmDialog_OnKeyDown;
+    }
+
     /// <summary>
     /// SystemDecorations is None, so this title bar is the only drag handle.
     /// </summary>

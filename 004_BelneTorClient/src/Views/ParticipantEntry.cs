@@ -7,4 +7,4 @@ using BelneTor.Client.Services;
 namespace BelneTor.Client.Views;
 
 /// <summary>Bir toplantı katılımcısı.</summary>
-public sealed record ParticipantEntry(Speaker Speaker, bool IsHost, Action<bool> MuteForAll);
+public sealed record ParticipantEntry(Speaker Speaker, bool IsHost, Action<bool>? MuteForAll = null);

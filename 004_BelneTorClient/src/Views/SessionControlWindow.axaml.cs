@@ -88,7 +88,7 @@ public partial class SessionControlWindow : Window
     /// </summary>
     public void ApplyPermissions(ConnectionPermissions permissions)
     {
-        PermScreenShare.IsChecked = permissions.HasFlag(ConnectionPermissions.ScreenShare);
+        PermScreenShare.IsChecked = permissions.HasFlag(ConnectionPermissions.ViewScreen);
         PermMouseControl.IsChecked = permissions.HasFlag(ConnectionPermissions.MouseControl);
         PermKeyboardControl.IsChecked = permissions.HasFlag(ConnectionPermissions.KeyboardControl);
         PermClipboard.IsChecked = permissions.HasFlag(ConnectionPermissions.Clipboard);
@@ -550,7 +550,7 @@ public partial class SessionControlWindow : Window
         var permissions = ConnectionPermissions.None;
 
         if (PermScreenShare.IsChecked == true)
-            permissions |= ConnectionPermissions.ScreenShare;
+            permissions |= ConnectionPermissions.ViewScreen;
         if (PermMouseControl.IsChecked == true)
             permissions |= ConnectionPermissions.MouseControl;
         if (PermKeyboardControl.IsChecked == true)
