@@ -66,7 +66,7 @@ public sealed class StudioAudioCapture : IDisposable
                 capture.StartRecording();
                 _microphone = capture;
             }
-            catch (Exception ex) when (ex is NAudio.MmException or ArgumentException or InvalidOperationException)
+            catch (Exception ex) when (ex is NAudio.MmException or ArgumentException or InvalidOperationException or DllNotFoundException)
             {
                 warnings.Add($"Mikrofon açılamadı: {ex.Message}");
                 _micConverter = null;
