@@ -55,7 +55,16 @@ public sealed class StudioController : IAsyncDisposable
     {
         _settings = settings;
         _log = log;
-        _options = options ?? new StudioControllerOptions();
+        // The options document null as "the real service"; resolved here once.
+        var o = options ?? new StudioControllerOptions();
+        _options = o with
+        {
+            Store = o.Store ?? new StudioStore(),
+            KeyStore = o.KeyStore ?? new StreamKeyStore(),
+            ServerStore = o.ServerStore ?? new StreamServerStore(),
+            Post = o.Post ?? (a => Avalonia.Threading.Dispatcher.UIThread.Post(a)),
+            VideoCap = o.VideoCap ?? (() => VideoQualityCap.None),
+        };
 
         // Loaded settings may hold null dictionaries; later lookups rely on both existing.
         _settings.StreamServers ??= new Dictionary<string, string>();
