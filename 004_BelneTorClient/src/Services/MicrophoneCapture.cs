@@ -51,7 +51,7 @@ public sealed class MicrophoneCapture : IDisposable
     /// <summary>False when the device is missing or busy (another app owns it) — the caller degrades to no mic.</summary>
     public bool Start(int deviceIndex)
     {
-        if (deviceIndex < 0 || deviceIndex >= WaveInEvent.DeviceCount)
+        if (deviceIndex < 0 || deviceIndex >= GetDevices().Count)
             return false;
         var device = new WaveInEvent
         {

@@ -44,7 +44,7 @@ public sealed class RecordingAudioCapture : IDisposable
                 results.Add((index, capabilities.ProductName));
             }
         }
-        catch (NAudio.MmException)
+        catch (Exception e) when (e is NAudio.MmException or DllNotFoundException or PlatformNotSupportedException)
         {
         }
         return results;

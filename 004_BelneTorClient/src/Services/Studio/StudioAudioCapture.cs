@@ -66,7 +66,8 @@ public sealed class StudioAudioCapture : IDisposable
                 capture.StartRecording();
                 _microphone = capture;
             }
-            catch (Exception ex) when (ex is NAudio.MmException or ArgumentException or InvalidOperationException)
+            catch (Exception ex) when (ex is NAudio.MmException or ArgumentException or InvalidOperationException
+                                           or DllNotFoundException or PlatformNotSupportedException)
             {
                 warnings.Add($"Mikrofon açılamadı: {ex.Message}");
                 _micConverter = null;
