@@ -164,7 +164,7 @@ public sealed partial class CameraCapture : IDisposable
     /// therefore ignored and only stderr is parsed.
     /// </summary>
     public static async Task<IReadOnlyList<CameraDevice>> ListDevicesAsync(
-        string ffmpegPath, CancellationToken ct)
+        string ffmpegPath, CancellationToken ct = default)
     {
         var psi = NewStartInfo(ffmpegPath);
         foreach (var arg in new[] { "-hide_banner", "-list_devices", "true",

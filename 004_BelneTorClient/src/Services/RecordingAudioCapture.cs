@@ -49,6 +49,99 @@ public sealed class RecordingAudioCapture : IDisposable
         }
         return results;
     }
+    /// <summary>Opens the chosen tracks, each into its own WAV in <paramref name="directory"/>, in the device's
+    /// own format, and starts the shared clock. A track whose device is missing or fails is left out and the
+    /// other still records. Returns one message per track left out (empty when all started).</summary>
+    public List<string> Start(string directory, bool systemAudio, bool microphone, int micDeviceIndex)
+    {
+        var problems = new List<string>();
+        var stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+        if (systemAudio)
+        {
+            try
+            {
+                var loopback = new WasapiLoopbackCapture();
+                _loopback = loopback;
+                SystemAudioPath = Path.Combine(directory, $"BelneTor_{stamp}_sistem.wav");
+                _systemTrack = new AlignedTrackWriter(SystemAudioPath, loopback.WaveFormat);
+                loopback.DataAvailable += OnLoopbackData;
+            }
+            catch (Exception ex) when (IsDeviceFailure(ex))
+            {
+                problems.Add("Sistem sesi kaydedilemiyor: " + ex.Message);
+                DropSystemTrack();
+            }
+        }
+        if (microphone)
+        {
+            try
+            {
+                if (micDeviceIndex < 0 || micDeviceIndex >= WaveInEvent.DeviceCount)
+                {
+                    problems.Add("Mikrofon kaydedilemiyor: aygıt bulunamadı");
+                }
+                else
+                {
+                    var mic = new WaveInEvent { DeviceNumber = micDeviceIndex, WaveFormat = new WaveFormat(48000, 16, 1) };
+                    _microphone = mic;
+                    MicrophonePath = Path.Combine(directory, $"BelneTor_{stamp}_mikrofon.wav");
+                    _micTrack = new AlignedTrackWriter(MicrophonePath, mic.WaveFormat);
+                    mic.DataAvailable += OnMicData;
+                }
+            }
+            catch (Exception ex) when (IsDeviceFailure(ex))
+            {
+                problems.Add("Mikrofon kaydedilemiyor: " + ex.Message);
+                DropMicTrack();
+            }
+        }
+
+        _clock.Restart();
+        try { _loopback?.StartRecording(); }
+        catch (Exception ex) when (IsDeviceFailure(ex))
+        {
+            problems.Add("Sistem sesi kaydedilemiyor: " + ex.Message);
+            DropSystemTrack();
+        }
+        try { _microphone?.StartRecording(); }
+        catch (Exception ex) when (IsDeviceFailure(ex))
+        {
+            problems.Add("Mikrofon kaydedilemiyor: " + ex.Message);
+            DropMicTrack();
+        }
+        IsCapturing = _loopback != null || _microphone != null;
+        return problems;
+    }
+
+    /// <summary>No device, a device in use, or no Windows audio stack at all (winmm/WASAPI missing).</summary>
+    private static bool IsDeviceFailure(Exception ex) =>
+        ex is NAudio.MmException or System.Runtime.InteropServices.COMException or NotSupportedException
+            or DllNotFoundException or EntryPointNotFoundException or IOException or UnauthorizedAccessException;
+
+    private void DropSystemTrack()
+    {
+        if (_loopback != null)
+            _loopback.DataAvailable -= OnLoopbackData;
+        _loopback?.Dispose();
+        _loopback = null;
+        _systemTrack?.Dispose();
+        _systemTrack = null;
+        TryDelete(SystemAudioPath);
+        SystemAudioPath = null;
+    }
+
+    private void DropMicTrack()
+    {
+        if (_microphone != null)
+            _microphone.DataAvailable -= OnMicData;
+        _microphone?.Dispose();
+        _microphone = null;
+        _micTrack?.Dispose();
+        _micTrack = null;
+        TryDelete(MicrophonePath);
+        MicrophonePath = null;
+    }
+
     /// <summary>Freezes both tracks (ignored buffers) without losing the file handles; the shared clock stops too,
     /// so the paused span leaves no gap and the two tracks stay aligned.</summary>
     public void Pause()
