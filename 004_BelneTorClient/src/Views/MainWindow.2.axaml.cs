@@ -5,9 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Microsoft.Extensions.Logging;
-using BelneTor.Client.Models;
 using BelneTor.Client.Services;
-using BelneTor.Core.Primitives;
 using BelneTor.Capture;
 using BelneTor.Core.Models;
 using BelneTor.Core.Protocol;
@@ -178,7 +176,7 @@ public partial class MainWindow : Window
         int candidateCount = route.Candidates.Count;
         bool relayReady = route.Relay is not null;
         Dispatcher.UIThread.Post(() => AddLog(
-            $"Oturum rotası alındı: {route.TargetDeviceId} (adaylar: {candidateCount}, aktarıcı: {(relayReady ? "hazır" : "yok")})"));
+            $"Oturum rotası alındı: {_viewerTargetId} (adaylar: {candidateCount}, aktarıcı: {(relayReady ? "hazır" : "yok")})"));
 
         try
         {
@@ -204,9 +202,9 @@ public partial class MainWindow : Window
             // reads it.
             CryptographicOperations.ZeroMemory(route.SessionKey);
 
-            var session = new RemoteSession(conn, route.SessionId, route.TargetDeviceId, FullPermissions, isHost: false);
+            // The route names no device; the id this viewer asked for is the host's.
+            var session = new RemoteSession(conn, route.SessionId, _viewerTargetId ?? "remote-host", FullPermissions, isHost: false);
             _viewerSession = session;
-            Dispatcher.UIThread.Post(() => _deviceManager.UpdateLastConnected(route.TargetDeviceId));
 
             WireViewerWindow(session);
             session.LatencyMeasured += OnViewerLatency;
@@ -607,6 +605,14 @@ public partial class MainWindow : Window
         {
             _viewerWindow?.ShowNotice(notice);
         }
+    }
+
+    /// <summary>Turns a peer's file request into an offer and asks the user about it on the UI thread.</summary>
+    private Task HandleIncomingFileRequestAsync(RemoteSession session, FileTransferRequestMessage request)
+    {
+        var offer = new IncomingFileOffer(session.Connection, request.TransferId, request.FileName,
+            request.FileSize, request.TotalChunks);
+        return Dispatcher.UIThread.InvokeAsync(() => PromptIncomingFileAsync(session, offer));
     }
 
     private async Task PromptIncomingFileAsync(RemoteSession session, IncomingFileOffer offer)

@@ -16,7 +16,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Input;
 using Avalonia.Threading;
 using BelneTor.Client.Services;
-using BelneTor.Core.Helpers;
 using BelneTor.Core.Models;
 using BelneTor.Core.Protocol;
 using BelneTor.Core.Services;

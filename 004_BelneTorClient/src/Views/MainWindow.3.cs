@@ -14,7 +14,6 @@ using BelneTor.Client.Services;
 using BelneTor.Core;
 using BelneTor.Core.Abstractions;
 using BelneTor.Core.Models;
-using BelneTor.Core.Monetization;
 
 namespace BelneTor.Client.Views;
 
@@ -238,6 +237,246 @@ public partial class MainWindow : Window
             AddLog("Ekran yakalama başlatılamadı: " + ShortenForLog(lastError));
             return null;
         }
+
+        /// <summary>
+        /// Starts a recording of the chosen monitor (or the chosen window's part of it): FFmpeg to
+        /// an intermediate file that is muxed with the audio tracks on stop, or, without FFmpeg,
+        /// the AVI recorder straight to the final file.
+        /// </summary>
+        private async Task StartStandaloneRecordingAsync()
+        {
+            _recBusy = true;
+            RecStartBtn.IsEnabled = false;
+            try
+            {
+                SaveRecorderSettings();
+
+                var ffmpeg = FfmpegRecorder.FindFfmpeg();
+                if (ffmpeg == null)
+                {
+                    switch (await AskFfmpegMissingAsync())
+                    {
+                        case "download":
+                            if (!await DownloadFfmpegForRecordingAsync()) return;
+                            ffmpeg = FfmpegRecorder.FindFfmpeg();
+                            break;
+                        case "avi":
+                            break;
+                        default:
+                            return;
+                    }
+                }
+
+                // The preview holds its own capture; it must let go before the recording opens one.
+                await StopLivePreviewAsync();
+                int monitorIndex = RecMonitorCombo.SelectedIndex >= 0 ? RecMonitorCombo.SelectedIndex : 0;
+                var capture = await InitializeCaptureWithRetryAsync(monitorIndex);
+                if (capture == null)
+                {
+                    StartLivePreview();
+                    return;
+                }
+
+                WindowEnumerator.WindowInfo? targetWindow = null;
+                if (RecSourceWindow.IsChecked == true &&
+                    RecWindowCombo.SelectedIndex >= 0 && RecWindowCombo.SelectedIndex < _windowList.Count)
+                    targetWindow = _windowList[RecWindowCombo.SelectedIndex];
+                int capW = capture.Width, capH = capture.Height;
+                Func<CaptureRect?>? region = targetWindow is { } w ? () => GetWindowRegion(w, capW, capH) : null;
+
+                Directory.CreateDirectory(_settings.RecordingPath);
+                var stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+                var fps = Math.Clamp(_settings.RecordingFps, 1, 240);
+                IVideoFrameSink sink;
+                string sinkPath;
+                bool usesFfmpeg = ffmpeg != null;
+                if (usesFfmpeg)
+                {
+                    var filters = BuildFilterOptions(region?.Invoke()?.Height ?? capH);
+                    sinkPath = Path.Combine(_settings.RecordingPath, $"BelneTor_{stamp}_video.mkv");
+                    _recFinalPath = Path.Combine(_settings.RecordingPath,
+                        $"BelneTor_{stamp}.{(_settings.RecordingFormat == "mkv" ? "mkv" : "mp4")}");
+                    sink = new FfmpegRecorder(ffmpeg!, filters, _settings.VideoCodec, _settings.VideoBitrate, _settings.RecordingQuality);
+                }
+                else
+                {
+                    sinkPath = Path.Combine(_settings.RecordingPath, $"BelneTor_{stamp}.avi");
+                    _recFinalPath = sinkPath;
+                    sink = new SessionRecorder();
+                }
+
+                // Audio needs FFmpeg to be muxed in, so the AVI path records none.
+                RecordingAudioCapture? audio = null;
+                if (usesFfmpeg && (_settings.RecordSystemAudio || _settings.RecordMicrophone))
+                {
+                    audio = new RecordingAudioCapture();
+                    foreach (var problem in audio.Start(_settings.RecordingPath, _settings.RecordSystemAudio,
+                                 _settings.RecordMicrophone, _settings.MicrophoneDeviceIndex))
+                        AddLog(problem);
+                }
+
+                var session = new ScreenRecordingSession(capture, sink, fps,
+                    _settings.RecordCursor ? _cursorCompositor : null, region, audio);
+                bool started = sink switch
+                {
+                    FfmpegRecorder f => f.Start(sinkPath, session.Width, session.Height, fps),
+                    SessionRecorder r => r.Start(sinkPath, session.Width, session.Height, fps),
+                    _ => false,
+                };
+                if (!started)
+                {
+                    AddLog("Kayıt başlatılamadı: " + ShortenForLog(sink.LastError));
+                    audio?.Dispose();
+                    capture.Dispose();
+                    _recFinalPath = null;
+                    StartLivePreview();
+                    return;
+                }
+
+                session.Preview += OnRecPreview;
+                session.Backpressure += OnRecBackpressure;
+                session.Faulted += message => Dispatcher.UIThread.Post(() => _ = HandleRecordingFaultAsync(session, message));
+                _recSession = session;
+                _recAudio = audio;
+                _recIntermediatePath = usesFfmpeg ? sinkPath : null;
+                _recUsesFfmpeg = usesFfmpeg;
+                _isRecording = true;
+                session.Start();
+
+                _recUiTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+                _recUiTimer.Tick += RecUiTimer_Tick;
+                _recUiTimer.Start();
+                ShowRecordingOverlay();
+
+                RecStartBtn.Classes.Clear();
+                RecStartBtn.Classes.Add("danger");
+                RecStartIcon.Text = "\uE71A";
+                RecStartText.Text = "Kaydı Durdur";
+                RecPauseBtn.IsVisible = true;
+                RecStatusPanel.IsVisible = true;
+                RecTimeText.Text = FormatDuration(TimeSpan.Zero);
+                ApplyPauseState(false);
+                AddLog($"Ekran kaydı başladı: {session.Width}x{session.Height}, {fps} FPS" +
+                       (usesFfmpeg ? "" : " (AVI, FFmpeg yok)"));
+            }
+            finally
+            {
+                _recBusy = false;
+                RecStartBtn.IsEnabled = true;
+            }
+        }
+
+        /// <summary>Stops the running recording, or waits for a stop that is already under way.</summary>
+        private async Task StopStandaloneRecordingAsync()
+        {
+            if (_recStopTask is { IsCompleted: false } running)
+            {
+                await running;
+                return;
+            }
+            if (_recSession is not { } session) return;
+            _recStopTask = StopRecordingSessionAsync(session);
+            await _recStopTask;
+        }
+
+        private void ShowRecordingOverlay()
+        {
+            HideRecordingOverlay();
+            var overlay = new RecordingOverlayWindow();
+            overlay.PauseClicked += ToggleRecordingPause;
+            overlay.StopClicked += () => _ = StopStandaloneRecordingAsync();
+            _recOverlay = overlay;
+            overlay.Show();
+        }
+
+        private void HideRecordingOverlay()
+        {
+            _recOverlay?.Close();
+            _recOverlay = null;
+        }
+
+        /// <summary>
+        /// Fills the recorder page from the settings and the machine (monitors, windows,
+        /// microphones), wires its controls once, and restarts the live preview when not recording.
+        /// </summary>
+        private void RefreshRecorderPage()
+        {
+            RecCropTop.Text = _settings.CropTop.ToString();
+            RecCropBottom.Text = _settings.CropBottom.ToString();
+            RecCropLeft.Text = _settings.CropLeft.ToString();
+            RecCropRight.Text = _settings.CropRight.ToString();
+            SelectComboByTag(RecAspectCombo, _settings.RecordingAspectRatio);
+            RecOverlayText.Text = _settings.OverlayText;
+            SelectComboByTag(RecOverlayPosCombo, _settings.OverlayPosition);
+            RecOverlayFontSize.Text = _settings.OverlayFontSize.ToString();
+            RecOverlayLogoSize.Text = _settings.OverlayLogoSize.ToString();
+            _overlayLogoPath = _settings.OverlayLogoPath ?? "";
+            RecSystemAudioCheck.IsChecked = _settings.RecordSystemAudio;
+            RecMicrophoneCheck.IsChecked = _settings.RecordMicrophone;
+            RecCursorCheck.IsChecked = _settings.RecordCursor;
+            RecCursorScaleSlider.Value = Math.Clamp(_settings.CursorScale, 0.5, 4.0);
+            RecCursorRingsCheck.IsChecked = _settings.CursorRingsOnCtrl;
+            ApplyCursorOptions();
+
+            var mics = RecordingAudioCapture.GetMicrophoneDevices();
+            RecMicDeviceCombo.Items.Clear();
+            foreach (var (_, name) in mics) RecMicDeviceCombo.Items.Add(name);
+            RecMicDeviceCombo.SelectedIndex = mics.Count == 0 ? -1 : Math.Min(_settings.MicrophoneDeviceIndex, mics.Count - 1);
+
+            var monitors = ScreenCaptureFactory.GetMonitors();
+            var monitorIndex = RecMonitorCombo.SelectedIndex;
+            RecMonitorCombo.Items.Clear();
+            foreach (var m in monitors) RecMonitorCombo.Items.Add($"{m.Name} ({m.Width}x{m.Height})");
+            RecMonitorCombo.SelectedIndex = monitors.Count == 0 ? -1 : Math.Clamp(monitorIndex, 0, monitors.Count - 1);
+
+            _windowList = WindowEnumerator.GetVisibleWindows();
+            RecWindowCombo.Items.Clear();
+            foreach (var w in _windowList) RecWindowCombo.Items.Add(w.ToString());
+            if (_windowList.Count > 0) RecWindowCombo.SelectedIndex = 0;
+
+            PopulateRecorderVideoOptions();
+
+            // Wired after the values are loaded, so loading them does not save them back.
+            if (!_recControlsWired)
+            {
+                _recControlsWired = true;
+                RecCursorCheck.IsCheckedChanged += RecCursorOption_Changed;
+                RecCursorRingsCheck.IsCheckedChanged += RecCursorOption_Changed;
+                RecCursorScaleSlider.ValueChanged += (s, e) => RecCursorOption_Changed(s, e);
+                RecMonitorCombo.SelectionChanged += (_, _) => { if (!_isRecording) { StopLivePreview(); StartLivePreview(); PopulateRecorderVideoOptions(); } };
+                RecWindowCombo.SelectionChanged += (_, _) => { if (!_isRecording) { StopLivePreview(); StartLivePreview(); } };
+                RecSourceWindow.IsCheckedChanged += (_, _) => { if (!_isRecording) { StopLivePreview(); StartLivePreview(); } };
+            }
+
+            bool recording = _isRecording;
+            RecPauseBtn.IsVisible = recording;
+            RecStatusPanel.IsVisible = recording;
+            if (!recording)
+            {
+                StopLivePreview();
+                StartLivePreview();
+            }
+        }
+
+        /// <summary>FFmpeg and capture errors in one short line: the first non-empty line, capped.</summary>
+        private static string ShortenForLog(string? text)
+        {
+            if (string.IsNullOrWhiteSpace(text)) return "?";
+            var line = text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .FirstOrDefault(l => l.Length > 0) ?? "?";
+            return line.Length <= 200 ? line : line[..200] + "…";
+        }
+
+        private static void TryDeleteFile(string path)
+        {
+            try { File.Delete(path); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+
+        /// <summary>A crop box's value: empty or invalid text gives 0, negative values are clamped.</summary>
+        private static int ParseCrop(string? text) => ParseRecordingFps(text);
+
+        private static int ParseCropInt(string? text) => ParseRecordingFps(text);
 
         // ── FFmpeg status dialog ────────────────────────────────────────────────
 

@@ -18,7 +18,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using BelneTor.Capture;
 using BelneTor.Client.Services;
-using BelneTor.Client.ViewModels;
 using BelneTor.Core;
 using BelneTor.Core.Updates;
 using BelneTor.Core.Models;

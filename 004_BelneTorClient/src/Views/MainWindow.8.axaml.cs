@@ -10,7 +10,6 @@ using Avalonia.Threading;
 using BelneTor.Client.Services;
 using BelneTor.Client.Services.Nat;
 using BelneTor.Core.Abstractions;
-using BelneTor.Core.Clipboard;
 using BelneTor.Core.Models;
 using BelneTor.Core.Protocol;
 
@@ -58,7 +57,9 @@ public partial class MainWindow : Window
         try
         {
             _viewerTargetId = remoteId;
-            var response = await _signaling.RequestConnectAsync(remoteId);
+            // The unattended-access password is optional; an empty box sends none.
+            var password = RemotePasswordInput.Text;
+            var response = await _signaling.RequestConnectAsync(remoteId, string.IsNullOrEmpty(password) ? null : password);
 
             if (response.Accepted)
             {

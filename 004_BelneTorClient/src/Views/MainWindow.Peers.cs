@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using BelneTor.Capture;
 using BelneTor.Client.Services;
 using BelneTor.Core;
 using BelneTor.Core.Models;
@@ -330,6 +331,140 @@ public partial class MainWindow
         await VerifyLicenseAsync();
     }
 
+    /// <summary>Service indicators from the current signaling state; before the first connect this is the neutral "connecting" state.</summary>
+    private void UpdateServiceStatus()
+    {
+        if (_signaling.IsConnected)
+        {
+            SvcStatusDot.Fill = FindBrush("SuccessBrush");
+            SvcStatusLabel.Text = "Bağlı";
+            SvcStatusDetail.Text = OfficialServers.Describe(_connectedServerUrl);
+            HeaderSvcDot.Fill = FindBrush("SuccessBrush");
+            HeaderSvcText.Text = "Bağlı";
+        }
+        else
+        {
+            SvcStatusDot.Fill = FindBrush("TextMutedBrush");
+            SvcStatusLabel.Text = "Bağlanıyor…";
+            SvcStatusDetail.Text = "";
+            HeaderSvcDot.Fill = FindBrush("TextMutedBrush");
+            HeaderSvcText.Text = "Bağlanıyor…";
+        }
+    }
+
+    /// <summary>Redraws the Remote page and the title-bar session badge for the current sessions.</summary>
+    private void UpdateRemotePage()
+    {
+        var inSession = HasAnySession();
+        HeaderSessionBadge.IsVisible = inSession;
+        if (_broadcaster is { } bc)
+            RemoteResText.Text = $"Çözünürlük: {bc.Width}x{bc.Height} · {_hostSessions.Count} izleyici";
+        else if (_viewerSession != null)
+            RemoteResText.Text = "Bağlı: " + ViewerHostName();
+        else if (_monitors.Count > 0)
+        {
+            var m = _monitors[ShareMonitorIndexOrDefault()];
+            RemoteResText.Text = $"Çözünürlük: {m.Width}x{m.Height}";
+        }
+        else
+            RemoteResText.Text = "Oturum yok";
+
+        // The device combos stay empty until first needed; an open Remote page is such a need.
+        if (_currentPage == PageType.Remote)
+        {
+            if (!_cameraDevicesLoaded && !_cameraDevicesLoading) _ = LoadCameraDevicesAsync();
+            if (!_micDevicesLoaded) LoadMicDevices();
+        }
+    }
+
+    /// <summary>Fills the shared-monitor picker and selects the saved monitor without switching anything.</summary>
+    private void LoadMonitors()
+    {
+        _monitors = ScreenCaptureFactory.GetMonitors();
+        _revertingMonitorSelection = true;
+        try
+        {
+            MonitorSelector.Items.Clear();
+            foreach (var m in _monitors)
+                MonitorSelector.Items.Add($"{m.Name} ({m.Width}x{m.Height})");
+            MonitorSelector.SelectedIndex = _monitors.Count == 0 ? -1 : ShareMonitorIndexOrDefault();
+        }
+        finally
+        {
+            _revertingMonitorSelection = false;
+        }
+        if (_monitors.Count > 0)
+        {
+            var m = _monitors[ShareMonitorIndexOrDefault()];
+            RemoteResText.Text = $"Çözünürlük: {m.Width}x{m.Height}";
+        }
+    }
+
+    /// <summary>
+    /// Connects and registers with the first candidate server that answers; the last failure is
+    /// rethrown so the caller's retry loop sees it.
+    /// </summary>
+    private async Task ConnectToFirstReachableServerAsync()
+    {
+        Exception? last = null;
+        foreach (var url in OfficialServers.Candidates)
+        {
+            try
+            {
+                await _signaling.ConnectAsync(url, _localDeviceId, _deviceSecret);
+                _connectedServerUrl = url;
+                return;
+            }
+            catch (Exception ex)
+            {
+                last = ex;
+                await _signaling.DisposeAsync();
+            }
+        }
+        throw last ?? new InvalidOperationException("Sunucu listesi boş");
+    }
+
+    /// <summary>
+    /// Tells the server where this host can be reached: LAN addresses, the listener port and the
+    /// UPnP-mapped port. Runs off the UI thread and never throws.
+    /// </summary>
+    private async Task PublishEndpointsAsync()
+    {
+        if (!_signaling.IsConnected || _listener.Port == 0) return;
+        try
+        {
+            await _signaling.PublishEndpointsAsync(new EndpointAdvertisement
+            {
+                LanAddresses = NetworkUtils.GetLanAddresses().Select(a => a.ToString()).Take(8).ToList(),
+                ListenPort = _listener.Port,
+                MappedPublicPort = _upnp.Current?.ExternalPort ?? 0,
+            });
+        }
+        catch (Exception ex)
+        {
+            Dispatcher.UIThread.Post(() => AddLog("Uç noktalar yayınlanamadı: " + ex.Message));
+        }
+    }
+
+    /// <summary>Playback diagnostics: the first three 10-second windows log what the player did.</summary>
+    private void ReportPlaybackStats(AudioPlayer player)
+    {
+        var now = Environment.TickCount64;
+        if (_playStatsWindowStart == 0) _playStatsWindowStart = now;
+        _playStatsPackets++;
+        if (now - _playStatsWindowStart < 10_000 || _playStatsWindows >= 3) return;
+
+        _playStatsWindows++;
+        var packets = _playStatsPackets;
+        _playStatsPackets = 0;
+        _playStatsWindowStart = now;
+        var played = player.FramesPlayed;
+        var dropped = player.FramesDropped;
+        var buffered = player.BufferedMilliseconds;
+        Dispatcher.UIThread.Post(() => AddLog(
+            $"[Ses] Çalma: {packets} paket/10 sn, {played} kare çalındı, {dropped} düştü, tampon {buffered} ms"));
+    }
+
     private IBrush FindBrush(string key)
     {
         // A missing key, or a resource that is not a brush, falls back to gray instead of
@@ -426,26 +561,21 @@ public partial class MainWindow
 
     private async Task MapPortIfUsefulAsync()
     {
-        var ip = await _upnp.DiscoverAsync(CancellationToken.None);
-        if (ip != null)
+        // The setting is read every time, so switching UPnP off stops the next refresh from mapping
+        // the port again.
+        if (!_settings.EnableUpnp || _listener.Port == 0) return;
+        // The gateway is discovered by the mapper itself; the address the server saw is what the
+        // router's external address should match.
+        var mapping = await _upnp.MapAsync(_listener.Port, _signaling.ObservedAddress);
+        if (mapping != null)
         {
-            AddLog("UPnP yönlendirici bulundu: " + ip);
-            // 24*60*60 = 86,400, the number of seconds in one day.
-            var ext = await _upnp.MapAsync(_listener.Port, Protocol.Tcp, 24 * 60 * 60);
-            if (ext != null)
-            {
-                AddLog("UPnP port haritalama başarılı: " + ext);
-                // Publishes again so viewers also receive the newly mapped external endpoint.
-                await PublishEndpointsAsync();
-            }
-            else
-            {
-                AddLog("UPnP port haritalama başarısız");
-            }
+            AddLog($"UPnP port haritalama başarılı: {mapping.External}:{mapping.ExternalPort}");
+            // Publishes again so viewers also receive the newly mapped external endpoint.
+            await PublishEndpointsAsync();
         }
         else
         {
-            AddLog("UPnP yönlendirici bulunamadı");
+            AddLog("UPnP port haritalama başarısız");
         }
     }
 
@@ -649,7 +779,8 @@ public partial class MainWindow
             // viewer has left.
             session.ScreenRefreshRequested += () => _broadcaster?.RequestRefresh(peerId);
             _remoteCursors.Register(peerId, peerName, FormatDeviceId(peerId));
-            session.RemoteMouseApplied += () => _remoteCursors.NotifyActivity(peerId);
+            // Remote input is the activity that keeps the idle timeout from ending the session.
+            session.RemoteMouseApplied += () => { _remoteCursors.NotifyActivity(peerId); ResetActivityTimer(); };
             session.ChatReceived += msg => Dispatcher.UIThread.Post(() =>
             {
                 _sessionControlWindow?.HandleIncomingChat(msg);

@@ -11,17 +11,17 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BelneTor.Client.Services;
+using BelneTor.Client.Services.Nat;
 using CameraDevice = BelneTor.Client.Services.CameraDevice;
 using BelneTor.Core;
 using BelneTor.Core.Abstractions;
 using BelneTor.Core.Models;
-using BelneTor.Core.Platform;
 using BelneTor.Core.Protocol;
 using BelneTor.Core.Security;
 using BelneTor.Core.Services;
-using BelneTor.Core.Streaming;
 using BelneTor.Network;
 using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
 using System.Net.Sockets;
 using System.Runtime.Versioning;
 using System.IO;
@@ -36,6 +36,54 @@ public partial class MainWindow : Window
 {
     public MainWindow()
     {
+        // Every service exists before the XAML loads, so no handler it raises can meet a null field.
+        _settings = AppSettings.Load();
+        _localDeviceId = DeviceId.LoadOrCreate();
+        _logItems = new ObservableCollection<string>();
+        _hostSessions = new ConcurrentDictionary<string, RemoteSession>();
+        _remoteCursors = new RemoteCursorPresenter();
+        _hostPermissions = FullPermissions;
+        _fileTransfer = new FileTransferService();
+        _transferWindows = new ConcurrentDictionary<string, FileTransferWindow>();
+        _clipboardService = new ClipboardService();
+        _sessionHistory = new SessionHistoryService();
+        _rateLimiter = new ConnectionRateLimiter();
+        _auditLogger = new AuditLogger();
+        _pendingApprovals = new PendingSessionApprovals();
+        _listener = new PeerListener();
+        _peerGate = new PeerAdmissionGate(_listener, _pendingApprovals);
+        _peerGate.Rejected += OnPeerRejected;
+        _deviceSecrets = new DeviceSecretStore();
+        _peerConnector = new PeerConnector();
+        _hostRelayWaits = new ConcurrentDictionary<string, CancellationTokenSource>();
+        _upnp = new UpnpPortMapper();
+        _signaling = new SignalingClient();
+        _embeddedServer = new EmbeddedServer();
+        _deviceManager = new DeviceManagerService();
+        _featureGate = new FeatureGate();
+        _licenseClient = new LicenseClient(new LicenseClientOptions());
+        _licenseClient.LicenseChanged += OnLicenseChanged;
+        _connectionStats = new ConnectionStatsService();
+        _cursorCompositor = new CursorCompositor();
+        _audioPlayerLock = new object();
+        _audioEnabled = true;
+        _hostCameraDecoders = new ConcurrentDictionary<string, CameraFrameDecoder>();
+        _cameraPeerWindows = new Dictionary<string, CameraPeerWindow>();
+        _cameraPeerWindowsClosedByUser = new HashSet<string>();
+        _remoteMicsOn = new ConcurrentDictionary<RemoteSession, string>();
+        _micPlayers = new ConcurrentDictionary<RemoteSession, AudioPlayer>();
+        _relayPlayers = new ConcurrentDictionary<string, AudioPlayer>();
+        _speakers = new SpeakerRegistry();
+        _selfSpeaker = new Speaker(null, _settings.DeviceName);
+        _handover = new PresenterHandover();
+        _mutedForAll = new ConcurrentDictionary<string, byte>();
+        _rosterIds = new HashSet<string>();
+        _monitors = [];
+        _cameraDevices = [];
+        _micDevices = [];
+        _windowList = [];
+        _overlayLogoPath = _settings.OverlayLogoPath ?? "";
+
         InitializeComponent();
         LogList.ItemsSource = _logItems;
 

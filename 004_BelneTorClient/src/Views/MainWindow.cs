@@ -23,7 +23,6 @@ using BelneTor.Client.Services.Nat;
 using BelneTor.Client.Services.Studio;
 using BelneTor.Core;
 using BelneTor.Core.Abstractions;
-using BelneTor.Core.Input;
 using BelneTor.Core.Protocol;
 using BelneTor.Core.Security;
 using BelneTor.Core.Services;
@@ -169,6 +168,8 @@ public partial class MainWindow : Window
     private AccountLinkWindow _accountLinkWindow;
     private bool _accountRequiredShown;
     private const string PresenterBroadcastKey = "host";
+    /// <summary>New sessions and meetings start fully open; the host narrows them later.</summary>
+    private const ConnectionPermissions FullPermissions = ConnectionPermissions.All;
     private readonly SpeakerRegistry _speakers;
     private SpeakerOverlayWindow _speakerOverlay;
     private readonly Speaker _selfSpeaker;
