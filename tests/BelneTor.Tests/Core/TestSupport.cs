@@ -19,10 +19,18 @@ internal static class TempHome
         // GetFolderPath answers "" for a folder that does not exist, so it is made first.
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        // The test host is ended without its exit handlers, so homes of runs that are gone are removed here.
+        foreach (var stale in Directory.EnumerateDirectories(Path.GetTempPath(), "belnetor-tests-*"))
         {
-            try { Directory.Delete(Root, recursive: true); } catch (IOException) { }
-        };
+            if (!int.TryParse(stale[(stale.LastIndexOf('-') + 1)..], out var pid) || Exists(pid)) continue;
+            try { Directory.Delete(stale, recursive: true); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+    }
+
+    private static bool Exists(int pid)
+    {
+        try { using var p = System.Diagnostics.Process.GetProcessById(pid); return !p.HasExited; }
+        catch (ArgumentException) { return false; }
     }
 }
 
