@@ -185,7 +185,8 @@ public partial class MainWindow : Window
             var reached = await _peerConnector.ConnectAsync(route, sw);
 
             var conn = reached.Connection;
-            Dispatcher.UIThread.Post(() => AddLog($"P2P bağlantı {reached.ElapsedMs}ms içinde kuruldu"));
+            var elapsedMs = sw.ElapsedMilliseconds;
+            Dispatcher.UIThread.Post(() => AddLog($"P2P bağlantı {elapsedMs}ms içinde kuruldu ({reached.Route})"));
 
             // Send SessionJoin handshake on the packet channel
             var hostDeviceId = _signaling.DeviceId ?? _localDeviceId;

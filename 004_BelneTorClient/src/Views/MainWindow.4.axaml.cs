@@ -486,7 +486,7 @@ public partial class MainWindow : Window
                     {
                         try
                         {
-                            var window = new RemoteViewerWindow(session);
+                            var window = new RemoteViewerWindow(session, _signaling.DeviceId ?? _localDeviceId);
                             AttachViewerWindow(window, session);
                             // Closing the window by hand ends the session it still shows.
                             window.Closed += (_, _) =>

@@ -566,7 +566,8 @@ public partial class MainWindow
         if (!_settings.EnableUpnp || _listener.Port == 0) return;
         // The gateway is discovered by the mapper itself; the address the server saw is what the
         // router's external address should match.
-        var mapping = await _upnp.MapAsync(_listener.Port, _signaling.ObservedAddress);
+        var observed = System.Net.IPAddress.TryParse(_signaling.ObservedAddress, out var address) ? address : null;
+        var mapping = await _upnp.MapAsync(_listener.Port, observed);
         if (mapping != null)
         {
             AddLog($"UPnP port haritalama başarılı: {mapping.External}:{mapping.ExternalPort}");
