@@ -105,6 +105,9 @@ public partial class MainWindow : Window
                 StopRemoteAudio();
                 TryCloseViewerWindow(testSession);
                 _viewerSession = null;
+                // A test session closed from the viewer window frees the button like Disconnect does.
+                _testModeActive = false;
+                TestModeBtn.IsEnabled = true;
                 UpdateRemotePage();
                 NavigateTo(PageType.Home);
                 ReadyDot.Fill = FindBrush("SuccessBrush");
