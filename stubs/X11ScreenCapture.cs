@@ -62,6 +62,7 @@ public sealed unsafe class X11ScreenCapture : IScreenCapture
 
     public bool TryCaptureRaw(TimeSpan timeout, byte[] destination)
     {
+        ArgumentOutOfRangeException.ThrowIfLessThan(destination.Length, Width * Height * 4, nameof(destination));
         var image = _display == IntPtr.Zero ? IntPtr.Zero
             : X11.XGetImage(_display, _root, 0, 0, (uint)Width, (uint)Height, nuint.MaxValue, X11.ZPixmap);
         if (image == IntPtr.Zero)
@@ -82,15 +83,16 @@ public sealed unsafe class X11ScreenCapture : IScreenCapture
                 return false;
             }
             var data = *(byte**)(bytes + 16);
-            int row = Width * 4;
-            for (int y = 0; y < Height; y++)
+            fixed (byte* destinationStart = destination)
             {
-                var line = new Span<byte>(data + (long)y * stride, row);
-                var dst = destination.AsSpan(y * row, row);
-                line.CopyTo(dst);
-                // The server gives BGRX; the unused byte becomes opaque alpha.
-                for (int x = 3; x < row; x += 4)
-                    dst[x] = 0xFF;
+                var dst = (uint*)destinationStart;
+                for (int y = 0; y < Height; y++)
+                {
+                    var src = (uint*)(data + (long)y * stride);
+                    // The server gives BGRX; the unused byte becomes opaque alpha.
+                    for (int x = 0; x < Width; x++)
+                        *dst++ = src[x] | 0xFF000000;
+                }
             }
             return true;
         }
