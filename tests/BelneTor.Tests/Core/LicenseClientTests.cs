@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using BelneTor.Core.Models;
 using BelneTor.Core.Services;
 using Xunit;
 
@@ -57,6 +58,32 @@ public class LicenseClientTests : IDisposable
             Assert.False(info.AccountRequired);
             Assert.Equal("free", info.Plan);
         }
+    }
+
+    [Fact]
+    public async Task Link_wait_keeps_polling_while_pending_and_reports_a_refusal()
+    {
+        var errors = new Queue<string>(["authorization_pending", "slow_down", "access_denied"]);
+        var handler = new StubHandler(_ => new HttpResponseMessage(HttpStatusCode.BadRequest)
+        {
+            Content = new StringContent($$"""{"error":"{{errors.Dequeue()}}"}"""),
+        });
+        using var client = new LicenseClient(new LicenseClientOptions
+        {
+            ApiBase = new Uri("https://licence.test/api/"),
+            PublicKeyPem = _clientKey.PublicKeyPem,
+            DataDirectory = _dir,
+            Handler = handler,
+            SlowDownStep = TimeSpan.FromMilliseconds(1),
+        });
+        var ticket = new DeviceLinkTicket("ABCD-EFGH", "device-code", new Uri("https://licence.test/bagla"),
+            DateTimeOffset.UtcNow.AddMinutes(10), TimeSpan.FromMilliseconds(1));
+
+        var result = await client.WaitForDeviceLinkAsync(ticket, DeviceId, CancellationToken.None);
+
+        Assert.Equal(DeviceLinkStatus.Denied, result.Status);
+        Assert.Equal(3, handler.Requests.Count);
+        Assert.False(client.HasAccount);
     }
 
     [Fact]
