@@ -165,6 +165,9 @@ public sealed class RelayBroker
 
         if (!slot.IsFirst)
         {
+            // The first side may still be between its upgrade and its wait; the relay needs its
+            // socket and its posted read.
+            await Task.WhenAny(pair.FirstReady.Task, pair.Stopped.Task).ConfigureAwait(false);
             bool running;
             lock (_gate)
             {
@@ -193,6 +196,7 @@ public sealed class RelayBroker
 
         // The first side's read is posted now: data before pairing, or a close, ends the wait.
         side.PendingReceive = socket.ReceiveAsync(side.Buffer.AsMemory(), pair.Cancellation.Token).AsTask();
+        pair.FirstReady.TrySetResult();
 
         // Task.Delay rejects negative delays, so a deadline already past becomes zero and the wait
         // ends at once.
@@ -608,6 +612,9 @@ internal sealed class RelayPair(string sessionId, RelaySide first, DateTimeOffse
     public bool CountsAsRunning { get; set; }
 
     public CancellationTokenSource Cancellation { get; } = new();
+
+    /// <summary>The first side's socket is set and its read posted, so the relay may start.</summary>
+    public TaskCompletionSource FirstReady { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     /// <summary>Both sides present — the first side's wait releases.</summary>
     public TaskCompletionSource Paired { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
