@@ -49,6 +49,13 @@ public class SignalingHubTests
     }
 
     [Fact]
+    public async Task Out_of_range_settings_stop_the_server_at_start()
+    {
+        await Assert.ThrowsAsync<Microsoft.Extensions.Options.OptionsValidationException>(
+            () => LoopbackServer.StartAsync(("Relay:TokenLifetimeSeconds", "1")));
+    }
+
+    [Fact]
     public async Task Claimed_ids_survive_a_restart_through_the_state_file()
     {
         var stateFile = Path.Combine(Path.GetTempPath(), $"belnetor-state-{Guid.NewGuid():N}.json");
