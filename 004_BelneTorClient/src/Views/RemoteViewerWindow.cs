@@ -109,8 +109,6 @@ public sealed class RemoteViewerWindow : Window
         _stopPresentingButton = ToolButton("Sunumu bitir", async () => { if (StopPresentingRequested is { } h) await h(); });
         _stopPresentingButton.Classes.Add("danger");
         _stopPresentingButton.IsVisible = false;
-        SetLocalMicActive(false);
-        SetLocalCameraActive(false);
 
         var participantsPanel = new StackPanel { Spacing = 6, MinWidth = 240 };
         var participantsFlyout = new Flyout { Content = participantsPanel };
@@ -243,6 +241,8 @@ public sealed class RemoteViewerWindow : Window
             Children = { _screenHost, _presentingPlaceholder, MeetingView, _speakers, _remoteCamera, _selfPreview, _notice },
         });
         Content = frame;
+        SetLocalMicActive(false);
+        SetLocalCameraActive(false);
         SetPresenter(null, false);
         SetMutedForAll(false);
         ApplyTheme(false);
