@@ -108,8 +108,8 @@ public sealed class ScreenRecordingSession
         var ct = _cts.Token;
         int regionX = 0, regionY = 0;
         bool haveFrame = false;
-        var lastPreview = TimeSpan.MinValue;
-        var lastWarning = TimeSpan.MinValue;
+        var lastPreview = -PreviewInterval;
+        var lastWarning = -BackpressureRepeat;
         try
         {
             while (!ct.IsCancellationRequested)
