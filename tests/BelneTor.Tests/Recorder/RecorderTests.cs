@@ -59,6 +59,29 @@ public sealed class RecorderTests : IDisposable
         // At most one frame per tenth of a second recorded; fewer only when the machine is slow.
         Assert.Equal(stats.FramesWritten, probe.Frames);
         Assert.InRange(probe.Frames, 5, elapsed.TotalSeconds * 10 + 1);
+
+        // The stop path then muxes the system and microphone WAVs in; here the test makes them.
+        var wavs = new List<string>();
+        foreach (var name in new[] { "system.wav", "mic.wav" })
+        {
+            wavs.Add(Path.Combine(_dir, name));
+            using var wav = new NAudio.Wave.WaveFileWriter(wavs[^1], new NAudio.Wave.WaveFormat(48000, 16, 2));
+            wav.Write(new byte[48000 * 4], 0, 48000 * 4);
+        }
+        var final = Path.Combine(_dir, "final.mp4");
+        var (ok, detail) = await FfmpegRecorder.MuxAsync(path, wavs, final, 160, default);
+        Assert.True(ok, detail);
+        Assert.Equal("video,audio", Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_type", "-of", "csv=p=0", final).ReplaceLineEndings(",").Trim(','));
+    }
+
+    [Fact]
+    public void AudioCaptureWithoutDevicesReportsEachTrack()
+    {
+        using var audio = new RecordingAudioCapture();
+        var problems = audio.Start(_dir, systemAudio: true, microphone: true, micDeviceIndex: 0);
+        Assert.Equal(2, problems.Count);
+        Assert.False(audio.IsCapturing);
+        Assert.Null(audio.SystemAudioPath ?? audio.MicrophonePath);
     }
 
     [Fact]
@@ -66,19 +89,23 @@ public sealed class RecorderTests : IDisposable
     {
         var path = Path.Combine(_dir, "paused.avi");
         var sink = new SessionRecorder();
-        var elapsed = TimeSpan.Zero;
+        TimeSpan elapsed = default, unpaused = default;
         var stats = await RecordAsync(sink, async session =>
         {
+            var wall = Stopwatch.StartNew();
             await Task.Delay(1000);
             session.Pause();
+            var paused = Stopwatch.StartNew();
             await Task.Delay(1000);
             session.Resume();
+            paused.Stop();
             await Task.Delay(1000);
             elapsed = session.Elapsed;
+            unpaused = wall.Elapsed - paused.Elapsed;
         }, s => sink.Start(path, s.Width, s.Height, 10));
 
-        // Three seconds went by; the recorded clock and the frames cover the two unpaused ones.
-        Assert.InRange(elapsed.TotalSeconds, 1.8, 2.6);
+        // About three seconds went by; the recorded clock and the frames cover the unpaused two.
+        Assert.Equal(unpaused.TotalSeconds, elapsed.TotalSeconds, 0.25);
         var probe = Probe(path);
         Assert.Equal(stats.FramesWritten, probe.Frames);
         Assert.InRange(probe.Frames, 2, elapsed.TotalSeconds * 10 + 1);
@@ -192,18 +219,22 @@ public sealed class RecorderTests : IDisposable
 
     private static (int Width, int Height, int Frames, double Duration) Probe(string path)
     {
-        var psi = new ProcessStartInfo("ffprobe")
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            ArgumentList = { "-v", "error", "-count_frames", "-select_streams", "v:0", "-show_entries",
-                             "stream=width,height,nb_read_frames:format=duration", "-of", "default=noprint_wrappers=1", path },
-        };
-        using var process = Process.Start(psi)!;
-        var values = process.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries)
+        var values = Run("ffprobe", "-v", "error", "-count_frames", "-select_streams", "v:0", "-show_entries",
+                "stream=width,height,nb_read_frames:format=duration", "-of", "default=noprint_wrappers=1", path)
+            .Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .Select(line => line.Split('=', 2)).ToDictionary(p => p[0], p => p[1].Trim());
-        Assert.True(process.WaitForExit(30_000));
         return (int.Parse(values["width"]), int.Parse(values["height"]), int.Parse(values["nb_read_frames"]),
                 double.Parse(values["duration"], System.Globalization.CultureInfo.InvariantCulture));
+    }
+
+    private static string Run(string program, params string[] args)
+    {
+        var psi = new ProcessStartInfo(program) { RedirectStandardOutput = true };
+        foreach (var arg in args)
+            psi.ArgumentList.Add(arg);
+        using var process = Process.Start(psi)!;
+        var output = process.StandardOutput.ReadToEnd();
+        Assert.True(process.WaitForExit(30_000));
+        return output;
     }
 }
