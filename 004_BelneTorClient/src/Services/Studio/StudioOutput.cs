@@ -145,12 +145,15 @@ public sealed partial class StudioOutput : IAsyncDisposable
                 // time decides.
                 if (session.Relay?.UpstreamStalledFor > StallLimit) session.Kill();
             }
-            lock (_lock) _session = null;
             if (_stop.IsCancellationRequested)
             {
+                // StopAsync is ending the encoder; it must finish its file before it is released.
+                await session.FinishAsync().ConfigureAwait(false);
+                lock (_lock) _session = null;
                 await session.DisposeAsync().ConfigureAwait(false);
                 return;
             }
+            lock (_lock) _session = null;
             var reason = Redact(session.Relay?.LastError ?? session.ErrorText ?? "FFmpeg beklenmedik şekilde kapandı");
             await session.DisposeAsync().ConfigureAwait(false);
             _lastError = reason;
@@ -228,8 +231,8 @@ public sealed partial class StudioOutput : IAsyncDisposable
         private readonly StudioOutput _owner;
         private readonly Process _process;
         private readonly TcpListener _audioListener;
-        private readonly Channel<(byte[] Frame, float[] Audio, int Samples)> _queue =
-            Channel.CreateBounded<(byte[], float[], int)>(new BoundedChannelOptions(QueuedFrames) { SingleReader = true, FullMode = BoundedChannelFullMode.Wait });
+        private readonly Channel<byte[]> _queue =
+            Channel.CreateBounded<byte[]>(new BoundedChannelOptions(QueuedFrames) { SingleReader = true, FullMode = BoundedChannelFullMode.Wait });
         private readonly Channel<(float[] Audio, int Samples)> _audio = Channel.CreateUnbounded<(float[], int)>();
         private readonly Task _videoPump, _audioPump;
         private readonly StringBuilder _errors = new();
@@ -283,9 +286,12 @@ public sealed partial class StudioOutput : IAsyncDisposable
                 var args = new List<string>
                 {
                     "-hide_banner", "-loglevel", "error", "-stats", "-y",
-                    "-thread_queue_size", "64", "-f", "rawvideo", "-pix_fmt", "bgra",
+                    // Both inputs are raw with every parameter given, so no probing is needed.
+                    "-probesize", "32", "-analyzeduration", "0",
+                    "-thread_queue_size", "8", "-f", "rawvideo", "-pix_fmt", "bgra",
                     "-s", $"{o.Width}x{o.Height}", "-r", o.Fps.ToString(CultureInfo.InvariantCulture),
                     "-itsoffset", o.VideoDelaySeconds.ToString("0.###", CultureInfo.InvariantCulture), "-i", "pipe:0",
+                    "-probesize", "32", "-analyzeduration", "0",
                     "-thread_queue_size", "512", "-f", "f32le", "-ar", "48000", "-ac", "2",
                     "-i", $"tcp://127.0.0.1:{((IPEndPoint)audioListener.LocalEndpoint).Port}",
                     "-map", "0:v", "-map", "1:a",
@@ -317,15 +323,17 @@ public sealed partial class StudioOutput : IAsyncDisposable
         {
             if (Exited.Task.IsCompleted) return false;
             var copy = ArrayPool<byte>.Shared.Rent(_frameBytes);
-            var sound = ArrayPool<float>.Shared.Rent(Math.Max(1, audio.Length));
-            if (!_queue.Writer.TryWrite((copy, sound, audio.Length)))
+            if (!_queue.Writer.TryWrite(copy))
             {
                 ArrayPool<byte>.Shared.Return(copy);
-                ArrayPool<float>.Shared.Return(sound);
                 return false;
             }
             Buffer.BlockCopy(frame, 0, copy, 0, _frameBytes);
+            // The frame's audio goes its own way at once, so a video pipe that is still full
+            // never holds back the sound FFmpeg waits for.
+            var sound = ArrayPool<float>.Shared.Rent(Math.Max(1, audio.Length));
             audio.CopyTo(sound);
+            _audio.Writer.TryWrite((sound, audio.Length));
             return true;
         }
 
@@ -334,11 +342,8 @@ public sealed partial class StudioOutput : IAsyncDisposable
             var stdin = _process.StandardInput.BaseStream;
             try
             {
-                await foreach (var (frame, sound, samples) in _queue.Reader.ReadAllAsync())
+                await foreach (var frame in _queue.Reader.ReadAllAsync())
                 {
-                    // Audio for this frame is handed over first, so the audio socket never waits on
-                    // a blocked video pipe.
-                    _audio.Writer.TryWrite((sound, samples));
                     try
                     {
                         await stdin.WriteAsync(frame.AsMemory(0, _frameBytes)).ConfigureAwait(false);
@@ -444,6 +449,8 @@ public sealed partial class StudioOutput : IAsyncDisposable
                 Kill();
                 await Task.WhenAny(Exited.Task, Task.Delay(StopTimeout)).ConfigureAwait(false);
             }
+            // An encoder that died before taking its audio connection leaves the accept pending.
+            _audioListener.Stop();
             await Task.WhenAll(_videoPump, _audioPump).ConfigureAwait(false);
         }
 
@@ -455,7 +462,7 @@ public sealed partial class StudioOutput : IAsyncDisposable
             if (Relay != null) await Relay.DisposeAsync().ConfigureAwait(false);
             try { await Task.WhenAll(_videoPump, _audioPump).WaitAsync(StopTimeout).ConfigureAwait(false); }
             catch (TimeoutException) { }
-            while (_queue.Reader.TryRead(out var item)) ArrayPool<byte>.Shared.Return(item.Frame);
+            while (_queue.Reader.TryRead(out var frame)) ArrayPool<byte>.Shared.Return(frame);
             _process.Dispose();
         }
     }
