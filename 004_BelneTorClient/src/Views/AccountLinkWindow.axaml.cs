@@ -118,9 +118,9 @@ public partial class AccountLinkWindow : Window
             return;
         }
 
-        // Any status other than Accepted ends the round here. Result stays null, and a fresh code
+        // Any status other than Linked ends the round here. Result stays null, and a fresh code
         // is only requested through NewCodeBtn.
-        if (result.Status != DeviceLinkStatus.Accepted)
+        if (result.Status != DeviceLinkStatus.Linked)
         {
             OpenBrowserBtn.IsEnabled = false;
             SetStatus(result.Message ?? "Bağlama tamamlanamadı.", "DangerBrush");

@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
+using BelneTor.Client.Services;
 
 namespace BelneTor.Client.Views;
 
@@ -91,7 +92,8 @@ public sealed class RemoteCursorPresenter : IDisposable
         return new PixelPoint(area.Right - (int)(260 * screen.Scaling), area.Y + (int)(16 * screen.Scaling));
     }
 
-    private static PixelPoint? PointerPosition() => null;
+    private static PixelPoint? PointerPosition() =>
+        X11Cursor.TryGetState(out var x, out var y, out _) ? new PixelPoint(x, y) : null;
 
     private void CreateBadge()
     {

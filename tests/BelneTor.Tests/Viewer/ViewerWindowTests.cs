@@ -20,10 +20,10 @@ namespace BelneTor.Tests.Viewer;
 
 public class ViewerWindowTests
 {
-    private const int FrameWidth = 128, FrameHeight = 64;
+    internal const int FrameWidth = 128, FrameHeight = 64;
 
     /// <summary>Opens the viewer window on the pair's viewer session, as the viewer path does, and waits for the host's first frame.</summary>
-    private static async Task<RemoteViewerWindow> OpenWithFrameAsync(SessionPair pair)
+    internal static async Task<RemoteViewerWindow> OpenWithFrameAsync(SessionPair pair)
     {
         var window = new RemoteViewerWindow(pair.Viewer, "987654321");
         var frames = 0;
@@ -57,6 +57,8 @@ public class ViewerWindowTests
     /// <summary>Where framebuffer pixel (x, y) is drawn in the window.</summary>
     private static Point OnScreen(Window window, int x, int y)
     {
+        // The frame may have arrived after the last layout pass.
+        window.UpdateLayout();
         var image = window.GetVisualDescendants().OfType<Image>().Single(i => i.Source is WriteableBitmap);
         var size = image.Bounds.Size;
         var scale = Math.Min(size.Width / FrameWidth, size.Height / FrameHeight);
