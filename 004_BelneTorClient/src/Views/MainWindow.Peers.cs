@@ -570,7 +570,7 @@ public partial class MainWindow
         var mapping = await _upnp.MapAsync(_listener.Port, observed);
         if (mapping != null)
         {
-            AddLog($"UPnP port haritalama başarılı: {mapping.External}:{mapping.ExternalPort}");
+            AddLog($"UPnP port haritalama başarılı: {mapping.ExternalAddress}:{mapping.ExternalPort}");
             // Publishes again so viewers also receive the newly mapped external endpoint.
             await PublishEndpointsAsync();
         }
