@@ -17,7 +17,7 @@ public sealed class RecorderTests : IDisposable
 
     private static string Ffmpeg => FfmpegRecorder.FindFfmpeg() ?? throw new InvalidOperationException("ffmpeg is not installed");
 
-    private static async Task<RecordingStats> RecordAsync(IVideoFrameSink sink, Func<ScreenRecordingSession, Task> during,
+    private static async Task<(RecordingStats Stats, TimeSpan Elapsed)> RecordAsync(IVideoFrameSink sink, Func<ScreenRecordingSession, Task> during,
         Func<ScreenRecordingSession, bool> startSink)
     {
         var capture = ScreenCaptureFactory.Create();
@@ -30,7 +30,7 @@ public sealed class RecorderTests : IDisposable
         await during(session);
         var stats = await session.StopAsync();
         Assert.Null(fault);
-        return stats;
+        return (stats, session.Elapsed);
     }
 
     [Fact]
@@ -43,20 +43,18 @@ public sealed class RecorderTests : IDisposable
         };
         var path = Path.Combine(_dir, "screen.mkv");
         var sink = new FfmpegRecorder(Ffmpeg, filters, "libx264", 4000, "medium");
-        var elapsed = TimeSpan.Zero;
-        var stats = await RecordAsync(sink, async session =>
+        var (stats, elapsed) = await RecordAsync(sink, async session =>
         {
             // About two seconds; longer only on a machine too busy to grab five frames in that time.
             var wall = Stopwatch.StartNew();
             while ((session.Elapsed < TimeSpan.FromSeconds(2) || session.FramesWritten < 5) && wall.Elapsed < TimeSpan.FromSeconds(30))
                 await Task.Delay(50);
-            elapsed = session.Elapsed;
         }, s => sink.Start(path, s.Width, s.Height, 10));
 
         Assert.Null(stats.Error);
         var probe = Probe(path);
         Assert.Equal((1000, 600), (probe.Width, probe.Height));
-        // At most one frame per tenth of a second recorded; fewer only when the machine is slow.
+        // One frame per tenth of a second recorded; fewer only when the machine is slow.
         Assert.Equal(stats.FramesWritten, probe.Frames);
         Assert.InRange(probe.Frames, 5, elapsed.TotalSeconds * 10 + 1);
 
@@ -90,7 +88,7 @@ public sealed class RecorderTests : IDisposable
         var path = Path.Combine(_dir, "paused.avi");
         var sink = new SessionRecorder();
         TimeSpan elapsed = default, unpaused = default;
-        var stats = await RecordAsync(sink, async session =>
+        var (stats, recorded) = await RecordAsync(sink, async session =>
         {
             var wall = Stopwatch.StartNew();
             await Task.Delay(1000);
@@ -108,7 +106,7 @@ public sealed class RecorderTests : IDisposable
         Assert.Equal(unpaused.TotalSeconds, elapsed.TotalSeconds, 0.25);
         var probe = Probe(path);
         Assert.Equal(stats.FramesWritten, probe.Frames);
-        Assert.InRange(probe.Frames, 2, elapsed.TotalSeconds * 10 + 1);
+        Assert.InRange(probe.Frames, 2, recorded.TotalSeconds * 10 + 1);
         Assert.Equal(stats.VideoDuration.TotalSeconds, probe.Duration, 0.05);
     }
 
