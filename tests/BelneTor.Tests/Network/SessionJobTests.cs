@@ -47,8 +47,8 @@ public sealed class SessionJobTests(LoopbackServer server) : IClassFixture<Loopb
         await File.WriteAllBytesAsync(source, bytes);
 
         var received = Completion(receiver, k => k.StartsWith("in:"));
+        var sent = Completion(sender, _ => true);
         var ticket = await sender.SendFileAsync(viewerSession.Connection, source, viewer.Signaling.DeviceId!);
-        var sent = Completion(sender, k => k == ticket.LocalKey);
 
         var (inOk, savedPath) = await received;
         Assert.True(inOk, savedPath);
@@ -57,8 +57,9 @@ public sealed class SessionJobTests(LoopbackServer server) : IClassFixture<Loopb
         Assert.Equal((true, null), await sent);
 
         accept = false;
-        var second = await sender.SendFileAsync(viewerSession.Connection, source, viewer.Signaling.DeviceId!);
-        Assert.Equal((false, "Alıcı dosyayı reddetti"), await Completion(sender, k => k == second.LocalKey));
+        var refused = Completion(sender, k => k != ticket.LocalKey);
+        await sender.SendFileAsync(viewerSession.Connection, source, viewer.Signaling.DeviceId!);
+        Assert.Equal((false, "Alıcı dosyayı reddetti"), await refused);
         Assert.Single(Directory.GetFiles(_downloads));
     }
 
