@@ -131,7 +131,7 @@ namespace BelneTor.Client.Views;
             _ => "Ekran yakalama",
         };
 
-        private Border MakeRow(string leading, string text, bool selected, Control? trailing, bool leadingIsIcon)
+        private Border MakeRow(string leading, string text, bool selected, Control? trailing, bool leadingIsIcon = false)
         {
             // The columns are a fixed 22 px icon, a label that takes the remaining width, and an
             // auto-sized trailing control.
@@ -620,4 +620,22 @@ namespace BelneTor.Client.Views;
             LayerItem("Alt yarıya yerleştir", () => SourcePreset(source, 0.525, 1)),
             LayerItem("Tam ekran", () => SourcePreset(source, 1, 1)),
         ];
+
+        private static Control LayerItem(string header, Action onClick)
+        {
+            var item = new MenuItem { Header = header };
+            item.Click += (_, _) => onClick();
+            return item;
+        }
+
+        /// <summary>
+        /// Full width, <paramref name="height"/> tall, with the bottom edge at <paramref name="bottom"/>
+        /// (fractions of the output).
+        /// </summary>
+        private void SourcePreset(StudioSource source, double height, double bottom)
+        {
+            (source.X, source.Y, source.Width, source.Height) = (0, bottom - height, 1, height);
+            Commit();
+            RefreshProperties();
+        }
     }

@@ -480,7 +480,7 @@ public partial class StudioPage : UserControl
             UpdateSourceError();
             // The overlay is not repositioned while a drag is in progress, so the frame follows
             // the pointer.
-            if (_drag == Drag.None) UpdateSelectionOverlay();
+            if (_drag == DragMode.None) UpdateSelectionOverlay();
             if (StatusMessage.IsVisible && DateTime.UtcNow > _statusUntil)
                 StatusMessage.IsVisible = false;
         }

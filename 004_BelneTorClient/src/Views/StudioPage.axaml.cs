@@ -515,6 +515,16 @@ public partial class StudioPage : UserControl
         _statusUntil = DateTime.UtcNow.AddSeconds(8);
     }
 
+    /// <summary>True when FFmpeg is at hand; otherwise says where to get it.</summary>
+    private async Task<bool> EnsureFfmpegAsync()
+    {
+        if (_studio == null) return false;
+        var studio = _studio;
+        if (await Task.Run(() => studio.FfmpegPath) != null) return true;
+        ShowStatus("Canlı yayın ve kayıt için FFmpeg gerekli (Ayarlar > Çıkış > FFmpeg İndir)");
+        return false;
+    }
+
     private async Task<string?> AskTextAsync(string title, string prompt, string initial)
     {
         if (TopLevel.GetTopLevel(this) is not Window owner)
