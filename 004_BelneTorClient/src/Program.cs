@@ -19,6 +19,10 @@ public static class Program
             return;
         }
 
+        // Off Windows the per-user data folder may not exist yet, and until it does every store
+        // that asks for it gets an empty path; asking once with Create makes it.
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+
         // The guard is held for the whole desktop lifetime and released when Main returns. A
         // second copy gets null and exits without showing any UI.
         using var single = SingleInstance.TryAcquire("BelneTor.SingleInstance");
