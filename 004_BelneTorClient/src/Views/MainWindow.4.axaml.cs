@@ -440,6 +440,9 @@ public partial class MainWindow : Window
         window.CameraToggleRequested += ToggleCameraAsync;
         window.MicToggleRequested += ToggleMicAsync;
         window.SetLocalMicActive(_mic != null);
+        // The viewer's own pointer and keys count as activity for the session's idle timeout.
+        window.AddHandler(Avalonia.Input.InputElement.PointerMovedEvent, (_, _) => ResetActivityTimer(), RoutingStrategies.Tunnel, handledEventsToo: true);
+        window.AddHandler(Avalonia.Input.InputElement.KeyDownEvent, (_, _) => ResetActivityTimer(), RoutingStrategies.Tunnel, handledEventsToo: true);
 
         window.SetRemoteCameraLabel(FormatDeviceId(session.PeerId));
         window.SetLocalCameraActive(_camera != null);

@@ -43,17 +43,19 @@ public sealed class RecorderTests : IDisposable
         };
         var path = Path.Combine(_dir, "screen.mkv");
         var sink = new FfmpegRecorder(Ffmpeg, filters, "libx264", 4000, "medium");
+        var captured = (Width: 0, Height: 0);
         var (stats, elapsed) = await RecordAsync(sink, async session =>
         {
             // About two seconds; longer only on a machine too busy to grab five frames in that time.
             var wall = Stopwatch.StartNew();
             while ((session.Elapsed < TimeSpan.FromSeconds(2) || session.FramesWritten < 5) && wall.Elapsed < TimeSpan.FromSeconds(30))
                 await Task.Delay(50);
-        }, s => sink.Start(path, s.Width, s.Height, 10));
+        }, s => sink.Start(path, (captured = (s.Width, s.Height)).Width, s.Height, 10));
 
         Assert.Null(stats.Error);
         var probe = Probe(path);
-        Assert.Equal((1000, 600), (probe.Width, probe.Height));
+        // The crop takes 280×120 off the captured screen; H.264 sides are even.
+        Assert.Equal(((captured.Width - 280) & ~1, (captured.Height - 120) & ~1), (probe.Width, probe.Height));
         // One frame per tenth of a second recorded; fewer only when the machine is slow.
         Assert.Equal(stats.FramesWritten, probe.Frames);
         Assert.InRange(probe.Frames, 5, elapsed.TotalSeconds * 10 + 1);
