@@ -411,8 +411,9 @@ public partial class MainWindow
         {
             try
             {
-                await _signaling.ConnectAsync(url, _localDeviceId, _deviceSecret);
+                // Set first: the "Bağlı" status that names the server is raised inside ConnectAsync.
                 _connectedServerUrl = url;
+                await _signaling.ConnectAsync(url, _localDeviceId, _deviceSecret);
                 return;
             }
             catch (Exception ex)
