@@ -233,6 +233,8 @@ public partial class MainWindow : Window
             void OnViewerClosed()
             {
                 _viewerSession = null;
+                // The outgoing entry written on accept ends here, as the host's entry does when its viewer leaves.
+                _sessionHistory.CompleteEntry(session.PeerId, SessionResult.Completed);
                 cameraDecoder?.Dispose();
                 StopRemoteAudio();
                 Dispatcher.UIThread.Post(() =>

@@ -98,6 +98,8 @@ public class MainWindowTests
         Click(Get<Button>(window, "NavRemote"));
         Click(window.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Bağlantıyı Kes"));
         await Wait.Until(() => viewerField.GetValue(window) == null && Get<Button>(window, "TestModeBtn").IsEnabled);
+        // The host side of the loopback ends too, and completes the session's history entry.
+        await Wait.Until(() => new SessionHistoryService().GetAll().FirstOrDefault(e => e.DeviceId == "TEST00000")?.Result == SessionResult.Completed);
         window.Close();
     }
 
