@@ -42,7 +42,7 @@ public class StudioEngineTests
     }
 
     [Fact]
-    public void Image_and_text_are_composed_at_their_places_and_a_fade_switch_changes_the_program()
+    public async Task Image_and_text_are_composed_at_their_places_and_a_fade_switch_changes_the_program()
     {
         var image = Path.Combine(Path.GetTempPath(), $"studio-red-{Guid.NewGuid():N}.png");
         using (var bitmap = new SKBitmap(64, 64))
@@ -69,6 +69,9 @@ public class StudioEngineTests
             Assert.Equal((0, 0, 0), Pixel(engine, preview, 0.75, 0.25));
             Assert.True(Enumerable.Range(0, 20).Any(i => Pixel(engine, preview, 0.5 + i / 40.0, 0.75).G > 200),
                 "no green text in the lower right quarter");
+            // The eyedropper reads the source's own colour, and nothing outside it.
+            Assert.Equal(0xFF0000, await engine.SampleSourceColorAsync(main.Sources[0].Id, 0.2, 0.2));
+            Assert.Null(await engine.SampleSourceColorAsync(main.Sources[0].Id, 0.8, 0.2));
 
             engine.SwitchTo(empty.Id);
             Assert.Equal(empty.Id, program);

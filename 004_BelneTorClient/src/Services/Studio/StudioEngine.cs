@@ -48,7 +48,8 @@ public sealed class StudioEngine : IDisposable
     private readonly List<StudioOutput> _outputs = new();
     private readonly CancellationTokenSource _cts = new();
     private readonly byte[] _canvas, _next, _from, _preview;
-    private byte[] _scratch = [];
+    private readonly CursorCompositor _cursor = new();
+    private byte[] _scratch = [], _cursorFrame = [];
     private StudioDocument _document;
     private string? _programId;
     private long _transitionStart = -1;
@@ -65,8 +66,8 @@ public sealed class StudioEngine : IDisposable
         Width = options.Width;
         Height = options.Height;
         Fps = Math.Max(1, options.Fps);
-        CursorScale = options.CursorScale;
-        CursorRings = options.CursorRings;
+        _cursor.Scale = options.CursorScale;
+        _cursor.RingsOnCtrl = options.CursorRings;
         _images = new StudioImageCache(path => options.ImageDecoder(path));
         _canvas = new byte[Width * Height * 4];
         _next = new byte[_canvas.Length];
@@ -79,8 +80,17 @@ public sealed class StudioEngine : IDisposable
     public int Width { get; }
     public int Height { get; }
     public int Fps { get; }
-    public double CursorScale { get; set; }
-    public bool CursorRings { get; set; }
+    public double CursorScale
+    {
+        get => _cursor.Scale;
+        set => _cursor.Scale = value;
+    }
+
+    public bool CursorRings
+    {
+        get => _cursor.RingsOnCtrl;
+        set => _cursor.RingsOnCtrl = value;
+    }
     public int PreviewWidth { get; }
     public int PreviewHeight { get; }
     public long PreviewVersion => Interlocked.Read(ref _previewVersion);
@@ -189,7 +199,7 @@ public sealed class StudioEngine : IDisposable
             {
                 RenderFrame();
             }
-            catch (Exception ex) when (ex is IOException or InvalidOperationException or ArgumentException or IndexOutOfRangeException)
+            catch (Exception ex) when (ex is IOException or InvalidOperationException or ArgumentException)
             {
                 _errors["_engine"] = ex.Message;
             }
@@ -278,7 +288,7 @@ public sealed class StudioEngine : IDisposable
         switch (source.Kind)
         {
             case StudioSourceKind.Monitor:
-                bitmap = Capture(source.MonitorIndex, null, out error);
+                bitmap = Capture(source.MonitorIndex, null, source.ShowCursor, out error);
                 break;
             case StudioSourceKind.Window:
                 var window = Services.WindowEnumerator.GetVisibleWindows().FirstOrDefault(w =>
@@ -290,7 +300,7 @@ public sealed class StudioEngine : IDisposable
                     break;
                 }
                 var bounds = Services.WindowEnumerator.GetWindowBounds(window.Handle);
-                bitmap = Capture(0, new PixelRect(bounds.Left, bounds.Top, bounds.Width, bounds.Height), out error);
+                bitmap = Capture(0, new PixelRect(bounds.Left, bounds.Top, bounds.Width, bounds.Height), source.ShowCursor, out error);
                 break;
             case StudioSourceKind.Image:
                 bitmap = _images.Get(source.ImagePath);
@@ -311,7 +321,7 @@ public sealed class StudioEngine : IDisposable
         return bitmap;
     }
 
-    private StudioBitmap? Capture(int monitorIndex, PixelRect? window, out string? error)
+    private StudioBitmap? Capture(int monitorIndex, PixelRect? window, bool cursor, out string? error)
     {
         error = null;
         if (!_captures.TryGetValue(monitorIndex, out var entry))
@@ -340,7 +350,17 @@ public sealed class StudioEngine : IDisposable
             return null;
         }
         c.Capture.TryCaptureRaw(TimeSpan.FromMilliseconds(Math.Max(5, 500 / Fps)), c.Buffer);
-        var full = new StudioBitmap(c.Capture.Width, c.Capture.Height, c.Buffer, true);
+        var pixels = c.Buffer;
+        if (cursor)
+        {
+            // The cursor goes on a copy: an unchanged capture keeps its buffer, which must not
+            // keep an old cursor.
+            if (_cursorFrame.Length != pixels.Length) _cursorFrame = new byte[pixels.Length];
+            Buffer.BlockCopy(pixels, 0, _cursorFrame, 0, pixels.Length);
+            _cursor.Draw(_cursorFrame, c.Capture.Width, c.Capture.Height, c.Capture.OriginX, c.Capture.OriginY);
+            pixels = _cursorFrame;
+        }
+        var full = new StudioBitmap(c.Capture.Width, c.Capture.Height, pixels, true);
         if (window is not { } w) return full;
         var crop = new PixelRect(w.X - c.Capture.OriginX, w.Y - c.Capture.OriginY, w.Width, w.Height)
             .Intersect(new PixelRect(0, 0, full.Width, full.Height));
@@ -349,10 +369,10 @@ public sealed class StudioEngine : IDisposable
             error = "Pencere ekranda görünmüyor";
             return null;
         }
-        var pixels = new byte[crop.Width * crop.Height * 4];
+        var cropped = new byte[crop.Width * crop.Height * 4];
         for (int row = 0; row < crop.Height; row++)
-            Buffer.BlockCopy(full.Pixels, ((crop.Y + row) * full.Width + crop.X) * 4, pixels, row * crop.Width * 4, crop.Width * 4);
-        return new StudioBitmap(crop.Width, crop.Height, pixels, true);
+            Buffer.BlockCopy(full.Pixels, ((crop.Y + row) * full.Width + crop.X) * 4, cropped, row * crop.Width * 4, crop.Width * 4);
+        return new StudioBitmap(crop.Width, crop.Height, cropped, true);
     }
 
     private StudioBitmap? Video(StudioSource source, out string? error)
@@ -486,6 +506,8 @@ public sealed class StudioEngine : IDisposable
     {
         foreach (var (id, feed) in _videos.Where(v => !used.Contains(v.Key)).ToList()) DisposeFeed(id, feed);
         foreach (var id in _texts.Keys.Where(k => !used.Contains(k)).ToList()) _texts.Remove(id);
+        lock (_lock)
+            foreach (var id in _drawn.Keys.Where(k => !used.Contains(k)).ToList()) _drawn.Remove(id);
         _images.Retain(document.Scenes.SelectMany(s => s.Sources).Where(s => s.Kind == StudioSourceKind.Image).Select(s => s.ImagePath));
         foreach (var id in _errors.Keys.Where(k => !used.Contains(k) && k != "_engine").ToList()) _errors.TryRemove(id, out _);
     }
@@ -497,5 +519,6 @@ public sealed class StudioEngine : IDisposable
         foreach (var (id, feed) in _videos.ToList()) DisposeFeed(id, feed);
         foreach (var entry in _captures.Values) entry?.Capture.Dispose();
         _captures.Clear();
+        _cursor.Dispose();
     }
 }
