@@ -50,6 +50,8 @@ public sealed class StudioEngine : IDisposable
     private readonly byte[] _canvas, _next, _from, _preview;
     private readonly CursorCompositor _cursor = new();
     private byte[] _scratch = [], _cursorFrame = [];
+    private List<Services.WindowEnumerator.WindowInfo> _windows = new();
+    private long _windowsAt = long.MinValue / 2;
     private StudioDocument _document;
     private string? _programId;
     private long _transitionStart = -1;
@@ -291,9 +293,12 @@ public sealed class StudioEngine : IDisposable
                 bitmap = Capture(source.MonitorIndex, null, source.ShowCursor, out error);
                 break;
             case StudioSourceKind.Window:
-                var window = Services.WindowEnumerator.GetVisibleWindows().FirstOrDefault(w =>
-                    w.Title == source.WindowTitle && w.ProcessName == source.WindowProcess)
-                    ?? Services.WindowEnumerator.GetVisibleWindows().FirstOrDefault(w => w.ProcessName == source.WindowProcess);
+                // The window list is read at most once a second; titles change, so a window of the
+                // same process stands in when the exact title is gone.
+                if (Environment.TickCount64 - _windowsAt > 1000)
+                    (_windows, _windowsAt) = (Services.WindowEnumerator.GetVisibleWindows(), Environment.TickCount64);
+                var window = _windows.FirstOrDefault(w => w.Title == source.WindowTitle && w.ProcessName == source.WindowProcess)
+                    ?? _windows.FirstOrDefault(w => w.ProcessName == source.WindowProcess);
                 if (window == null)
                 {
                     error = "Pencere bulunamadı: " + source.WindowTitle;
