@@ -234,7 +234,7 @@ public sealed partial class StudioOutput : IAsyncDisposable
         private readonly Channel<byte[]> _queue =
             Channel.CreateBounded<byte[]>(new BoundedChannelOptions(QueuedFrames) { SingleReader = true, FullMode = BoundedChannelFullMode.Wait });
         private readonly Channel<(float[] Audio, int Samples)> _audio = Channel.CreateUnbounded<(float[], int)>();
-        private readonly Task _videoPump, _audioPump;
+        private readonly Task _videoPump, _audioPump, _stderr;
         private readonly StringBuilder _errors = new();
         private int _frameBytes;
 
@@ -255,7 +255,7 @@ public sealed partial class StudioOutput : IAsyncDisposable
             _frameBytes = owner.Options.Width * owner.Options.Height * 4;
             _videoPump = Task.Run(PumpVideoAsync);
             _audioPump = Task.Run(PumpAudioAsync);
-            _ = Task.Run(ReadErrorsAsync);
+            _stderr = Task.Run(ReadErrorsAsync);
             process.EnableRaisingEvents = true;
             process.Exited += (_, _) =>
             {
@@ -452,6 +452,8 @@ public sealed partial class StudioOutput : IAsyncDisposable
             // An encoder that died before taking its audio connection leaves the accept pending.
             _audioListener.Stop();
             await Task.WhenAll(_videoPump, _audioPump).ConfigureAwait(false);
+            // Its last words are the failure reason, so they are read to the end.
+            await Task.WhenAny(_stderr, Task.Delay(2000)).ConfigureAwait(false);
         }
 
         public async ValueTask DisposeAsync()
