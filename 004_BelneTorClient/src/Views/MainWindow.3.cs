@@ -583,6 +583,33 @@ public partial class MainWindow : Window
             return value.Length <= MaxOverlayTextLength ? value : value[..MaxOverlayTextLength];
         }
 
+        private async void RecLogoBrowse_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            var result = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+            {
+                Title = "Logo Seçin",
+                AllowMultiple = false,
+                FileTypeFilter = [new Avalonia.Platform.Storage.FilePickerFileType("Görsel") { Patterns = AllowedLogoExtensions.Select(x => "*" + x).ToArray() }],
+            });
+            // A cancelled picker returns an empty list, which leaves the logo unchanged.
+            if (result.Count == 0) return;
+            var path = result[0].Path.LocalPath;
+            if (!IsUsableLogo(path) || GetImagePixelSize(path) is not { W: > 0 })
+            {
+                AddLog("Logo okunamadı");
+                return;
+            }
+            _overlayLogoPath = path;
+            SaveRecorderSettings();
+            AddLog($"Kayıt logosu: {Path.GetFileName(path)}");
+        }
+
+        private void RecLogoClear_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            _overlayLogoPath = "";
+            SaveRecorderSettings();
+        }
+
         /// <summary>Logo olarak ffmpeg'e verilebilir mi (var, okuyabildiğimiz ve güvenli boyutta).</summary>
         private static bool IsUsableLogo(string? path)
         {
