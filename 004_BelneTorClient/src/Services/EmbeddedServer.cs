@@ -1,4 +1,6 @@
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using BelneTor.Server;
 
@@ -18,7 +20,12 @@ public sealed class EmbeddedServer(string url = OfficialServers.LocalDevelopment
     public async Task StartAsync()
     {
         if (_app is not null) return;
-        var app = BelneTorServer.Build(["--urls", url], builder => builder.Logging.SetMinimumLevel(LogLevel.Warning));
+        var app = BelneTorServer.Build(["--urls", url], builder =>
+        {
+            builder.Logging.SetMinimumLevel(LogLevel.Warning);
+            // The desktop app owns the process: a termination signal ends it, not just the server.
+            builder.Services.AddSingleton<IHostLifetime, DesktopOwnedLifetime>();
+        });
         try
         {
             await app.StartAsync().ConfigureAwait(false);
@@ -29,6 +36,12 @@ public sealed class EmbeddedServer(string url = OfficialServers.LocalDevelopment
             throw;
         }
         _app = app;
+    }
+
+    private sealed class DesktopOwnedLifetime : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     }
 
     public async ValueTask DisposeAsync()
