@@ -128,7 +128,7 @@ public sealed class SessionRecorder : IVideoFrameSink
                 WriteChunk("idx1", index);
                 var fileEnd = _file.Position;
                 _file.Position = 0;
-                WriteHeaders(riffSize: (uint)(fileEnd - 8), moviSize: (uint)(moviEnd - (MoviFourccOffset - 4)));
+                WriteHeaders(riffSize: (uint)(fileEnd - 8), moviSize: (uint)(moviEnd - MoviFourccOffset));
             }
             catch (IOException ex)
             {
