@@ -323,12 +323,13 @@ public sealed partial class StudioOutput : IAsyncDisposable
         {
             if (Exited.Task.IsCompleted) return false;
             var copy = ArrayPool<byte>.Shared.Rent(_frameBytes);
+            // Filled before it is queued: the pump may write it out as soon as it is in the queue.
+            Buffer.BlockCopy(frame, 0, copy, 0, _frameBytes);
             if (!_queue.Writer.TryWrite(copy))
             {
                 ArrayPool<byte>.Shared.Return(copy);
                 return false;
             }
-            Buffer.BlockCopy(frame, 0, copy, 0, _frameBytes);
             // The frame's audio goes its own way at once, so a video pipe that is still full
             // never holds back the sound FFmpeg waits for.
             var sound = ArrayPool<float>.Shared.Rent(Math.Max(1, audio.Length));
