@@ -521,7 +521,7 @@ public partial class StudioPage : UserControl
         if (_studio == null) return false;
         var studio = _studio;
         if (await Task.Run(() => studio.FfmpegPath) != null) return true;
-        ShowStatus("Canlı yayın ve kayıt için FFmpeg gerekli (Ayarlar > Çıkış > FFmpeg İndir)");
+        ShowStatus("Canlı yayın ve kayıt için FFmpeg gerekli (Ayarlar > Kayıt Çıktısı > FFmpeg İndir)");
         return false;
     }
 
