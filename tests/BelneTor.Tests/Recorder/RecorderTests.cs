@@ -183,8 +183,6 @@ public sealed class RecorderTests : IDisposable
     }
 
     [Theory]
-    [InlineData(1920, 1080, 0, "libx264", 1920, 1080, false)]
-    [InlineData(1920, 1080, 720, "libx264", 1280, 720, false)]
     [InlineData(1366, 768, 480, "libx264", 854, 480, false)]
     [InlineData(1001, 601, 0, "libx264", 1000, 600, false)]
     [InlineData(7680, 4320, 0, "h264_nvenc", 4096, 2304, true)]

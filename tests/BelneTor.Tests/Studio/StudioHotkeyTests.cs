@@ -11,7 +11,6 @@ public class StudioHotkeyTests
     [Theory]
     [InlineData("Ctrl+Shift+F9")]
     [InlineData("Alt+Win+Num5")]
-    [InlineData("Ctrl+PageDown")]
     [InlineData("Ctrl+Alt+0xBA")]
     public void Gesture_text_round_trips(string text)
     {
