@@ -22,7 +22,6 @@ public sealed class AppSettings
     public string? UnattendedPasswordHash { get; set; }
     public int SessionTimeoutMinutes { get; set; }
     public string SpeakerIndicator { get; set; } = "left";
-    public bool? ShowQuickBar { get; set; }
 
     // Session devices
     public int ShareMonitorIndex { get; set; }
@@ -105,10 +104,4 @@ public sealed class AppSettings
         {
         }
     }
-}
-
-public static class SettingsStore
-{
-    /// <summary>An unset switch (null) counts as on.</summary>
-    public static bool IsEffectivelyOn(bool? value) => value ?? true;
 }

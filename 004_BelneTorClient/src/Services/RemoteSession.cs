@@ -82,8 +82,6 @@ public sealed class RemoteSession : IAsyncDisposable
     /// <summary>Underlying connection, used to send session messages not part of RemoteSession</summary>
     public StreamConnection Connection => _connection;
     public RemoteFramebuffer Framebuffer { get; } = new();
-    /// <summary>Held by the viewer while it builds a frame from the framebuffer and while it shows it.</summary>
-    public object FrameLock { get; } = new();
     public ScreenArea Screen
     {
         get => _screen;
