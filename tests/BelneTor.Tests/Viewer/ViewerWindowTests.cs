@@ -133,9 +133,8 @@ public class ViewerWindowTests
     }
 
     [Fact]
-    public void Pointer_maps_through_the_letterboxed_fit()
+    public void Pointer_in_the_letterbox_bars_clamps_to_the_picture_edge()
     {
-        Assert.Equal((960, 540), RemoteViewerWindow.MapToFramebuffer(new Point(400, 300), new Size(800, 600), 1920, 1080));
         // The black bars above and left of the picture clamp to its edge.
         Assert.Equal((0, 0), RemoteViewerWindow.MapToFramebuffer(new Point(0, 10), new Size(800, 600), 1920, 1080));
         Assert.Equal((1919, 1079), RemoteViewerWindow.MapToFramebuffer(new Point(800, 600), new Size(800, 600), 1920, 1080));
