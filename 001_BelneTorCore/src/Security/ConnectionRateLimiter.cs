@@ -46,12 +46,18 @@ public sealed class ConnectionRateLimiter
 
         PruneExpired(record);
 
-        if (record.Timestamps.Count < _maxAttempts)
-            return null;
+        DateTime oldest;
+        // Under the record's lock, like every other use of its list, so a concurrent failure
+        // cannot change it while it is read.
+        lock (record)
+        {
+            if (record.Timestamps.Count < _maxAttempts)
+                return null;
 
-        // The block lasts until the oldest failure in the window ages out. Example: failures at
-        // 0–40 s with a 300 s window, checked at 100 s, leave 200 s remaining.
-        var oldest = record.Timestamps.Min();
+            // The block lasts until the oldest failure in the window ages out. Example: failures at
+            // 0–40 s with a 300 s window, checked at 100 s, leave 200 s remaining.
+            oldest = record.Timestamps.Min();
+        }
         var expiry = oldest + _window;
         var remaining = expiry - DateTime.UtcNow;
         return remaining > TimeSpan.Zero ? remaining : null;
