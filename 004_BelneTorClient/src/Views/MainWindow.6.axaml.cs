@@ -201,7 +201,10 @@ public partial class MainWindow : Window
             CheckUpdateBtn.IsVisible = false;
             return;
         }
-        _updateClient = new UpdateClient(null);
+        // Under --local-server the update site is the local server as well, which offers no update.
+        _updateClient = new UpdateClient(OfficialServers.UseLocalServer
+            ? new UpdateClientOptions { SiteOrigin = OfficialServers.LocalDevelopment }
+            : null);
         _updateClient.RemoveOldFiles(Environment.ProcessPath);
         _updateCts = new CancellationTokenSource();
         AboutUpdateText.Text = "Otomatik";

@@ -61,7 +61,11 @@ public partial class MainWindow : Window
         _embeddedServer = new EmbeddedServer();
         _deviceManager = new DeviceManagerService();
         _featureGate = new FeatureGate();
-        _licenseClient = new LicenseClient(new LicenseClientOptions());
+        // Under --local-server the licence service is asked on the local server too, which has none,
+        // so the free plan applies; the public service is never called.
+        _licenseClient = new LicenseClient(OfficialServers.UseLocalServer
+            ? new LicenseClientOptions { ApiBase = new Uri(OfficialServers.LocalDevelopment + "/api/") }
+            : new LicenseClientOptions());
         _licenseClient.LicenseChanged += OnLicenseChanged;
         _connectionStats = new ConnectionStatsService();
         _cursorCompositor = new CursorCompositor();
