@@ -68,10 +68,12 @@ public sealed class SignalingHub : Hub
         return base.OnConnectedAsync();
     }
 
-    public override Task OnDisconnectedAsync(Exception? exception)
+    public override async Task OnDisconnectedAsync(Exception? exception)
     {
         // Looked up before Unregister so the log line can still name the device.
         var deviceId = _devices.GetDeviceId(Context.ConnectionId);
+        // A connection that was taken over by a newer one leaves the device's sessions alone.
+        var wasCurrent = _devices.GetOnlineByConnection(Context.ConnectionId) is not null;
         _devices.Unregister(Context.ConnectionId);
 
         if (deviceId is not null)
@@ -79,7 +81,20 @@ public sealed class SignalingHub : Hub
             _logger.LogInformation("Device disconnected: {DeviceId}", deviceId);
         }
 
-        return base.OnDisconnectedAsync(exception);
+        // A crashed peer never says goodbye, so its sessions and relay legs end here and the
+        // other peer is told.
+        foreach (var session in wasCurrent && deviceId is not null ? _sessions.SessionsOf(deviceId) : [])
+        {
+            _sessions.EndSession(session.SessionId);
+            _relay?.EndSession(session.SessionId);
+            var other = session.HostDeviceId == deviceId ? session.ViewerDeviceId : session.HostDeviceId;
+            if (_devices.GetConnectionId(other) is { } otherConnectionId)
+            {
+                await Clients.Client(otherConnectionId).SendAsync("SessionEnded", session.SessionId);
+            }
+        }
+
+        await base.OnDisconnectedAsync(exception);
     }
 
     // ---------------------------------------------------------------- register

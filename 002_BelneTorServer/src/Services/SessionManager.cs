@@ -78,6 +78,10 @@ public sealed class SessionManager
         }
     }
 
+    /// <summary>The sessions a device takes part in, as host or viewer.</summary>
+    public List<SessionInfo> SessionsOf(string deviceId) =>
+        _sessions.Values.Where(s => IsParticipant(s, deviceId)).ToList();
+
     public bool IsParticipant(SessionInfo session, string? deviceId) =>
         deviceId is not null && (session.HostDeviceId == deviceId || session.ViewerDeviceId == deviceId);
 

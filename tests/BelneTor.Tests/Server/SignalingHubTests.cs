@@ -103,8 +103,12 @@ public class SignalingHubTests
             new EndpointAdvertisement { LanAddresses = ["10.0.0.5", "8.8.8.8"], ListenPort = 4000 }));
 
         var routed = new TaskCompletionSource<PeerRouteMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var (viewer, viewerReg) = await server.RegisterAsync(LoopbackServer.Secret(2),
-            handlers: c => c.On<PeerRouteMessage>(SignalingProtocol.PeerRouteEvent, r => routed.TrySetResult(r)));
+        var ended = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var (viewer, viewerReg) = await server.RegisterAsync(LoopbackServer.Secret(2), handlers: c =>
+        {
+            c.On<PeerRouteMessage>(SignalingProtocol.PeerRouteEvent, r => routed.TrySetResult(r));
+            c.On<string>("SessionEnded", id => ended.TrySetResult(id));
+        });
 
         var response = await viewer.InvokeAsync<ConnectResponseMessage>("RequestConnect",
             new ConnectRequestMessage { TargetDeviceId = hostReg.DeviceId, SourceDeviceId = "999999999", RequestedPermissions = ConnectionPermissions.All });
@@ -121,6 +125,10 @@ public class SignalingHubTests
         var ticket = await hostTicket.Task.WaitAsync(Wait);
         Assert.Equal((RelayRole.Host, response.SessionId), (ticket.Role, ticket.SessionId));
         Assert.Equal(server.Url.Replace("http", "ws") + RelayProtocol.Path, ticket.Url);
+
+        // The host drops off signaling without a goodbye: the viewer is told the session ended.
+        await host.DisposeAsync();
+        Assert.Equal(response.SessionId, await ended.Task.WaitAsync(Wait));
     }
 
     [Fact]
