@@ -20,9 +20,9 @@ public sealed class SemVer : IComparable<SemVer>
 
     private readonly string[] _preRelease;
 
-    public int Major { get; }
-    public int Minor { get; }
-    public int Patch { get; }
+    private int Major { get; }
+    private int Minor { get; }
+    private int Patch { get; }
 
     /// <summary>The canonical text, build metadata left out; it goes into URLs and file names.</summary>
     public string Text { get; }
