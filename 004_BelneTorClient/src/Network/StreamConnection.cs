@@ -1,5 +1,6 @@
 using System.IO;
 using BelneTor.Core.Protocol;
+using BelneTor.Core.Services;
 
 namespace BelneTor.Network;
 
@@ -25,6 +26,8 @@ public sealed class StreamConnection : IAsyncDisposable
 
     public bool IsConnected => Volatile.Read(ref _disposed) == 0 && !_faulted;
     public bool IsRelayed { get; }
+    /// <summary>Where the bytes this link carries, frame headers included, are added up; null counts nothing.</summary>
+    public ConnectionStatsService? Stats { get; set; }
 
     /// <summary>
     /// Reads one frame. The declared length is checked against the cap for its type before any
@@ -57,6 +60,7 @@ public sealed class StreamConnection : IAsyncDisposable
                 if (n == 0) throw new EndOfStreamException("Bağlantı çerçeve ortasında kapandı");
                 left -= n;
             }
+            Stats?.AddBytesReceived(_header.Length + length);
             return (type, []);
         }
         if (length > cap)
@@ -64,6 +68,7 @@ public sealed class StreamConnection : IAsyncDisposable
 
         var payload = new byte[length];
         await _stream.ReadExactlyAsync(payload, ct).ConfigureAwait(false);
+        Stats?.AddBytesReceived(_header.Length + length);
         return (type, payload);
     }
 
@@ -88,6 +93,7 @@ public sealed class StreamConnection : IAsyncDisposable
             if (_faulted) throw new IOException("Bağlantı koptu");
             await _stream.WriteAsync(frame, CancellationToken.None).ConfigureAwait(false);
             await _stream.FlushAsync(CancellationToken.None).ConfigureAwait(false);
+            Stats?.AddBytesSent(frame.Length);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

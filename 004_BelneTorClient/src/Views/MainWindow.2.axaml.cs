@@ -185,6 +185,7 @@ public partial class MainWindow : Window
             var reached = await _peerConnector.ConnectAsync(route, sw);
 
             var conn = reached.Connection;
+            conn.Stats = _connectionStats;
             var elapsedMs = sw.ElapsedMilliseconds;
             Dispatcher.UIThread.Post(() => AddLog($"P2P bağlantı {elapsedMs}ms içinde kuruldu ({reached.Route})"));
 

@@ -73,6 +73,7 @@ public partial class MainWindow : Window
             // Connects to this process's own listener and passes the listener's certificate hash
             // to the connect call.
             var stream = await PeerListener.ConnectAsync("127.0.0.1", _listener.Port, _listener.CertificateSha256);
+            stream.Stats = _connectionStats;
             var joinPayload = MessagePackSerializer.Serialize(new SessionJoinMessage
             {
                 DeviceId = testPeerId,

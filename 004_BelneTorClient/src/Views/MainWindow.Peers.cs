@@ -272,6 +272,9 @@ public partial class MainWindow
         // Connection failure reasons go to the log so they can be diagnosed.
         _peerConnector.Diagnostic += msg =>
             Dispatcher.UIThread.Post(() => AddLog(msg));
+        _upnp.Diagnostic += msg => Dispatcher.UIThread.Post(() => AddLog("[Ağ] " + msg));
+        // A lease that could not be renewed is dropped; the endpoints are published again without it.
+        _upnp.MappingLost += () => _ = PublishEndpointsAsync();
         _peerConnector.CandidatePinMismatch += endpoint => _auditLogger.LogUnauthorizedPeer(endpoint, null, "CandidateCertificateMismatch");
         // Switching Wi-Fi, VPN or toggling adapters changes our LAN addresses; re-announce
         // them (and re-map the port) so viewers can still reach us without restarting.
@@ -571,13 +574,13 @@ public partial class MainWindow
         var mapping = await _upnp.MapAsync(_listener.Port, observed);
         if (mapping != null)
         {
-            AddLog($"UPnP port haritalama başarılı: {mapping.ExternalAddress}:{mapping.ExternalPort}");
+            Dispatcher.UIThread.Post(() => AddLog($"UPnP port haritalama başarılı: {mapping.ExternalAddress}:{mapping.ExternalPort}"));
             // Publishes again so viewers also receive the newly mapped external endpoint.
             await PublishEndpointsAsync();
         }
         else
         {
-            AddLog("UPnP port haritalama başarısız");
+            Dispatcher.UIThread.Post(() => AddLog("UPnP port haritalama başarısız"));
         }
     }
 
@@ -729,6 +732,7 @@ public partial class MainWindow
     private async Task HandleIncomingPeerAsync(AdmittedPeer admitted)
     {
         var conn = admitted.Connection;
+        conn.Stats = _connectionStats;
 
         try
         {

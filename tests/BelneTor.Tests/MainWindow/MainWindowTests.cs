@@ -83,7 +83,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task Test_mode_opens_the_viewer_window_and_its_frames_reach_it()
+    public async Task Test_mode_opens_the_viewer_window_its_frames_reach_it_and_the_bandwidth_moves()
     {
         var screen = ScreenCaptureFactory.GetMonitors()[0];
         var window = await OpenAsync();
@@ -94,6 +94,10 @@ public class MainWindowTests
             && (image = viewer.GetLogicalDescendants().OfType<Image>().FirstOrDefault(i => i.Source is WriteableBitmap)) != null);
         Assert.Equal(new Avalonia.PixelSize(screen.Width, screen.Height), ((WriteableBitmap)image!.Source!).PixelSize);
         Assert.True(Get<Control>(window, "RemotePage").IsVisible);
+        // The link's bytes reach the bandwidth figure while the shared screen changes, and it falls back after.
+        using (new BelneTor.Tests.Host.TestWindow("bant", 100, 100, 400, 300, 0x3366CC))
+            await Wait.Until(() => Get<TextBlock>(window, "BandwidthText").Text is { } text && text != "0 Kbps");
+        await Wait.Until(() => Get<TextBlock>(window, "BandwidthText").Text == "0 Kbps");
 
         Click(Get<Button>(window, "NavRemote"));
         Click(window.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Bağlantıyı Kes"));
