@@ -46,7 +46,7 @@ public sealed class ConnectionRateLimiter
 
         PruneExpired(record);
 
-        DateTime oldest;
+        DateTime lastToAgeOut;
         // Under the record's lock, like every other use of its list, so a concurrent failure
         // cannot change it while it is read.
         lock (record)
@@ -54,11 +54,12 @@ public sealed class ConnectionRateLimiter
             if (record.Timestamps.Count < _maxAttempts)
                 return null;
 
-            // The block lasts until the oldest failure in the window ages out. Example: failures at
-            // 0–40 s with a 300 s window, checked at 100 s, leave 200 s remaining.
-            oldest = record.Timestamps.Min();
+            // The block lasts until fewer than the maximum failures remain in the window. Example:
+            // failures at 0–40 s with a 300 s window, checked at 100 s, leave 200 s remaining; with
+            // two failures more than the maximum, the third oldest has to age out.
+            lastToAgeOut = record.Timestamps.Order().ElementAt(record.Timestamps.Count - _maxAttempts);
         }
-        var expiry = oldest + _window;
+        var expiry = lastToAgeOut + _window;
         var remaining = expiry - DateTime.UtcNow;
         return remaining > TimeSpan.Zero ? remaining : null;
     }

@@ -56,8 +56,9 @@ public sealed class StreamServerStore
             if (!current.ContainsKey(platformId)) return true;
             var next = new Dictionary<string, string>(current, StringComparer.Ordinal);
             next.Remove(platformId);
-            // An empty map is represented by the file's absence.
-            if (next.Count == 0) ProtectedFile.TryDelete(_path);
+            // An empty map is represented by the file's absence; a file that could not be deleted
+            // fails the removal.
+            if (next.Count == 0) { ProtectedFile.TryDelete(_path); if (File.Exists(_path)) return false; }
             else if (!OperatingSystem.IsWindows() || !Persist(next)) return false;
             _entries = next;
             return true;

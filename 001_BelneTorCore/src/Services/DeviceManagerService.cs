@@ -163,7 +163,9 @@ public sealed class DeviceManagerService
             // it.
             lock (_lock) snapshot = [.. _devices];
             var json = JsonSerializer.Serialize(snapshot, JsonOptions);
-            File.WriteAllText(FilePath, json);
+            // Written aside and moved over the file, so an interrupted write leaves the last list whole.
+            File.WriteAllText(FilePath + ".tmp", json);
+            File.Move(FilePath + ".tmp", FilePath, overwrite: true);
         }
         catch { /* best effort */ }
     }

@@ -19,6 +19,7 @@ public sealed class SessionHistoryService
 
     private readonly List<SessionHistoryEntry> _entries = new();
     private readonly object _lock = new();
+    private readonly object _saveLock = new();
 
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
@@ -129,6 +130,8 @@ public sealed class SessionHistoryService
 
     private void Save()
     {
+        // One save at a time, so a later snapshot is never overwritten by an earlier one.
+        lock (_saveLock)
         try
         {
             Directory.CreateDirectory(StorageDir);
