@@ -332,7 +332,7 @@ public sealed class SignalingHub : Hub
         }
 
         // The host is not trusted to widen the permissions it was asked for.
-        session.GrantedPermissions = response.GrantedPermissions & ConnectionPermissions.All;
+        session.GrantedPermissions = response.GrantedPermissions & request.RequestedPermissions;
         // The masked value is echoed so the viewer sees what was actually granted.
         response.GrantedPermissions = session.GrantedPermissions;
         response.SessionId = session.SessionId;

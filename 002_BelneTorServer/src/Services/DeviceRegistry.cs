@@ -303,16 +303,16 @@ public sealed class DeviceRegistry
     }
 
     /// <summary>
-    /// Caller holds _gate. Ensures a new binding fits, evicting one offline device if the
-    /// registry is full, then checks the per-address budget. Returns an error code, or null.
+    /// Caller holds _gate. Ensures a new binding fits: picks one offline device to evict if the
+    /// registry is full, checks the per-address budget, then evicts it. Returns an error code, or null.
     /// </summary>
     private string? TryMakeRoomLocked(System.Net.IPAddress? observed, bool countAgainstBudget, DateTimeOffset now)
     {
         // When full, evict the offline binding with the oldest LastSeen; online ones are never
         // chosen.
+        Binding? victim = null;
         if (_bindings.Count >= _options.MaxDevices)
         {
-            Binding? victim = null;
             foreach (var binding in _bindings.Values)
             {
                 if (!_online.ContainsKey(binding.DeviceId) && (victim is null || binding.LastSeen < victim.LastSeen))
@@ -321,12 +321,15 @@ public sealed class DeviceRegistry
             // Every binding is online, so there is nothing to evict.
             if (victim is null)
                 return "registry_full";
+        }
+        // The budget is checked before the eviction, so a refused attempt evicts no one.
+        if (countAgainstBudget && !_newDeviceLimiter.TryAcquire(NetAddress.PartitionKey(observed)))
+            return "rate_limited";
+        if (victim is not null)
+        {
             _bindings.Remove(victim.DeviceId);
             Interlocked.Increment(ref _version);
         }
-        // Eviction has already happened by the time the budget is checked.
-        if (countAgainstBudget && !_newDeviceLimiter.TryAcquire(NetAddress.PartitionKey(observed)))
-            return "rate_limited";
         return null;
     }
 

@@ -39,11 +39,14 @@ public class ServerRulesTests
     [Fact]
     public void Registry_limits_new_devices_per_address()
     {
-        var registry = new DeviceRegistry(Options.Create(new SignalingOptions { NewDevicesPerAddressPerHour = 2 }), new ManualClock());
+        var registry = new DeviceRegistry(Options.Create(new SignalingOptions { NewDevicesPerAddressPerHour = 2, MaxDevices = 2 }), new ManualClock());
 
         Assert.True(registry.Register(Device("c1", 1)).Success);
         Assert.True(registry.Register(Device("c2", 2)).Success);
+        registry.Unregister("c1");
         Assert.Equal(RegistrationErrors.RateLimited, registry.Register(Device("c3", 3)).Error);
+        // The refused attempt evicted no offline device.
+        Assert.Equal(2, registry.DeviceCount);
         Assert.True(registry.Register(Device("c4", 4, ip: "198.51.100.1")).Success);
     }
 

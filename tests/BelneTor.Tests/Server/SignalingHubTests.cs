@@ -111,9 +111,11 @@ public class SignalingHubTests
         });
 
         var response = await viewer.InvokeAsync<ConnectResponseMessage>("RequestConnect",
-            new ConnectRequestMessage { TargetDeviceId = hostReg.DeviceId, SourceDeviceId = "999999999", RequestedPermissions = ConnectionPermissions.All });
+            new ConnectRequestMessage { TargetDeviceId = hostReg.DeviceId, SourceDeviceId = "999999999", RequestedPermissions = ConnectionPermissions.ViewScreen });
 
         Assert.True(response.Accepted, response.Reason);
+        // The host granted everything; the viewer gets no more than it asked for.
+        Assert.Equal(ConnectionPermissions.ViewScreen, response.GrantedPermissions);
         Assert.Equal(viewerReg.DeviceId, asked!.SourceDeviceId);
         Assert.Null(response.SessionKey);
         var route = await routed.Task.WaitAsync(Wait);
