@@ -118,7 +118,8 @@ public sealed class AudioCapture : IAudioCapture
         }
         catch (Exception ex) when (ex is COMException or InvalidCastException
             or TimeoutException or InvalidOperationException or EntryPointNotFoundException
-            or DllNotFoundException)
+            or DllNotFoundException or ArgumentException or UnauthorizedAccessException
+            or NotImplementedException)
         {
             // Detached before disposal so a failed start delivers no further data.
             capture.DataAvailable -= OnDataAvailable;
