@@ -537,11 +537,10 @@ public partial class MainWindow : Window
     {
         try
         {
-            // A remote side that never answers is given up on after 5 seconds. If EndAsync throws
-            // or times out, DisposeAsync is skipped. Only the listed exception types are
-            // swallowed.
-            await session.EndAsync().WaitAsync(TimeSpan.FromSeconds(5));
-            await session.DisposeAsync();
+            // A remote side that never answers is given up on after 5 seconds. DisposeAsync runs
+            // even if EndAsync throws or times out. Only the listed exception types are swallowed.
+            try { await session.EndAsync().WaitAsync(TimeSpan.FromSeconds(5)); }
+            finally { await session.DisposeAsync(); }
         }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or InvalidOperationException or TimeoutException or OperationCanceledException) { }
     }

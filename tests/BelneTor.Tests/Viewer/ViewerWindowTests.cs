@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
@@ -10,8 +12,10 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using BelneTor.Client.Services;
 using BelneTor.Client.Views;
 using BelneTor.Core.Protocol;
+using BelneTor.Network;
 using K4os.Compression.LZ4;
 using MessagePack;
 using Xunit;
@@ -138,6 +142,27 @@ public class ViewerWindowTests
         // The black bars above and left of the picture clamp to its edge.
         Assert.Equal((0, 0), RemoteViewerWindow.MapToFramebuffer(new Point(0, 10), new Size(800, 600), 1920, 1080));
         Assert.Equal((1919, 1079), RemoteViewerWindow.MapToFramebuffer(new Point(800, 600), new Size(800, 600), 1920, 1080));
+    }
+
+    [Fact]
+    public async Task Disconnecting_from_a_host_that_does_not_answer_still_closes_the_link()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        // The host side never reads, so a large frame fills the link and the Disconnect waits behind it.
+        using var host = await listener.AcceptTcpClientAsync();
+        listener.Stop();
+        var session = new RemoteSession(new StreamConnection(client.GetStream(), false), "s1", "remote-host",
+            ConnectionPermissions.All, isHost: false);
+        session.Start();
+        _ = session.Connection.SendAsync(MessageType.ChatMessage, new byte[PacketSerializer.AbsoluteMaxPayloadBytes]);
+
+        // MainWindow's disconnect gives up on the Disconnect after five seconds and still releases the link.
+        await (Task)typeof(BelneTor.Client.Views.MainWindow).GetMethod("EndSessionQuietlyAsync", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [session])!;
+        Assert.False(session.Connection.IsConnected);
     }
 
     [AvaloniaFact]
