@@ -795,6 +795,8 @@ public partial class MainWindow
             WireFileTransferEvents(session);
             // The person's name when they named themselves, otherwise their ID.
             var who = peerName.Length > 0 ? peerName : FormatDeviceId(peerId);
+            // A reconnect with the same id replaces the earlier session; its decoder is released.
+            if (_hostCameraDecoders.TryRemove(peerId, out var previousDecoder)) previousDecoder.Dispose();
             _hostCameraDecoders[peerId] = WireHostCamera(session, peerId, who);
             WireRemoteMic(session, who);
             AddSpeaker(session, FormatDeviceId(peerId), who);
@@ -812,10 +814,17 @@ public partial class MainWindow
                 _connectionStats.RecordLatency(ms);
             };
 
-            session.Disconnected += () => OnHostPeerDisconnected(peerId);
+            // Only the peer's current session cleans up; a replaced one leaves its successor alone.
+            session.Disconnected += () =>
+            {
+                if (_hostSessions.TryGetValue(peerId, out var current) && ReferenceEquals(current, session))
+                    OnHostPeerDisconnected(peerId);
+            };
 
             // The session is stored before Start, so a Disconnected raised during Start finds it
-            // in _hostSessions and it gets cleaned up.
+            // in _hostSessions and it gets cleaned up. An earlier session of the same peer is
+            // ended.
+            if (_hostSessions.TryGetValue(peerId, out var previous)) _ = previous.DisposeAsync();
             _hostSessions[peerId] = session;
             session.Start();
             // Camera and mic state are sent only when those local devices are active. These sends
