@@ -188,19 +188,20 @@ public sealed class AudioBroadcaster : IDisposable
     {
         try
         {
-            // A closed or failing connection is removed and ClientDisconnected is raised.
+            // A closed or failing connection is removed and ClientDisconnected is raised once, by
+            // the send that removes it; a newer connection under the same id stays.
             if (!conn.IsConnected)
             {
-                _clients.TryRemove(peerId, out _);
-                ClientDisconnected?.Invoke(peerId);
+                if (_clients.TryRemove(new KeyValuePair<string, StreamConnection>(peerId, conn)))
+                    ClientDisconnected?.Invoke(peerId);
                 return;
             }
             await conn.SendAsync(MessageType.AudioData, payload).ConfigureAwait(false);
         }
         catch
         {
-            _clients.TryRemove(peerId, out _);
-            ClientDisconnected?.Invoke(peerId);
+            if (_clients.TryRemove(new KeyValuePair<string, StreamConnection>(peerId, conn)))
+                ClientDisconnected?.Invoke(peerId);
         }
     }
 
