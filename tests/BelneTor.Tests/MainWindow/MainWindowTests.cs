@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Avalonia.Controls;
@@ -5,12 +6,15 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media.Imaging;
+using MessagePack;
 using BelneTor.Capture;
 using BelneTor.Client;
 using BelneTor.Client.Services;
 using BelneTor.Core.Security;
 using BelneTor.Core.Models;
 using BelneTor.Core.Services;
+using BelneTor.Core.Protocol;
+using BelneTor.Network;
 using BelneTor.Tests.Viewer;
 using Xunit;
 using Main = BelneTor.Client.Views.MainWindow;
@@ -104,6 +108,46 @@ public class MainWindowTests
         await Wait.Until(() => viewerField.GetValue(window) == null && Get<Button>(window, "TestModeBtn").IsEnabled);
         // The host side of the loopback ends too, and completes the session's history entry.
         await Wait.Until(() => new SessionHistoryService().GetAll().FirstOrDefault(e => e.DeviceId == "TEST00000")?.Result == SessionResult.Completed);
+
+        // Test mode starts again, and a session closed from its viewer window frees the button as well.
+        Click(Get<Button>(window, "TestModeBtn"));
+        await Wait.Until(() => viewerField.GetValue(window) is Window);
+        ((Window)viewerField.GetValue(window)!).Close();
+        await Wait.Until(() => viewerField.GetValue(window) == null && Get<Button>(window, "TestModeBtn").IsEnabled);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_viewer_joining_again_with_its_id_keeps_its_new_session_when_the_old_link_ends()
+    {
+        var window = await OpenAsync();
+        object Field(string name) => typeof(Main).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        var approvals = (PendingSessionApprovals)Field("_pendingApprovals");
+        var listener = (PeerListener)Field("_listener");
+        var sessions = (ConcurrentDictionary<string, RemoteSession>)Field("_hostSessions");
+        async Task<StreamConnection> JoinAsync()
+        {
+            var sessionId = Guid.NewGuid().ToString("N");
+            Assert.True(approvals.TryIssue(sessionId, "111222333", ConnectionPermissions.All, out var key));
+            var link = await PeerListener.ConnectAsync("127.0.0.1", listener.Port, listener.CertificateSha256);
+            await link.SendAsync(MessageType.SessionJoin, MessagePackSerializer.Serialize(new SessionJoinMessage
+            {
+                DeviceId = "111222333", SessionId = sessionId, DisplayName = "izleyici", SessionKey = key
+            }, MessagePackSerializerOptions.Standard));
+            return link;
+        }
+
+        var first = await JoinAsync();
+        RemoteSession? old = null, current = null;
+        await Wait.Until(() => sessions.TryGetValue("111222333", out old));
+        var second = await JoinAsync();
+        await Wait.Until(() => sessions.TryGetValue("111222333", out current) && current != old);
+        // Once the old session has closed, the peer's entry is still its new session.
+        await first.DisposeAsync();
+        await Wait.Until(() => (int)typeof(RemoteSession).GetField("_closedRaised", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(old)! == 1);
+        Assert.True(sessions.TryGetValue("111222333", out var kept) && ReferenceEquals(kept, current));
+        await second.DisposeAsync();
+        await Wait.Until(() => sessions.IsEmpty);
         window.Close();
     }
 
