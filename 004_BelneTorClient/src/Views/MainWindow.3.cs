@@ -111,7 +111,7 @@ public partial class MainWindow : Window
                                 // The window's bounds are re-read every frame, so moving or
                                 // resizing the target window moves the preview crop with it. A
                                 // null region falls back to the full monitor frame.
-                                var r = GetWindowRegion(targetWindow, capW, capH);
+                                var r = GetWindowRegion(targetWindow, capW, capH, originX, originY);
                                 if (r.HasValue)
                                 {
                                     display = CropBgraFrame(composed, capW, capH, r.Value.X, r.Value.Y, r.Value.Width, r.Value.Height);
@@ -156,12 +156,13 @@ public partial class MainWindow : Window
         }
 
         /// <summary>Pencere sınırını kaydedilen kare koordinatlarına çevirir.</summary>
-        private static CaptureRect? GetWindowRegion(WindowEnumerator.WindowInfo window, int capW, int capH)
+        private static CaptureRect? GetWindowRegion(WindowEnumerator.WindowInfo window, int capW, int capH, int originX, int originY)
         {
             var rect = WindowEnumerator.GetWindowBounds(window.Handle);
+            // Screen coordinates are taken relative to the captured monitor's origin.
             // DWM sınırı monitör dışında kalabilir (gölge payı, çoklu monitör); kareyi aşmamalı.
-            int x = Math.Max(0, rect.Left);
-            int y = Math.Max(0, rect.Top);
+            int x = Math.Max(0, rect.Left - originX);
+            int y = Math.Max(0, rect.Top - originY);
             int w = Math.Min(rect.Width, capW - x);
             int h = Math.Min(rect.Height, capH - y);
             // Regions under 16 pixels on either side are rejected, and the caller then shows the
@@ -281,8 +282,8 @@ public partial class MainWindow : Window
                 if (RecSourceWindow.IsChecked == true &&
                     RecWindowCombo.SelectedIndex >= 0 && RecWindowCombo.SelectedIndex < _windowList.Count)
                     targetWindow = _windowList[RecWindowCombo.SelectedIndex];
-                int capW = capture.Width, capH = capture.Height;
-                Func<CaptureRect?>? region = targetWindow is { } w ? () => GetWindowRegion(w, capW, capH) : null;
+                int capW = capture.Width, capH = capture.Height, originX = capture.OriginX, originY = capture.OriginY;
+                Func<CaptureRect?>? region = targetWindow is { } w ? () => GetWindowRegion(w, capW, capH, originX, originY) : null;
 
                 Directory.CreateDirectory(_settings.RecordingPath);
                 var stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
