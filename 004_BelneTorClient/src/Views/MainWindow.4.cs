@@ -396,9 +396,10 @@ public partial class MainWindow
         // Ev sahibi ekranı yeniden isterse sunulan yayın tazelenir.
         session.ScreenRefreshRequested += () => _presentBroadcaster?.RequestRefresh(PresenterBroadcastKey);
         // Everything tied to this host is reset, so a later session starts without stale
-        // presenter, roster or mute state.
+        // presenter, roster or mute state. A newer session that is already active keeps its own.
         session.Closed += () => Dispatcher.UIThread.Post(() =>
         {
+            if (_viewerSession is { } current && !ReferenceEquals(current, session)) { return; }
             // Bağlantı kapanınca bekleyen sunum isteği ve süren sunum bırakılır.
             _presentOfferDialog?.Close(null);
             StopPresentingLocal(session, null);
