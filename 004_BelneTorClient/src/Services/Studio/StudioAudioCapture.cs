@@ -33,10 +33,11 @@ public sealed class StudioAudioCapture : IDisposable
 
         if (systemAudio)
         {
+            LowLatencyLoopback? capture = null;
             try
             {
                 using var enumerator = new MMDeviceEnumerator();
-                var capture = new LowLatencyLoopback(enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia));
+                capture = new LowLatencyLoopback(enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia));
                 _loopbackConverter = new Converter(capture.WaveFormat);
                 capture.DataAvailable += OnLoopbackData;
                 capture.StartRecording();
@@ -47,6 +48,7 @@ public sealed class StudioAudioCapture : IDisposable
                 // Sistem sesi isteğe bağlı: hata yalnızca uyarı olur.
                 warnings.Add($"Sistem sesi açılamadı: {ex.Message}");
                 _loopbackConverter = null;
+                capture?.Dispose();
             }
         }
 
