@@ -120,6 +120,8 @@ public sealed class AudioPlayer : IDisposable
         }
         catch
         {
+            // A packet the decoder cannot read is a lost frame too.
+            FramesDropped++;
         }
     }
 
