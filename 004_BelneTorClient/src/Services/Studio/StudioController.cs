@@ -799,10 +799,10 @@ public sealed class StudioController : IAsyncDisposable
         }
         if (_hotkeys == null)
         {
-            // Non-Windows: nothing to register on, but say so if the user typed any.
-            return bindings.Count > 0
-                ? new List<string> { "Genel kısayollar bu sistemde kullanılamıyor" }
-                : problems;
+            // Non-Windows: nothing to register on, but say so if the user typed any, after the
+            // invalid ones.
+            if (bindings.Count > 0) problems.Add("Genel kısayollar bu sistemde kullanılamıyor");
+            return problems;
         }
         foreach (var failed in await _hotkeys.ApplyAsync(bindings))
         {
