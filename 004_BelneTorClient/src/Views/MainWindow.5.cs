@@ -60,6 +60,7 @@ public partial class MainWindow : Window
 
         var testPeerId = "TEST00000";
         var sessionId = Guid.NewGuid().ToString("N");
+        StreamConnection? stream = null;
 
         try
         {
@@ -72,7 +73,7 @@ public partial class MainWindow : Window
 
             // Connects to this process's own listener and passes the listener's certificate hash
             // to the connect call.
-            var stream = await PeerListener.ConnectAsync("127.0.0.1", _listener.Port, _listener.CertificateSha256);
+            stream = await PeerListener.ConnectAsync("127.0.0.1", _listener.Port, _listener.CertificateSha256);
             stream.Stats = _connectionStats;
             var joinPayload = MessagePackSerializer.Serialize(new SessionJoinMessage
             {
@@ -130,6 +131,9 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             _pendingApprovals.Revoke(sessionId);
+            // The loopback link and any session on it are released, so later sessions can start.
+            _viewerSession = null;
+            if (stream != null) await stream.DisposeAsync();
             AddLog($"Test modu başlatılamadı: {ex.Message}");
             _testModeActive = false;
             TestModeBtn.IsEnabled = true;
