@@ -178,13 +178,14 @@ public partial class MainWindow : Window
         Dispatcher.UIThread.Post(() => AddLog(
             $"Oturum rotası alındı: {_viewerTargetId} (adaylar: {candidateCount}, aktarıcı: {(relayReady ? "hazır" : "yok")})"));
 
+        StreamConnection? conn = null;
         try
         {
             // Exceptions are caught below because an async void handler has no caller to observe
             // them.
             var reached = await _peerConnector.ConnectAsync(route, sw);
 
-            var conn = reached.Connection;
+            conn = reached.Connection;
             conn.Stats = _connectionStats;
             var elapsedMs = sw.ElapsedMilliseconds;
             Dispatcher.UIThread.Post(() => AddLog($"P2P bağlantı {elapsedMs}ms içinde kuruldu ({reached.Route})"));
@@ -286,6 +287,8 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             CryptographicOperations.ZeroMemory(route.SessionKey);
+            // A link that was already reached is closed.
+            if (conn != null) await conn.DisposeAsync();
             Dispatcher.UIThread.Post(() =>
             {
                 AddLog($"P2P bağlantı hatası: {ex.Message}");
@@ -449,13 +452,14 @@ public partial class MainWindow : Window
                 await session.DisposeAsync();
             }
             _broadcaster?.RemoveClient(peerId);
+            _audioBroadcaster?.RemoveClient(peerId);
             _remoteCursors.Remove(peerId);
             win.RemovePeer(peerId);
             UpdateHostStatus();
             UpdateRemotePage();
             AddLog($"{FormatDeviceId(peerId)} bağlantısı kesildi");
 
-            // The screen broadcaster is disposed when the last peer leaves.
+            // The screen and audio broadcasters are disposed when the last peer leaves.
             if (_hostSessions.IsEmpty)
             {
                 HideSessionPanel();
@@ -464,6 +468,8 @@ public partial class MainWindow : Window
                     await _broadcaster.DisposeAsync();
                     _broadcaster = null;
                 }
+                _audioBroadcaster?.Dispose();
+                _audioBroadcaster = null;
             }
         };
 
