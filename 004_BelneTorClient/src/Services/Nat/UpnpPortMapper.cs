@@ -266,6 +266,8 @@ public sealed class UpnpPortMapper : IAsyncDisposable
                     }
                     catch (Exception ex) when (IsNetworkOrFormat(ex) || ex is UpnpException)
                     {
+                        // A renewal cut short by UnmapAsync or DisposeAsync is no lost mapping.
+                        if (cts.IsCancellationRequested) return;
                         _mapping = null;
                         Diagnostic?.Invoke("UPnP: port yenilenemedi (" + ex.Message + "), aktarıcı kullanılacak");
                         MappingLost?.Invoke();
