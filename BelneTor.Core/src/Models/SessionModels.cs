@@ -25,7 +25,7 @@ public sealed class SavedDevice
         // Nine characters after dropping dashes and spaces are grouped 3-3-3: "123-456789" shows
         // as "123 456 789". Any other length shows the ID as stored.
         var digits = id.Replace("-", "").Replace(" ", "");
-        return digits.Length == 9
+        return digits.Length == Core.DeviceId.Length
             ? $"{digits[..3]} {digits[3..6]} {digits[6..]}"
             : id;
     }

@@ -48,7 +48,7 @@ public sealed class DeviceManagerService
         var cleanId = deviceId.Replace(" ", "").Replace("-", "").Trim().ToUpperInvariant();
         // Anything that is not exactly nine digits after cleanup, including an empty string,
         // returns null.
-        if (cleanId.Length != 9 || !cleanId.All(char.IsDigit)) return null;
+        if (cleanId.Length != DeviceId.Length || !cleanId.All(char.IsDigit)) return null;
 
         lock (_lock)
         {
