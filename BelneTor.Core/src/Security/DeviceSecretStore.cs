@@ -1,6 +1,7 @@
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using BelneTor.Core.Protocol;
 
 namespace BelneTor.Core.Security;
 
@@ -30,13 +31,13 @@ public sealed class DeviceSecretStore
         var bytes = UserSecretFile.Read(_path, Entropy);
         // A missing, undecryptable or wrong-length file all lead to a new secret replacing it.
         // Anything tied to the old secret no longer matches.
-        if (bytes is { Length: 32 })
+        if (bytes is { Length: SignalingProtocol.DeviceSecretSize })
             return bytes;
 
         if (bytes is not null)
             CryptographicOperations.ZeroMemory(bytes);
 
-        var fresh = RandomNumberGenerator.GetBytes(32);
+        var fresh = RandomNumberGenerator.GetBytes(SignalingProtocol.DeviceSecretSize);
         // Throws rather than returning a secret that was not saved, since an unsaved secret would
         // differ on the next start.
         if (!UserSecretFile.Write(_path, fresh, Entropy))
