@@ -34,23 +34,20 @@ public sealed class AuditLogger
     public void LogConnectionAttempt(string sourceDeviceId, bool accepted, string? reason = null)
     {
         // Fields in this method are written as given, without SanitizeField.
-        var entry = FormatEntry("CONNECTION", $"source={sourceDeviceId} accepted={accepted}" +
-            (reason != null ? $" reason={reason}" : ""));
-        Append(entry);
+        Append(FormatEntry("CONNECTION", $"source={sourceDeviceId} accepted={accepted}" +
+            (reason != null ? $" reason={reason}" : "")));
     }
 
     /// <summary>Logs a rate limit block.</summary>
     public void LogRateLimitBlock(string sourceDeviceId)
     {
-        var entry = FormatEntry("RATE_LIMIT", $"source={sourceDeviceId} action=blocked");
-        Append(entry);
+        Append(FormatEntry("RATE_LIMIT", $"source={sourceDeviceId} action=blocked"));
     }
 
     /// <summary>Logs an authentication failure.</summary>
     public void LogAuthFailure(string sourceDeviceId, string method)
     {
-        var entry = FormatEntry("AUTH_FAIL", $"source={sourceDeviceId} method={method}");
-        Append(entry);
+        Append(FormatEntry("AUTH_FAIL", $"source={sourceDeviceId} method={method}"));
     }
 
     /// <summary>Logs a rejected transport-layer peer (self / own mirror /
@@ -60,10 +57,9 @@ public sealed class AuditLogger
         // A transport peer hits this *before* identity/rate-limit, so unauthenticated
         // text flows into the log. Replace anything outside a safe set (log injection)
         // and bound the length.
-        var entry = FormatEntry("UNAUTHORIZED",
+        Append(FormatEntry("UNAUTHORIZED",
             $"source={SanitizeField(remoteAddress)} claimed_device={SanitizeField(claimedDeviceId)} " +
-            $"reason={SanitizeField(reason)} action=rejected");
-        Append(entry);
+            $"reason={SanitizeField(reason)} action=rejected"));
     }
 
     private static string SanitizeField(string? value)
@@ -86,8 +82,7 @@ public sealed class AuditLogger
     /// <summary>Logs a session event (start, stop, mirror).</summary>
     public void LogSessionEvent(string sessionType, string deviceId, string action)
     {
-        var entry = FormatEntry("SESSION", $"type={sessionType} device={deviceId} action={action}");
-        Append(entry);
+        Append(FormatEntry("SESSION", $"type={sessionType} device={deviceId} action={action}"));
     }
 
     private static string FormatEntry(string category, string message)
