@@ -324,7 +324,7 @@ public sealed class SignalingHub : Hub
             return Reject("Host did not provide a session key");
         }
 
-        if (certificatePin is null || certificatePin.Length != 32)
+        if (certificatePin is null || certificatePin.Length != SHA256.HashSizeInBytes)
         {
             _sessions.EndSession(session.SessionId);
             _logger.LogWarning("Host {Target} accepted without a valid certificate pin", host.DeviceId);
@@ -364,10 +364,10 @@ public sealed class SignalingHub : Hub
             if (tickets is { } issued)
             {
                 await Clients.Client(host.ConnectionId)
-                    .SendAsync("RelayTicket", issued.Host, Context.ConnectionAborted);
+                    .SendAsync(SignalingProtocol.RelayTicketEvent, issued.Host, Context.ConnectionAborted);
             }
 
-            await Clients.Caller.SendAsync("PeerRoute", new PeerRouteMessage
+            await Clients.Caller.SendAsync(SignalingProtocol.PeerRouteEvent, new PeerRouteMessage
             {
                 SessionId = session.SessionId,
                 SessionKey = sessionKey,

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.WebSockets;
 using System.Runtime.InteropServices;
+using System.Text;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using BelneTor.Core.Protocol;
@@ -28,7 +29,7 @@ public sealed class RelayBroker
     private static readonly TimeSpan PairingGrace = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan CloseTimeout = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan DrainTimeout = TimeSpan.FromSeconds(3);
-    private static readonly byte[] PairedPayload = "paired"u8.ToArray();
+    private static readonly byte[] PairedPayload = Encoding.UTF8.GetBytes(RelayProtocol.PairedMessage);
     private readonly RelayOptions _options;
     private readonly TimeProvider _time;
     private readonly ILogger _audit;
@@ -532,14 +533,14 @@ public sealed class RelayBroker
         {
             RelayStopReason.PeerClosed => (WebSocketCloseStatus.NormalClosure, "peer closed"),
             RelayStopReason.PeerDisconnected => (WebSocketCloseStatus.EndpointUnavailable, "peer disconnected"),
-            RelayStopReason.PeerTimeout => ((WebSocketCloseStatus)4002, "peer did not arrive"),
+            RelayStopReason.PeerTimeout => ((WebSocketCloseStatus)RelayProtocol.ClosePeerTimeout, "peer did not arrive"),
             RelayStopReason.ProtocolViolation => (WebSocketCloseStatus.PolicyViolation, "data before pairing"),
             RelayStopReason.MessageTooBig => (WebSocketCloseStatus.MessageTooBig, "message too big"),
             RelayStopReason.TextFrame => (WebSocketCloseStatus.InvalidMessageType, "binary only"),
-            RelayStopReason.IdleTimeout => ((WebSocketCloseStatus)4003, "idle timeout"),
-            RelayStopReason.SessionEnded => ((WebSocketCloseStatus)4004, "session ended"),
+            RelayStopReason.IdleTimeout => ((WebSocketCloseStatus)RelayProtocol.CloseIdleTimeout, "idle timeout"),
+            RelayStopReason.SessionEnded => ((WebSocketCloseStatus)RelayProtocol.CloseSessionEnded, "session ended"),
             RelayStopReason.ServerShutdown => (WebSocketCloseStatus.EndpointUnavailable, "server shutting down"),
-            RelayStopReason.RelayFull => ((WebSocketCloseStatus)4005, "relay full"),
+            RelayStopReason.RelayFull => ((WebSocketCloseStatus)RelayProtocol.CloseRelayFull, "relay full"),
             _ => (WebSocketCloseStatus.InternalServerError, "error"),
         };
 

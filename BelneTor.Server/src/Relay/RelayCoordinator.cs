@@ -103,6 +103,6 @@ public sealed class RelayCoordinator
         }
 
         var scheme = request.Request.IsHttps ? "wss" : "ws";
-        return $"{scheme}://{request.Request.Host.ToUriComponent()}{request.Request.PathBase.ToUriComponent()}/relay";
+        return $"{scheme}://{request.Request.Host.ToUriComponent()}{request.Request.PathBase.ToUriComponent()}{RelayProtocol.Path}";
     }
 }

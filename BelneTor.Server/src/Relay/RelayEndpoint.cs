@@ -1,3 +1,4 @@
+using BelneTor.Core.Protocol;
 using BelneTor.Server.Configuration;
 using BelneTor.Server.Services;
 using System;
@@ -58,7 +59,7 @@ public sealed partial class RelayEndpoint
         // Requests without the relay subprotocol get 400 before any token is read, so they never
         // count against the bad-token limiter.
         if (!context.WebSockets.IsWebSocketRequest
-            || !context.WebSockets.WebSocketRequestedProtocols.Contains("belnetor-relay.v1", StringComparer.Ordinal))
+            || !context.WebSockets.WebSocketRequestedProtocols.Contains(RelayProtocol.SubProtocol, StringComparer.Ordinal))
         {
             context.Response.StatusCode = StatusCodes.Status400BadRequest;
             return;
@@ -90,7 +91,7 @@ public sealed partial class RelayEndpoint
             }
 
             context.Response.StatusCode = StatusCodes.Status401Unauthorized;
-            context.Response.Headers.WWWAuthenticate = "Bearer";
+            context.Response.Headers.WWWAuthenticate = RelayProtocol.AuthorizationScheme;
             return;
         }
 
@@ -116,7 +117,7 @@ public sealed partial class RelayEndpoint
             // holding its place in the broker.
             socket = await context.WebSockets.AcceptWebSocketAsync(new WebSocketAcceptContext
             {
-                SubProtocol = "belnetor-relay.v1",
+                SubProtocol = RelayProtocol.SubProtocol,
                 KeepAliveInterval = KeepAliveInterval,
                 DangerousEnableCompression = false,
             }).ConfigureAwait(false);
@@ -141,7 +142,7 @@ public sealed partial class RelayEndpoint
     private RelayTicket? Redeem(StringValues authorization)
     {
         // Sized to the 32-byte tokens RelayTicketStore mints. TryRedeem rejects any other length.
-        Span<byte> raw = stackalloc byte[32];
+        Span<byte> raw = stackalloc byte[RelayProtocol.TokenSize];
         try
         {
             return TryReadToken(authorization, raw) ? _tickets.TryRedeem(raw) : null;

@@ -46,8 +46,8 @@ public sealed class RelayTicketStore(IOptions<RelayOptions> options, TimeProvide
         var expiresAt = now + Lifetime;
         // Minted outside the lock so the RNG does not serialize issuers. The tokens are wiped if
         // the pair is refused.
-        var hostToken = RandomNumberGenerator.GetBytes(32);
-        var viewerToken = RandomNumberGenerator.GetBytes(32);
+        var hostToken = RandomNumberGenerator.GetBytes(RelayProtocol.TokenSize);
+        var viewerToken = RandomNumberGenerator.GetBytes(RelayProtocol.TokenSize);
 
         lock (_issueLock)
         {
@@ -80,7 +80,7 @@ public sealed class RelayTicketStore(IOptions<RelayOptions> options, TimeProvide
     /// </summary>
     public RelayTicket? TryRedeem(ReadOnlySpan<byte> token)
     {
-        if (token.Length != 32)
+        if (token.Length != RelayProtocol.TokenSize)
         {
             return null;
         }
@@ -133,7 +133,7 @@ public sealed class RelayTicketStore(IOptions<RelayOptions> options, TimeProvide
 
     private static string KeyOf(ReadOnlySpan<byte> token)
     {
-        Span<byte> hash = stackalloc byte[32];
+        Span<byte> hash = stackalloc byte[SHA256.HashSizeInBytes];
         SHA256.HashData(token, hash);
         // 32 hash bytes become a 64-character uppercase hex key.
         return Convert.ToHexString(hash);

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using Microsoft.Extensions.Options;
 using BelneTor.Core;
+using BelneTor.Core.Protocol;
 using BelneTor.Server.Configuration;
 
 namespace BelneTor.Server.Services;
@@ -60,7 +61,7 @@ public sealed record DeviceBindingRecord(string DeviceId, byte[] SecretSha256, D
 /// </summary>
 public sealed class DeviceRegistry
 {
-    private readonly BelneTor.Server.Configuration.SignalingOptions _options;
+    private readonly SignalingOptions _options;
     private readonly TimeProvider _time;
     private readonly KeyedRateLimiter _newDeviceLimiter;
     private readonly object _gate = new();
@@ -320,11 +321,11 @@ public sealed class DeviceRegistry
             }
             // Every binding is online, so there is nothing to evict.
             if (victim is null)
-                return "registry_full";
+                return RegistrationErrors.RegistryFull;
         }
         // The budget is checked before the eviction, so a refused attempt evicts no one.
         if (countAgainstBudget && !_newDeviceLimiter.TryAcquire(NetAddress.PartitionKey(observed)))
-            return "rate_limited";
+            return RegistrationErrors.RateLimited;
         if (victim is not null)
         {
             _bindings.Remove(victim.DeviceId);

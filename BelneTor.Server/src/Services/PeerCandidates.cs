@@ -15,8 +15,8 @@ public static class PeerCandidates
     {
         if (advertisement?.LanAddresses is not { } claimed
             || claimed.Count > SignalingProtocol.MaxLanAddresses
-            || advertisement.ListenPort is < 1 or > 65535
-            || advertisement.MappedPublicPort is < 0 or > 65535)
+            || advertisement.ListenPort is < 1 or > IPEndPoint.MaxPort
+            || advertisement.MappedPublicPort is < 0 or > IPEndPoint.MaxPort)
             return null;
 
         var lan = new List<IPAddress>();
