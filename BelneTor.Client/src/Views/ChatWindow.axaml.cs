@@ -51,7 +51,7 @@ public partial class ChatWindow : Window
         _localDeviceId = localDeviceId;
         _peerDeviceId = peerDeviceId;
         PeerIdHeader.Text = FormatId(peerDeviceId);
-        MessageInput.MaxLength = 4000;
+        MessageInput.MaxLength = ChatMessageData.MaxTextLength;
         // Tunnel routing lets this handler see Enter before the TextBox, which accepts returns,
         // inserts a new line.
         MessageInput.AddHandler(KeyDownEvent, MessageInput_KeyDown, RoutingStrategies.Tunnel);
@@ -142,7 +142,7 @@ public partial class ChatWindow : Window
         var textColor = isMine
             ? Colors.White
             : Color.Parse("#FFE8E8F0");
-        var text_block = new SelectableTextBlock
+        var textBlock = new SelectableTextBlock
         {
             FontSize = 13,
             Foreground = new SolidColorBrush(textColor),
@@ -177,15 +177,15 @@ public partial class ChatWindow : Window
             position += segment.Text.Length;
         }
 
-        text_block.Inlines = inlines;
+        textBlock.Inlines = inlines;
         // Messages without links get no pointer handlers and no hand cursor.
         if (runLinks.Count > 0)
         {
-            AttachLinks(text_block, runLinks);
+            AttachLinks(textBlock, runLinks);
         }
 
-        AttachCopyMenu(text_block, text);
-        return text_block;
+        AttachCopyMenu(textBlock, text);
+        return textBlock;
     }
 
     /// <summary>
@@ -332,9 +332,9 @@ public partial class ChatWindow : Window
         }
 
         // Keeps a sent message within the same 4000-character limit as the input box.
-        if (text.Length > 4000)
+        if (text.Length > ChatMessageData.MaxTextLength)
         {
-            text = text[..4000];
+            text = text[..ChatMessageData.MaxTextLength];
         }
 
         MessageInput.Text = "";
@@ -381,7 +381,7 @@ public partial class ChatWindow : Window
         var len = MessageInput.Text?.Length ?? 0;
         // The counter appears only from 3500 characters up, e.g. "3500 / 4000".
         LengthText.IsVisible = len >= LengthWarningFrom;
-        LengthText.Text = $"{len} / {4000}";
+        LengthText.Text = $"{len} / {ChatMessageData.MaxTextLength}";
     }
 
     /// <summary>
