@@ -233,8 +233,7 @@ public partial class StudioPage : UserControl
     private async System.Threading.Tasks.Task RefreshMonitorsAsync()
     {
         // Monitor enumeration runs on a worker thread. The list is then replaced as a whole.
-        var monitors = await System.Threading.Tasks.Task.Run(ScreenCaptureFactory.GetMonitors);
-        _monitors = monitors;
+        _monitors = await System.Threading.Tasks.Task.Run(ScreenCaptureFactory.GetMonitors);
         if (SelectedSource is { Kind: StudioSourceKind.Monitor } s)
         {
             // The combo is refilled under _loading so its selection change is not written back.
@@ -359,8 +358,7 @@ public partial class StudioPage : UserControl
                 {
                     // Picker patterns come from the same extension list, e.g. ".png" becomes
                     // "*.png". The extension is checked again below in lowercase.
-                    Patterns = System.Linq.Enumerable.ToArray(
-                        System.Linq.Enumerable.Select(StudioImageDecoder.Extensions, x => "*" + x))
+                    Patterns = StudioImageDecoder.Extensions.Select(x => "*" + x).ToArray()
                 },
             }
         });
@@ -380,10 +378,9 @@ public partial class StudioPage : UserControl
         }
         try
         {
-            var fi = new System.IO.FileInfo(path);
             // The limit is 20 × 1024 × 1024 = 20,971,520 bytes, checked before the whole file is
             // read into memory.
-            if (fi.Length > 20L * 1024 * 1024)
+            if (new System.IO.FileInfo(path).Length > 20L * 1024 * 1024)
             {
                 ShowStatus("Görsel 20 MB'tan büyük olamaz");
                 return null;

@@ -180,8 +180,8 @@ namespace BelneTor.Client.Views;
         {
             // A scene holds at most 30 sources. Every add handler checks this before opening a
             // picker or creating anything.
-            if (scene.Sources.Count < 30) return true;
-            ShowStatus($"Bir sahnede en fazla {30} kaynak olabilir");
+            if (scene.Sources.Count < StudioDocument.MaxSourcesPerScene) return true;
+            ShowStatus($"Bir sahnede en fazla {StudioDocument.MaxSourcesPerScene} kaynak olabilir");
             return false;
         }
 

@@ -534,7 +534,7 @@ public partial class StudioPage : UserControl
         var value = (await new InputDialog(title, prompt, initial).ShowDialog<string?>(owner))?.Trim();
         // Returns null on cancel or when there is no owner window. Text is trimmed and then cut to
         // 64 characters.
-        return value is { Length: > 64 } ? value[..64] : value;
+        return value is { Length: > StudioDocument.MaxNameLength } ? value[..StudioDocument.MaxNameLength] : value;
     }
 
     private static IBrush Brush(string key)

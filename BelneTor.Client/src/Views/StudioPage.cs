@@ -156,7 +156,7 @@ public partial class StudioPage : UserControl
             row.PointerPressed += (_, e) =>
             {
                 // Only left-button presses select a scene.
-                if (!e.GetCurrentPoint((Visual)row).Properties.IsLeftButtonPressed) return;
+                if (!e.GetCurrentPoint(row).Properties.IsLeftButtonPressed) return;
                 // Pressing the already active scene keeps the current source selection but still
                 // refreshes the page.
                 if (scene.Id != _studio.Document.ActiveSceneId)
@@ -176,9 +176,9 @@ public partial class StudioPage : UserControl
         if (_studio == null) return;
         var doc = _studio.Document;
         // Scene count is capped at 50.
-        if (doc.Scenes.Count >= 50)
+        if (doc.Scenes.Count >= StudioDocument.MaxScenes)
         {
-            ShowStatus($"En fazla {50} sahne oluşturulabilir");
+            ShowStatus($"En fazla {StudioDocument.MaxScenes} sahne oluşturulabilir");
             return;
         }
         var name = await AskTextAsync("Sahne ekle", "Sahne adı", $"Sahne {doc.Scenes.Count + 1}");
