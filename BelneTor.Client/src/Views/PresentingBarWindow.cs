@@ -86,9 +86,8 @@ public sealed class PresentingBarWindow : Window
         Opened += (_, _) =>
         {
             // Birincil ekranın çalışma alanının üst-ortasına, 8 mantıksal px aşağıya.
-            var primary = Screens.Primary;
             // With no primary screen the bar keeps its default position.
-            if (primary is not { } screen) return;
+            if (Screens.Primary is not { } screen) return;
             var work = screen.WorkingArea;
             var widthPx = (int)Math.Ceiling(ClientSize.Width * screen.Scaling);
             Position = new PixelPoint(

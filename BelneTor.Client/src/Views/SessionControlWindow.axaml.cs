@@ -315,8 +315,8 @@ public partial class SessionControlWindow : Window
         // 444 px from the right and 894 px from the bottom. This always uses the primary screen;
         // with none reported, Position is left as is.
         Position = new PixelPoint(
-            wa.Right - (int)Math.Ceiling((PanelWidth + 16) * s),
-            wa.Bottom - (int)Math.Ceiling((PanelHeight + 16) * s));
+            wa.Right - (int)Math.Ceiling((PanelWidth + EdgeMargin) * s),
+            wa.Bottom - (int)Math.Ceiling((PanelHeight + EdgeMargin) * s));
     }
 
     private Screen? ScreenAt(PixelPoint point) =>
