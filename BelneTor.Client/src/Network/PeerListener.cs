@@ -108,7 +108,7 @@ public sealed class PeerListener : IDisposable
                 RemoteCertificateValidationCallback = (_, certificate, _, _) =>
                 {
                     // Only the pin counts: the certificate is self-signed by design.
-                    var ok = certificate is not null && pinSha256.Length == 32 &&
+                    var ok = certificate is not null && pinSha256.Length == SHA256.HashSizeInBytes &&
                              CryptographicOperations.FixedTimeEquals(SHA256.HashData(certificate.GetRawCertData()), pinSha256);
                     mismatch = !ok;
                     return ok;

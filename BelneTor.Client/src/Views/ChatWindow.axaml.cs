@@ -6,6 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using BelneTor.Client.Services;
+using BelneTor.Core;
 using BelneTor.Core.Protocol;
 using System;
 using System.Collections.Generic;
@@ -406,7 +407,7 @@ public partial class ChatWindow : Window
         var digits = id.Replace("-", "").Replace(" ", "");
         // "123-456-789" or "123 456 789" becomes "123 456 789"; IDs with any other digit count are
         // shown unchanged.
-        return digits.Length == 9
+        return digits.Length == DeviceId.Length
             ? $"{digits[..3]} {digits[3..6]} {digits[6..]}"
             : id;
     }

@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using BelneTor.Core;
 
 namespace BelneTor.Client.Views;
 
@@ -85,7 +86,7 @@ public sealed class ConnectionRequestWindow : Window
     private static string FormatId(string id)
     {
         var digits = id.Replace("-", "").Replace(" ", "");
-        return digits.Length == 9
+        return digits.Length == DeviceId.Length
             ? $"{digits[..3]} {digits[3..6]} {digits[6..]}"
             : id;
     }

@@ -9,6 +9,7 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using BelneTor.Client.Services;
+using BelneTor.Core;
 using BelneTor.Core.Protocol;
 
 namespace BelneTor.Client.Views;
@@ -300,7 +301,7 @@ public partial class SessionControlWindow : Window
         // "123-456-789" or "123 456 789" becomes "123 456 789". Any other cleaned length returns
         // the id unchanged, dashes included.
         var clean = id.Replace("-", "").Replace(" ", "");
-        if (clean.Length == 9)
+        if (clean.Length == DeviceId.Length)
             return $"{clean[..3]} {clean[3..6]} {clean[6..]}";
         return id;
     }
