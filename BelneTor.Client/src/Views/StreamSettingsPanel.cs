@@ -228,7 +228,7 @@ public partial class StreamSettingsPanel : UserControl
             : i.Tag is string tag && tag != CustomServerTag);
         var useCustom = preset is null;
         ServerCombo.SelectedItem = preset
-                                   ?? (object?)ServerCombo.Items.OfType<ComboBoxItem>().Last();
+                                   ?? ServerCombo.Items.OfType<ComboBoxItem>().Last();
 
         ServerUrlBox.IsVisible = useCustom;
         // The text box is emptied when a preset is selected.

@@ -151,7 +151,7 @@ public partial class StudioPage : UserControl
             var scene = doc.Scenes[i];
             var active = scene.Id == doc.ActiveSceneId;
             // Only the first nine scenes get a number label; the tenth and later show none.
-            var key = i < 9 ? (i + 1).ToString() : "";
+            var key = i < StudioController.SceneHotkeyCount ? (i + 1).ToString() : "";
             var row = MakeRow(key, scene.Name, active, null);
             row.PointerPressed += (_, e) =>
             {
