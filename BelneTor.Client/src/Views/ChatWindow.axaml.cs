@@ -6,6 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using BelneTor.Client.Services;
+using BelneTor.Core;
 using BelneTor.Core.Protocol;
 using System;
 using System.Collections.Generic;
@@ -51,7 +52,7 @@ public partial class ChatWindow : Window
         _localDeviceId = localDeviceId;
         _peerDeviceId = peerDeviceId;
         PeerIdHeader.Text = FormatId(peerDeviceId);
-        MessageInput.MaxLength = 4000;
+        MessageInput.MaxLength = ChatMessageData.MaxTextLength;
         // Tunnel routing lets this handler see Enter before the TextBox, which accepts returns,
         // inserts a new line.
         MessageInput.AddHandler(KeyDownEvent, MessageInput_KeyDown, RoutingStrategies.Tunnel);
@@ -142,7 +143,7 @@ public partial class ChatWindow : Window
         var textColor = isMine
             ? Colors.White
             : Color.Parse("#FFE8E8F0");
-        var text_block = new SelectableTextBlock
+        var textBlock = new SelectableTextBlock
         {
             FontSize = 13,
             Foreground = new SolidColorBrush(textColor),
@@ -177,15 +178,15 @@ public partial class ChatWindow : Window
             position += segment.Text.Length;
         }
 
-        text_block.Inlines = inlines;
+        textBlock.Inlines = inlines;
         // Messages without links get no pointer handlers and no hand cursor.
         if (runLinks.Count > 0)
         {
-            AttachLinks(text_block, runLinks);
+            AttachLinks(textBlock, runLinks);
         }
 
-        AttachCopyMenu(text_block, text);
-        return text_block;
+        AttachCopyMenu(textBlock, text);
+        return textBlock;
     }
 
     /// <summary>
@@ -332,9 +333,9 @@ public partial class ChatWindow : Window
         }
 
         // Keeps a sent message within the same 4000-character limit as the input box.
-        if (text.Length > 4000)
+        if (text.Length > ChatMessageData.MaxTextLength)
         {
-            text = text[..4000];
+            text = text[..ChatMessageData.MaxTextLength];
         }
 
         MessageInput.Text = "";
@@ -381,7 +382,7 @@ public partial class ChatWindow : Window
         var len = MessageInput.Text?.Length ?? 0;
         // The counter appears only from 3500 characters up, e.g. "3500 / 4000".
         LengthText.IsVisible = len >= LengthWarningFrom;
-        LengthText.Text = $"{len} / {4000}";
+        LengthText.Text = $"{len} / {ChatMessageData.MaxTextLength}";
     }
 
     /// <summary>
@@ -406,7 +407,7 @@ public partial class ChatWindow : Window
         var digits = id.Replace("-", "").Replace(" ", "");
         // "123-456-789" or "123 456 789" becomes "123 456 789"; IDs with any other digit count are
         // shown unchanged.
-        return digits.Length == 9
+        return digits.Length == DeviceId.Length
             ? $"{digits[..3]} {digits[3..6]} {digits[6..]}"
             : id;
     }

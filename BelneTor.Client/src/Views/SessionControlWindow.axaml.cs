@@ -9,6 +9,7 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using BelneTor.Client.Services;
+using BelneTor.Core;
 using BelneTor.Core.Protocol;
 
 namespace BelneTor.Client.Views;
@@ -300,7 +301,7 @@ public partial class SessionControlWindow : Window
         // "123-456-789" or "123 456 789" becomes "123 456 789". Any other cleaned length returns
         // the id unchanged, dashes included.
         var clean = id.Replace("-", "").Replace(" ", "");
-        if (clean.Length == 9)
+        if (clean.Length == DeviceId.Length)
             return $"{clean[..3]} {clean[3..6]} {clean[6..]}";
         return id;
     }
@@ -315,8 +316,8 @@ public partial class SessionControlWindow : Window
         // 444 px from the right and 894 px from the bottom. This always uses the primary screen;
         // with none reported, Position is left as is.
         Position = new PixelPoint(
-            wa.Right - (int)Math.Ceiling((PanelWidth + 16) * s),
-            wa.Bottom - (int)Math.Ceiling((PanelHeight + 16) * s));
+            wa.Right - (int)Math.Ceiling((PanelWidth + EdgeMargin) * s),
+            wa.Bottom - (int)Math.Ceiling((PanelHeight + EdgeMargin) * s));
     }
 
     private Screen? ScreenAt(PixelPoint point) =>

@@ -151,12 +151,12 @@ public partial class StudioPage : UserControl
             var scene = doc.Scenes[i];
             var active = scene.Id == doc.ActiveSceneId;
             // Only the first nine scenes get a number label; the tenth and later show none.
-            var key = i < 9 ? (i + 1).ToString() : "";
+            var key = i < StudioController.SceneHotkeyCount ? (i + 1).ToString() : "";
             var row = MakeRow(key, scene.Name, active, null);
             row.PointerPressed += (_, e) =>
             {
                 // Only left-button presses select a scene.
-                if (!e.GetCurrentPoint((Visual)row).Properties.IsLeftButtonPressed) return;
+                if (!e.GetCurrentPoint(row).Properties.IsLeftButtonPressed) return;
                 // Pressing the already active scene keeps the current source selection but still
                 // refreshes the page.
                 if (scene.Id != _studio.Document.ActiveSceneId)
@@ -176,9 +176,9 @@ public partial class StudioPage : UserControl
         if (_studio == null) return;
         var doc = _studio.Document;
         // Scene count is capped at 50.
-        if (doc.Scenes.Count >= 50)
+        if (doc.Scenes.Count >= StudioDocument.MaxScenes)
         {
-            ShowStatus($"En fazla {50} sahne oluşturulabilir");
+            ShowStatus($"En fazla {StudioDocument.MaxScenes} sahne oluşturulabilir");
             return;
         }
         var name = await AskTextAsync("Sahne ekle", "Sahne adı", $"Sahne {doc.Scenes.Count + 1}");
