@@ -146,7 +146,7 @@ public partial class MainWindow : Window
         var audio = _recAudio;
         _recAudio = null;
         var intermediatePath = _recIntermediatePath!;
-        var mkvPath = _recFinalPath!;
+        var finalPath = _recFinalPath!;
         var usesFfmpeg = _recUsesFfmpeg;
         string? savedPath = null;
         try
@@ -155,9 +155,9 @@ public partial class MainWindow : Window
             if (stats.Error != null)
                 AddLog($"Kodlayıcı uyarısı: {ShortenForLog(stats.Error)}");
 
-            // With FFmpeg, the encoder writes an intermediate file that is muxed into the MKV.
-            // Without it, the MKV is written directly and only its existence is checked.
-            if (usesFfmpeg && intermediatePath != null && mkvPath != null && File.Exists(intermediatePath))
+            // With FFmpeg, the encoder writes an intermediate file that is muxed into the final
+            // file. Without it, the final file is written directly and only its existence is checked.
+            if (usesFfmpeg && intermediatePath != null && finalPath != null && File.Exists(intermediatePath))
             {
                 var audioFiles = new List<string>();
                 // System audio is added before the microphone, which fixes the mux input order.
@@ -165,10 +165,10 @@ public partial class MainWindow : Window
                 if (audio?.MicrophonePath is { } mic) audioFiles.Add(mic);
                 AddLog(audioFiles.Count > 0 ? "Ses ve video birleştiriliyor…" : "Video hazırlanıyor…");
                 var (ok, detail) = await FfmpegRecorder.MuxAsync(
-                    intermediatePath, audioFiles, mkvPath, _settings.AudioBitrate, default);
+                    intermediatePath, audioFiles, finalPath, _settings.AudioBitrate, default);
                 if (ok)
                 {
-                    savedPath = mkvPath;
+                    savedPath = finalPath;
                     // The intermediate file is deleted only after a successful mux. On failure it
                     // is kept and renamed.
                     TryDeleteFile(intermediatePath);
@@ -178,10 +178,10 @@ public partial class MainWindow : Window
                 else
                 {
                     // Fallback name in the same folder: "clip.mkv" becomes "clip_kurtarilan.mkv".
-                    // The recording folder is used when mkvPath has no directory.
+                    // The recording folder is used when finalPath has no directory.
                     var recoveredPath = Path.Combine(
-                        Path.GetDirectoryName(mkvPath) ?? _settings.RecordingPath,
-                        $"{Path.GetFileNameWithoutExtension(mkvPath)}_kurtarilan.mkv");
+                        Path.GetDirectoryName(finalPath) ?? _settings.RecordingPath,
+                        $"{Path.GetFileNameWithoutExtension(finalPath)}_kurtarilan.mkv");
                     try
                     {
                         // An existing recovered file is never overwritten. The IOException is
@@ -196,9 +196,9 @@ public partial class MainWindow : Window
                     AddLog($"Birleştirme başarısız: {ShortenForLog(detail)} — video sessiz olarak kaydedildi");
                 }
             }
-            else if (!usesFfmpeg && mkvPath != null && File.Exists(mkvPath))
+            else if (!usesFfmpeg && finalPath != null && File.Exists(finalPath))
             {
-                savedPath = mkvPath;
+                savedPath = finalPath;
             }
 
             AddLog($"Ekran kaydı tamamlandı: {stats.FramesWritten} kare, " +
@@ -250,15 +250,15 @@ public partial class MainWindow : Window
         _presentationView = null;
         view?.CloseByCode();
 
-        if (_broadcaster is { } wasAirborne)
+        if (_broadcaster is { } broadcaster)
         {
             try
             {
-                await wasAirborne.EndRelayAsync();
+                await broadcaster.EndRelayAsync();
                 // Checked again after the await: the presenter rejoins as an ordinary broadcast
                 // client only if its session still exists.
                 if (presenter != null && _hostSessions.ContainsKey(presenterId))
-                    wasAirborne.AddClient(presenterId, presenter.Connection);
+                    broadcaster.AddClient(presenterId, presenter.Connection);
             }
             catch (InvalidOperationException ex)
             {

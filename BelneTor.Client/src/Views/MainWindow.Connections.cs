@@ -64,13 +64,13 @@ public partial class MainWindow : Window
             {
                 // The approval is issued before the rate limiter is reset, so a failed key issue
                 // leaves the failure count unchanged.
-                var a = IssueSessionApproval(request, sourceId);
-                if (a == null) return SessionKeyUnavailable();
+                var approval = IssueSessionApproval(request, sourceId);
+                if (approval == null) return SessionKeyUnavailable();
                 _rateLimiter.ResetDevice(sourceId);
                 _auditLogger.LogConnectionAttempt(sourceId, true, "unattended");
                 _sessionHistory.AddEntry(sourceId, SessionDirection.Incoming, null);
                 Dispatcher.UIThread.Post(() => { AddLog($"{sourceId} katılımsız erişim ile bağlandı"); RefreshRecentPage(); });
-                return a;
+                return approval;
             }
 
             // Only a wrong unattended password counts as a failed attempt; a user rejection from
@@ -92,14 +92,14 @@ public partial class MainWindow : Window
             // accept is a rejection.
             if (result == true && dialog.Accepted)
             {
-                var k = IssueSessionApproval(request, sourceId);
-                if (k == null) return SessionKeyUnavailable();
+                var approval = IssueSessionApproval(request, sourceId);
+                if (approval == null) return SessionKeyUnavailable();
                 _rateLimiter.ResetDevice(sourceId);
                 _auditLogger.LogConnectionAttempt(sourceId, true, "user_accepted");
                 _sessionHistory.AddEntry(sourceId, SessionDirection.Incoming, null);
                 AddLog($"{sourceId} bağlantısı kabul edildi");
                 RefreshRecentPage();
-                return k;
+                return approval;
             }
             else
             {
@@ -413,7 +413,7 @@ public partial class MainWindow : Window
         var localDeviceId = _signaling.DeviceId ?? _localDeviceId;
         var win = new SessionControlWindow(localDeviceId);
         win.ApplyPermissions(_hostPermissions);
-        win.PresenterOfferRequested += ctx => OfferPresentation(ctx);
+        win.PresenterOfferRequested += peerId => OfferPresentation(peerId);
         win.MeetingViewRequested += OpenMeetingWindow;
         win.PresenterRevokeRequested += () => EndRelayAsync("Sunum geri alındı", true);
         win.PermissionsChanged += perms =>

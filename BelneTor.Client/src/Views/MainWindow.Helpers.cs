@@ -75,7 +75,7 @@ namespace BelneTor.Client.Views
                     ApplyThemeVisuals(ResolveTheme("system"));
             });
 
-        private void LogTextChanged(object? sender, TextChangedEventArgs e) => RefreshDevicesPage();
+        private void DeviceSearchInput_OnTextChanged(object? sender, TextChangedEventArgs e) => RefreshDevicesPage();
 
         private void RequestBringToFront() =>
             Dispatcher.UIThread.Post(BringToFrontFromSecondStart);
@@ -105,7 +105,7 @@ namespace BelneTor.Client.Views
         /// Text that does not parse, including null, gives 0, and negative values are clamped: "-5"
         /// gives 0 and "30" gives 30.
         /// </summary>
-        internal static int ParseRecordingFps(string? text)
+        internal static int ParseNonNegativeInt(string? text)
         {
             return int.TryParse(text, out var v) ? Math.Max(0, v) : 0;
         }

@@ -410,7 +410,7 @@ public partial class MainWindow : Window
         StopMic(null);
         // Copied to a list first, since closing a camera window can change the collection being
         // looped over.
-        foreach (var cameraViewer in _cameraPeerWindows.Keys.ToList()) CloseCameraPeerWindow(cameraViewer);
+        foreach (var peerId in _cameraPeerWindows.Keys.ToList()) CloseCameraPeerWindow(peerId);
         foreach (var session in _hostSessions.Values)
         {
             await session.EndAsync();
@@ -430,7 +430,7 @@ public partial class MainWindow : Window
         // NetworkChange is a static event and would keep calling into this window after it closes.
         NetworkChange.NetworkAddressChanged -= OnNetworkAddressChanged;
         // Keys are copied first, so the dictionary can change while each wait is cancelled.
-        foreach (var otp in _hostRelayWaits.Keys.ToArray()) CancelHostRelayWait(otp);
+        foreach (var sessionId in _hostRelayWaits.Keys.ToArray()) CancelHostRelayWait(sessionId);
         if (_upnp is not null) await _upnp.DisposeAsync();
         _listener.Dispose();
         await _signaling.DisposeAsync();

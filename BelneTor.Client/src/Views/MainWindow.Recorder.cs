@@ -475,9 +475,9 @@ public partial class MainWindow : Window
         }
 
         /// <summary>A crop box's value: empty or invalid text gives 0, negative values are clamped.</summary>
-        private static int ParseCrop(string? text) => ParseRecordingFps(text);
+        private static int ParseCrop(string? text) => ParseNonNegativeInt(text);
 
-        private static int ParseCropInt(string? text) => ParseRecordingFps(text);
+        private static int ParseCropInt(string? text) => ParseNonNegativeInt(text);
 
         // ── FFmpeg status dialog ────────────────────────────────────────────────
 
