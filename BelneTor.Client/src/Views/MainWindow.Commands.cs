@@ -9,6 +9,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using BelneTor.Client.Services;
 using BelneTor.Client.Services.Nat;
+using BelneTor.Core;
 using BelneTor.Core.Abstractions;
 using BelneTor.Core.Models;
 using BelneTor.Core.Protocol;
@@ -91,7 +92,7 @@ public partial class MainWindow : Window
         {
             // The button is re-enabled only if the input still holds at least 9 characters after
             // trimming. The raw text is measured, so inner dashes and spaces count toward the 9.
-            ConnectButton.IsEnabled = (RemoteIdInput.Text ?? "").Trim().Length >= 9;
+            ConnectButton.IsEnabled = (RemoteIdInput.Text ?? "").Trim().Length >= DeviceId.Length;
         }
     }
 

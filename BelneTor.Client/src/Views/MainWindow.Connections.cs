@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         var certificatePin = _listener.CertificateSha256;
         // The pin must be exactly 32 bytes, the SHA-256 length. It is checked before a key is
         // issued, so no session key is created for a response that will not be sent.
-        if (certificatePin == null || certificatePin.Length != 32)
+        if (certificatePin == null || certificatePin.Length != SHA256.HashSizeInBytes)
         {
             _auditLogger.LogConnectionAttempt(sourceId, false, "certificate_pin_unavailable");
             Dispatcher.UIThread.Post(() => AddLog($"[GÜVENLİK] P2P sertifikası hazır değil — {sourceId} bağlantısı reddedildi"));
@@ -160,13 +160,13 @@ public partial class MainWindow : Window
 
         // The route must carry a 32-byte session key and a 32-byte certificate pin. Every exit
         // after this check zeroes the key.
-        if (route.SessionKey is not { Length: 32 })
+        if (route.SessionKey is not { Length: PendingSessionApprovals.KeySize })
         {
             Dispatcher.UIThread.Post(() => AddLog("[GÜVENLİK] Oturum rotası oturum anahtarı içermiyor — kimlik doğrulanamadı, bağlantı reddedildi"));
             return;
         }
 
-        if (route.CertificateSha256 is not { Length: 32 })
+        if (route.CertificateSha256 is not { Length: SHA256.HashSizeInBytes })
         {
             CryptographicOperations.ZeroMemory(route.SessionKey);
             Dispatcher.UIThread.Post(() => AddLog("[GÜVENLİK] Oturum rotası sertifika parmak izi içermiyor — kaynak doğrulanamadı, bağlantı reddedildi"));
@@ -303,7 +303,7 @@ public partial class MainWindow : Window
         // Only host-role tickets are handled, and session ids longer than 64 characters are
         // dropped before they become dictionary keys.
         if (ticket.Role != RelayRole.Host || string.IsNullOrEmpty(ticket.SessionId) ||
-            ticket.SessionId.Length > 64)
+            ticket.SessionId.Length > PendingSessionApprovals.MaxSessionIdLength)
         {
             return;
         }

@@ -49,7 +49,7 @@ namespace BelneTor.Client.Views
         /// remain after trimming.
         /// </summary>
         private void RemoteIdInput_OnTextChanged(object? sender, TextChangedEventArgs e) =>
-            ConnectButton.IsEnabled = (RemoteIdInput.Text ?? "").Trim().Length >= 9;
+            ConnectButton.IsEnabled = (RemoteIdInput.Text ?? "").Trim().Length >= DeviceId.Length;
 
         private void RemoteIdInput_OnKeyDown(object? sender, KeyEventArgs e)
         {

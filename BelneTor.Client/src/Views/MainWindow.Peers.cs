@@ -690,7 +690,7 @@ public partial class MainWindow
         // "123-456-789" becomes "123 456 789". Any other length returns the input unchanged,
         // separators included.
         var normalized = id.Replace("-", "").Replace(" ", "");
-        if (normalized.Length == 9)
+        if (normalized.Length == DeviceId.Length)
         {
             return $"{normalized[..3]} {normalized[3..6]} {normalized[6..]}";
         }

@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     private void BroadcastRoster()
     {
         // Only the first 16 host sessions are listed, but every session still receives the list.
-        var entries = _hostSessions.Keys.Take(16)
+        var entries = _hostSessions.Keys.Take(MeetingRosterMessage.MaxEntries)
             .Select(id => new RosterEntry
             {
                 DeviceId = id,

@@ -109,7 +109,7 @@ public partial class MainWindow : Window
         UpdateUnattendedStatus();
 
         // Connect button is enabled once at least 9 characters are entered.
-        RemoteIdInput.TextChanged += (_, _) => ConnectButton.IsEnabled = (RemoteIdInput.Text ?? "").Trim().Length >= 9;
+        RemoteIdInput.TextChanged += (_, _) => ConnectButton.IsEnabled = (RemoteIdInput.Text ?? "").Trim().Length >= DeviceId.Length;
 
         // Connect button activates on Enter key
         RemoteIdInput.KeyDown += (_, e) => { if (e.Key == Key.Enter && ConnectButton.IsEnabled) ConnectButton_Click(this, new Avalonia.Interactivity.RoutedEventArgs()); };
