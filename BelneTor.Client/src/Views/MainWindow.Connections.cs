@@ -560,7 +560,6 @@ public partial class MainWindow : Window
             }
             catch (OperationCanceledException)
             {
-                // A newer click cancelled this delay and now owns the display.
                 return; // a newer click superseded this reset — it owns the display now
             }
             CopyIdIcon.Text = "\uE8C8";

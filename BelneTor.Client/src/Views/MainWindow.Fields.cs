@@ -198,9 +198,4 @@ public partial class MainWindow : Window
     /// </summary>
     private volatile bool _updateMandatory;
     private bool _updateBusy;
-    /// <summary>
-    /// This field is static, so every MainWindow instance shares one cached delegate, unlike the
-    /// per-window fields around it.
-    /// </summary>
-    private static Action<object> _cachedAction;
 }

@@ -381,7 +381,7 @@ public partial class MainWindow : Window
         StopUpdateChecks();
         // Kayıt sürerken kapatılırsa kapanış iptal edilir, kayıt tamamlanır ve pencere yeniden kapatılır.
         if (!_closingAfterRecording
-            && (_recSession is not null || (_recStopTask is { IsCompleted: false }) is true))
+            && (_recSession is not null || _recStopTask is { IsCompleted: false }))
         {
             e.Cancel = true;
             _closingAfterRecording = true;
