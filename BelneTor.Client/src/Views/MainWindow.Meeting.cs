@@ -27,14 +27,14 @@ namespace BelneTor.Client.Views;
 public partial class MainWindow
 {
     /// <summary>
-    /// Kullanıcının <b>bu bilgisayarda</b> bir katılımcıyı sessize alması/açması.
-    /// Ses akışına dokunmaz; hiçbir şey karşı tarafa gönderilmez.
+    /// Lets the user mute or unmute a participant <b>on this computer</b>.
+    /// The audio stream is not touched; nothing is sent to the other side.
     /// </summary>
     private Speaker AddSpeaker(RemoteSession session, string? deviceIdText, string name)
     {
         var speaker = _speakers.Add(session, deviceIdText, name);
 
-        // Katılımcı ayrıldığında panelde satırı kalmasın.
+        // When the participant leaves, its row does not stay in the panel.
         session.Closed += () => _speakers.Remove(session);
 
         // Last logged mute state. Volume or silence changes raise AudioChanged too, and they must
@@ -58,24 +58,24 @@ public partial class MainWindow
         return speaker;
     }
 
-    /// <summary>Bir katılımcının uygulama içi adı; yoksa cihaz numarası.</summary>
+    /// <summary>A participant's in-app name, or else its device number.</summary>
     private string ParticipantName(string peerId) =>
         _hostSessions.TryGetValue(peerId, out var s) && _speakers.Find(s) is { } sp
             ? sp.Name
             : FormatDeviceId(peerId);
 
-    // ---- Ekran üzeri paneli ---------------------------------------------------
+    // ---- On-screen panel ------------------------------------------------------
 
-    /// <summary>Konuşan panelini ana pencereden ayrı bir pencere olarak açar.</summary>
+    /// <summary>Opens the speaker panel as a window separate from the main window.</summary>
     private void EnsureSpeakerOverlay()
     {
-        // Gösterge kapalıysa ya da panel zaten açıksa bir şey yapma.
+        // Do nothing when the indicator is off or the panel is already open.
         if (SpeakersOff || _speakerOverlay is not null) { return; }
         _speakerOverlay = new SpeakerOverlayWindow(_speakers, SpeakersRight);
         _speakerOverlay.Show();
     }
 
-    /// <summary>Konuşan panelini kapatır.</summary>
+    /// <summary>Closes the speaker panel.</summary>
     private void CloseSpeakerOverlay()
     {
         // Safe to call when no overlay is open. The field is cleared either way.
@@ -120,7 +120,7 @@ public partial class MainWindow
         else if (_speakerOverlay is not null) { _speakerOverlay.SetCorner(SpeakersRight); }
         else if (!_hostSessions.IsEmpty) { EnsureSpeakerOverlay(); }
 
-        // Etkin görüşme penceresi de aynı göstergeyi paylaşıyor.
+        // The active call window shares the same indicator.
         var viewerWin = _viewerWindow;
         if (viewerWin is not null)
         {
@@ -148,7 +148,7 @@ public partial class MainWindow
         catch (Exception ex) when (ex is IOException or ObjectDisposedException
             or InvalidOperationException or TimeoutException or OperationCanceledException)
         {
-            // Gönderilemese de panelde cihaz numarası kalır; bu ölümcül bir hata değil.
+            // If it cannot be sent, the panel keeps the device number; this is not a fatal error.
         }
     }
 
@@ -165,18 +165,18 @@ public partial class MainWindow
         catch (Exception ex) when (ex is IOException or ObjectDisposedException
             or InvalidOperationException or TimeoutException or OperationCanceledException)
         {
-            // Bağlantı kopmuşsa karşı taraf zaten sunum moduna geçemedi.
+            // If the connection dropped, the other side could not have started presenting anyway.
             return false;
         }
     }
 
-    // ---- Sunum devri: ev sahibi ------------------------------------------------
+    // ---- Presenter handover: host ----------------------------------------------
 
     private void WireHostPresenter(RemoteSession session, string peerId)
     {
         session.PresenterReceived += msg => Dispatcher.UIThread.Post(() => OnHostPresenterMessage(session, peerId, msg));
 
-        // Sunanın ekranı yayına aktarılır; yerel gösterim için en fazla bir çizim sırada bekler.
+        // The presenter's screen goes out on the broadcast; at most one local draw waits in the queue.
         var presentQueued = 0;
         session.ScreenUpdated += screen =>
         {
@@ -200,7 +200,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Katılımcı toplantıya girdiğinde başkası şu an sunuyorsa kimin sunduğunu öğrenir.
+    /// A participant joining while someone else is presenting learns who presents.
     /// </summary>
     private void JoinMeetingInProgress(RemoteSession session)
     {
@@ -258,7 +258,7 @@ public partial class MainWindow
             }
             UpdatePresenterUi();
 
-            // Bekleyen teklif kalmadıysa sayacı çalışır tutmaya gerek yok.
+            // With no offers pending there is no need to keep the timer running.
             if (_handover.Offered(NowMs).Count == 0)
             {
                 _offerTimer?.Stop();
@@ -310,7 +310,7 @@ public partial class MainWindow
         UpdatePresenterUi();
     }
 
-    /// <summary>Sunan kişinin ekranını herkese ileten modu başlatır.</summary>
+    /// <summary>Starts the mode that relays the presenter's screen to everyone.</summary>
     private async Task StartRelayAsync(RemoteSession presenter, string peerId, string name)
     {
         var broadcaster = _broadcaster;
@@ -322,13 +322,14 @@ public partial class MainWindow
             return;
         }
 
-        // Sunanın ekranı bu oturumdan ters yönde alınır.
+        // The presenter's screen is received from this session in the reverse direction.
         presenter.ReverseScreen = true;
-        // Sunan dahil kimsenin gerçek uçbirimi artık kontrol edilmiyor.
+        // No one's own machine, the presenter's included, is controlled any more.
         foreach (var session in _hostSessions.Values) { session.InputSuspended = true; }
         _remoteCursors.HideAll();
 
-        // Sunan kendi ekranını geri almasın diye yayından çıkarılır; yayın sunanın ekranını aktarır.
+        // The presenter is taken off the broadcast so it does not get its own screen back; the
+        // broadcast relays the presenter's screen.
         broadcaster.RemoveClient(peerId);
         // The relay must be running before the view opens and everyone is told who presents.
         await broadcaster.BeginRelayAsync();
@@ -346,7 +347,7 @@ public partial class MainWindow
         UpdatePresenterUi();
     }
 
-    /// <summary>Sunan kişinin bağlantısı koptuysa ekran kimseye ulaşmaz; devir kendiliğinden biter.</summary>
+    /// <summary>If the presenter's link drops, the screen reaches no one, so the handover ends by itself.</summary>
     private void OnMeetingPeerLeft(string peerId)
     {
         // If the presenter leaves, the relay ends. For anyone else, only their pending offer is
@@ -359,13 +360,13 @@ public partial class MainWindow
         {
             _handover.PeerLeft(peerId);
         }
-        // Bu bilgisayarda verilen "herkes için sessize alma" artık o katılımcıyı ilgilendirmiyor.
+        // A "mute for everyone" set on this computer no longer concerns that participant.
         _mutedForAll.TryRemove(peerId, out _);
         UpdatePresenterUi();
         BroadcastRoster();
     }
 
-    /// <summary>İzleyicinin karşı tarafa gösterdiği ad: etiket adı, yoksa cihaz numarası.</summary>
+    /// <summary>The name the viewer shows for the other side: its alias, or else its device number.</summary>
     private string ViewerHostName()
     {
         // With no target device there is no alias or id to show.
@@ -373,7 +374,7 @@ public partial class MainWindow
         return _deviceManager.FindDevice(id) is { Alias: { Length: > 0 } alias } ? alias : FormatDeviceId(id);
     }
 
-    // ---- İzleyici: toplantı ------------------------------------------------------
+    // ---- Viewer: meeting ---------------------------------------------------------
 
     private void WireViewerMeeting(RemoteSession session, string hostName)
     {
@@ -393,14 +394,14 @@ public partial class MainWindow
         {
             if (_speakers.FindRelayed(session, source) is { } peer) { SubmitMeetingCamera(peer, jpeg); }
         };
-        // Ev sahibi ekranı yeniden isterse sunulan yayın tazelenir.
+        // When the host asks for the screen again, the presented broadcast is refreshed.
         session.ScreenRefreshRequested += () => _presentBroadcaster?.RequestRefresh(PresenterBroadcastKey);
         // Everything tied to this host is reset, so a later session starts without stale
         // presenter, roster or mute state. A newer session that is already active keeps its own.
         session.Closed += () => Dispatcher.UIThread.Post(() =>
         {
             if (_viewerSession is { } current && !ReferenceEquals(current, session)) { return; }
-            // Bağlantı kapanınca bekleyen sunum isteği ve süren sunum bırakılır.
+            // When the link closes, a pending presenter request and a running presentation are dropped.
             _presentOfferDialog?.Close(null);
             StopPresentingLocal(session, null);
             _viewerPresenterName = null;
@@ -446,7 +447,7 @@ public partial class MainWindow
 
     private async Task AskToPresentAsync(RemoteSession session)
     {
-        // Aynı anda tek istek: açık bir soru ya da süren bir sunum varken yenisi reddedilir.
+        // One request at a time: a new one is refused while a question is open or a share runs.
         if (_presentOfferDialog is not null || _presentBroadcaster is not null)
         {
             // Another request is refused outright rather than queued.
@@ -464,7 +465,7 @@ public partial class MainWindow
         _presentOfferDialog = dialog;
         var timeout = new DispatcherTimer
         {
-            // Ev sahibinin onay süresinden biraz önce kapanır; geç kalan cevabı ev sahibi zaten yok sayar.
+            // Closes a little before the host's offer expires; the host ignores a late answer anyway.
             Interval = PresenterHandover.OfferTimeout - TimeSpan.FromSeconds(2),
         };
         timeout.Tick += (_, _) => { timeout.Stop(); dialog.Close(null); };
@@ -506,8 +507,8 @@ public partial class MainWindow
         // If the host connection drops, sharing stops locally.
         broadcaster.ClientDisconnected += _ => Dispatcher.UIThread.Post(() => StopPresentingLocal(session, "Sunum bağlantısı koptu"));
 
-        // Ekran, ev sahibiyle zaten açık olan bağlantı üzerinden ters yönde gönderilir; ayrı bir
-        // paylaşım bağlantısı açılmaz.
+        // The screen is sent in reverse over the connection already open to the host; no separate
+        // sharing connection is opened.
         session.ReverseScreen = true;
         try
         {
@@ -560,15 +561,15 @@ public partial class MainWindow
         if (reason is not null) { AddLog($"[Sunum] {reason}"); }
     }
 
-    // ---- Görüşme penceresi --------------------------------------------------------
+    // ---- Call window -------------------------------------------------------------
 
-    /// <summary>Etkin izleyici penceresine görüşme panelini bağlar.</summary>
+    /// <summary>Attaches the call panel to the active viewer window.</summary>
     private void AttachViewerMeeting(RemoteViewerWindow window, RemoteSession session)
     {
         if (!SpeakersOff) { window.AttachSpeakers(_speakers, SpeakersRight); }
         if (_speakers.Find(session) is { } ownSpeaker)
         {
-            // "Ev sahibi" yerine ev sahibinin gerçek adı.
+            // The host's real name instead of "Ev sahibi".
             window.SetRemoteCameraLabel(ownSpeaker.Name);
             window.SetHostSpeaker(ownSpeaker);
         }
@@ -580,7 +581,7 @@ public partial class MainWindow
         window.MeetingViewChanged += open => SendMeetingViewQuietlyAsync(session, open);
     }
 
-    /// <summary>İzleyicinin toplantı ızgarası: kendisi, ev sahibi ve listedeki diğer katılımcılar.</summary>
+    /// <summary>The viewer's meeting grid: itself, the host and the other participants on the roster.</summary>
     private IReadOnlyList<Speaker> ViewerMeetingParticipants(RemoteSession session)
     {
         var list = new List<Speaker> { _selfSpeaker };
@@ -600,7 +601,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Katılımcının mikrofonunu, kamerasını ve sessize alma isteklerini ev sahibinde bağlar.
+    /// Wires a participant's microphone, camera and mute requests on the host.
     /// </summary>
     private void WireHostMeetingAudio(RemoteSession session, string peerId)
     {
@@ -610,14 +611,14 @@ public partial class MainWindow
             Dispatcher.UIThread.Post(() => OnModerationRequest(peerId, target, muted));
         };
 
-        // Katılımcının kamerası diğer katılımcılara iletilir ve ev sahibinde de gösterilir.
+        // The participant's camera is relayed to the other participants and also shown on the host.
         session.CameraFrameReceived += jpeg =>
         {
             RelayCamera(peerId, jpeg);
             // The speaker may not be registered yet. The frame is still relayed above.
             if (_speakers.Find(session) is { } speaker) { SubmitMeetingCamera(speaker, jpeg); }
         };
-        // Kamera açılıp kapanınca katılımcı listesi de güncellenir.
+        // When the camera turns on or off, the participant list is updated too.
         session.CameraStateReceived += on => Dispatcher.UIThread.Post(() =>
         {
             if (_speakers.Find(session) is { } speaker) { speaker.CameraOn = on; }
@@ -625,7 +626,7 @@ public partial class MainWindow
         });
     }
 
-    /// <summary>Bir katılımcının kamerasını diğer katılımcılara iletir. Test modunda yok.</summary>
+    /// <summary>Relays a participant's camera to the other participants. Not in test mode.</summary>
     private void RelayCamera(string fromPeerId, byte[] jpeg)
     {
         if (_testModeActive) { return; }
@@ -635,14 +636,14 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>Kamera karesini açık toplantı görünümlerine verir.</summary>
+    /// <summary>Hands a camera frame to the open meeting views.</summary>
     private void SubmitMeetingCamera(Speaker speaker, byte[] jpeg)
     {
         _viewerWindow?.MeetingView.SubmitCamera(speaker, jpeg);
         _meetingWindow?.Grid.SubmitCamera(speaker, jpeg);
     }
 
-    /// <summary>Kendi kutucuğu, mikrofon yakalanmıyorsa kapalı görünür.</summary>
+    /// <summary>The own tile shows the mic as off while no microphone is being captured.</summary>
     private bool MeetingMicOff(Speaker speaker) => ReferenceEquals(speaker, _selfSpeaker) && _mic is null;
 
     private IReadOnlyList<Speaker> HostMeetingParticipants()
@@ -655,7 +656,7 @@ public partial class MainWindow
         return list;
     }
 
-    /// <summary>Ev sahibinin görüntülü toplantı ızgara penceresini açar.</summary>
+    /// <summary>Opens the host's video meeting grid window.</summary>
     private void OpenMeetingWindow()
     {
         // Only one grid window exists. A second request brings the open one to the front.
@@ -668,7 +669,7 @@ public partial class MainWindow
 
     private void RelayMic(string fromPeerId, AudioDataMessage frame)
     {
-        // Test modunda toplantı yoktur; herkes için sessize alınanın sesi iletilmez.
+        // There is no meeting in test mode; audio from someone muted for everyone is not relayed.
         if (_testModeActive || _mutedForAll.ContainsKey(fromPeerId)) { return; }
         foreach (var (id, session) in _hostSessions)
         {
@@ -677,8 +678,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Bir katılımcıyı herkes için sessize alır ya da açar: sesi diğer katılımcılara iletilmez
-    /// ve durum katılımcı listesiyle herkese bildirilir.
+    /// Mutes or unmutes a participant for everyone: their audio is not relayed to the others,
+    /// and the state is announced to everyone with the participant list.
     /// </summary>
     private void SetMutedForAll(string peerId, bool muted, string? by = null)
     {
@@ -690,7 +691,7 @@ public partial class MainWindow
         var speaker = _speakers.Find(session);
         // The speaker flag is written even when unchanged, keeping it in step with the set.
         if (speaker is not null) { speaker.MutedForAll = muted; }
-        if (!changed) { return; } // Durum değişmediyse günlüğe yazma ve herkese bildirme.
+        if (!changed) { return; } // An unchanged state is neither logged nor announced.
 
         var name = ParticipantName(peerId);
         var who = by is null ? "" : $" ({by} tarafından)";
@@ -701,8 +702,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Katılımcıdan gelen sessize alma isteği, yetkisi <see cref="PresenterHandover.MayMuteForAll"/>
-    /// ile doğrulanınca uygulanır. Reddedilen istek yalnızca kaydedilir.
+    /// A mute request from a participant is applied once <see cref="PresenterHandover.MayMuteForAll"/>
+    /// confirms the sender may make it. A refused request is only logged.
     /// </summary>
     private void OnModerationRequest(string senderId, string targetId, bool muted)
     {

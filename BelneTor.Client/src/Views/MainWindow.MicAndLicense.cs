@@ -30,7 +30,7 @@ namespace BelneTor.Client.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Kamera aygıtlarını FFmpeg ile listeler; listenin sonuna test görüntüsü eklenir.
+    /// Lists the camera devices with FFmpeg; the test pattern is added at the end of the list.
     /// </summary>
     private async Task LoadCameraDevicesAsync()
     {
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
         _settings.Save();
     }
 
-    /// <summary>FFmpeg yoksa indirmeyi önerir; onaylandıysa indirir ve aygıtların yeniden taranmasını sağlar.</summary>
+    /// <summary>Offers to download FFmpeg when it is missing; if confirmed, downloads it and has the devices scanned again.</summary>
     private async Task<string?> AskDownloadFfmpegForCameraAsync()
     {
         var dialog = new ConfirmDialog(
@@ -113,13 +113,13 @@ public partial class MainWindow : Window
         var path = await FfmpegRecorder.DownloadFfmpegAsync(
             status => Dispatcher.UIThread.Post(() => CameraDeviceCombo.PlaceholderText = status));
         if (path is null) { AddLog("FFmpeg indirilemedi"); return null; }
-        // aygıtlar bir sonraki açılışta taranır (ffmpeg artık kurulu)
+        // devices are scanned on the next open (ffmpeg is installed now)
         _cameraDevicesLoaded = false;
         return path;
     }
 
-    /// <summary>Mikrofonun gideceği oturumlar: test modunda tüm host oturumları,
-    /// aksi halde tüm oturumlar.</summary>
+    /// <summary>Sessions the microphone goes to: in test mode all host sessions,
+    /// otherwise all sessions.</summary>
     private List<RemoteSession> MicTargets()
         => _testModeActive ? [.. _hostSessions.Values] : AllSessions();
 
@@ -142,13 +142,12 @@ public partial class MainWindow : Window
         };
     }
 
-    /// <summary>Karşı tarafın mikrofon karesini çalar; ilk karede oynatıcı açılır.</summary>
+    /// <summary>Plays the other side's microphone frame; the player opens on the first frame.</summary>
     private void PlayRemoteMic(RemoteSession session, BelneTor.Core.Protocol.AudioDataMessage msg)
     {
         if (!_audioEnabled) return;
         if (!_micPlayers.TryGetValue(session, out var player))
         {
-            // konuşmacı kaydı varsa ölçer, sessize alma ve ses düzeyi ondan alınır
             var speaker = _speakers.Find(session);
             // A new player takes the meter, mute state and volume of the speaker entry when one
             // exists. Otherwise it plays at full volume with no meter.
@@ -203,7 +202,7 @@ public partial class MainWindow : Window
             var mic = new MicrophoneCapture();
             mic.FrameReady += OnLocalMicFrame;
             mic.Level += OnLocalMicLevel;
-            // kendi konuşma göstergem için PCM kareleri ölçere aktarılır
+            // PCM frames feed the meter of the own speaking indicator
             mic.PcmFrame += pcm => _selfSpeaker.Meter.Push(pcm, 1, 48000, Environment.TickCount64);
             mic.Faulted += reason => Dispatcher.UIThread.Post(() =>
             {
@@ -244,14 +243,14 @@ public partial class MainWindow : Window
         if (logMessage is not null) AddLog(logMessage);
     }
 
-    /// <summary>Kare yolunda çağrılır; kare her hedef oturumun kuyruğuna eklenir.</summary>
+    /// <summary>Called on the frame path; the frame is queued on every target session.</summary>
     private void OnLocalMicFrame(AudioDataMessage frame)
     {
         foreach (var session in MicTargets())
             session.QueueMicAudio(frame);
     }
 
-    // Seviye UI'a seyrekleştirilerek aktarılır; çubukta karekök ölçeği kullanılır
+    // The level reaches the UI thinned out; the bar uses a square-root scale
     private void OnLocalMicLevel(float level)
     {
         if (level > _micLevelPeak) _micLevelPeak = level;
@@ -290,7 +289,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            // asla sonsuz beklemez (hayalet bağlantı/yavaş hat): 5 sn'de vazgir
+            // never waits forever (ghost connection or slow line): gives up after 5 s
             await session.SendMicStateAsync(enabled).WaitAsync(TimeSpan.FromSeconds(5));
         }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or InvalidOperationException
@@ -323,7 +322,7 @@ public partial class MainWindow : Window
 
     private void InitStudio()
     {
-        // ayarlardaki özel yayın sunucusu adresleri şifreli depoya taşınır
+        // custom stream server addresses in the settings move to the encrypted store
         var streamServers = new StreamServerStore();
         // Settings are saved only when addresses were actually moved into the store.
         if (StudioController.MoveCustomServersToStore(_settings, streamServers))
@@ -379,7 +378,7 @@ public partial class MainWindow : Window
         // close.
         _shuttingDown = true;
         StopUpdateChecks();
-        // Kayıt sürerken kapatılırsa kapanış iptal edilir, kayıt tamamlanır ve pencere yeniden kapatılır.
+        // Closing during a recording cancels the close, finishes the recording and closes the window again.
         if (!_closingAfterRecording
             && (_recSession is not null || _recStopTask is { IsCompleted: false }))
         {
@@ -394,7 +393,7 @@ public partial class MainWindow : Window
         // window is closed again. _closingAfterStudio stops the repeat.
         if (!_closingAfterStudio && _studio is { IsStreaming: true } or { IsRecording: true })
         {
-            e.Cancel = true; // yayın/kayıt önce kapatılır, ardından pencere kapanır
+            e.Cancel = true; // the stream or recording closes first, then the window
             _closingAfterStudio = true;
             AddLog("Canlı yayın/kayıt kapatılıyor, uygulama ardından kapanacak…");
             await _studio.DisposeAsync();

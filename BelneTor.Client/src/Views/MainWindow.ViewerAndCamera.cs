@@ -32,8 +32,8 @@ namespace BelneTor.Client.Views;
 
 public partial class MainWindow : Window
 {
-    // "Son Oturumlar" satırı: ikon + cihaz adı/kimliği + yön +
-    // oturum sonucu rozeti + "bağlan" kısayolu.
+    // A "Son Oturumlar" row: icon + device name/id + direction +
+    // session result badge + "bağlan" shortcut.
     private Control BuildRecentSessionRow(SessionHistoryEntry entry)
     {
         // An unknown result shows a dash with neutral brushes.
@@ -51,7 +51,7 @@ public partial class MainWindow : Window
         var timeText = entry.StartedAtUtc.ToLocalTime().ToString("dd.MM HH:mm");
         // The id is copied into a local so the click handler uses this entry's id.
         var capturedId = entry.DeviceId;
-        // Liste gövdesi (isim + kimlik · yön · zaman).
+        // List body (name + id · direction · time).
         var body = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
         body.Children.Add(new TextBlock
         {
@@ -109,18 +109,18 @@ public partial class MainWindow : Window
         return WrapListRow(rowGrid);
     }
 
-    // "Kaydedilen Cihazlar" listesindeki tek satır: baş harf kutusu +
-    // etiket + kimlik + "bağlan" düğmesi.
+    // One row of the "Kaydedilen Cihazlar" list: initials box +
+    // alias + id + "bağlan" button.
     private Control BuildSavedDeviceRow(SavedDevice device)
     {
         var idText = FormatDeviceId(device.DeviceId);
         var primaryText = string.IsNullOrWhiteSpace(device.Alias) ? idText : device.Alias;
-        // Etiketin ilk iki kelimesinin baş harfleri; etiket yoksa nötr "#".
+        // Initials of the alias's first two words; a neutral "#" without an alias.
         var initials = string.IsNullOrWhiteSpace(device.Alias)
             ? "#"
             : string.Concat(device.Alias.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(2).Select(w => char.ToUpperInvariant(w[0])));
         var capturedId = device.DeviceId;
-        // Liste gövdesi (etiket + kimlik).
+        // List body (alias + id).
         var body = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
         body.Children.Add(new TextBlock
         {
@@ -430,8 +430,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Görüntüleyici penceresini bağlar: tema, kamera/mikrofon düğmeleri,
-    /// yerel kamera önizlemesi ve toplantı görünümü.
+    /// Wires the viewer window: theme, camera and mic buttons,
+    /// local camera preview and meeting view.
     /// </summary>
     private void AttachViewerWindow(RemoteViewerWindow window, RemoteSession session)
     {
@@ -544,8 +544,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Uzak kamera çözücüsünü görüntüleyici oturumuna bağlar; gösterilemeyen
-    /// kareler sızma olmasın diye hemen bırakılır.
+    /// Wires the remote camera decoder to the viewer session; frames that cannot be
+    /// shown are released at once so they do not leak.
     /// </summary>
     private CameraFrameDecoder WireViewerCamera(RemoteSession session)
     {
@@ -576,8 +576,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Konak tarafında her eş için ayrı kamera penceresi açar; kullanıcının
-    /// kapattığı pencere, eş kamerasını yeniden açana kadar kapalı kalır.
+    /// On the host side, opens a separate camera window for each peer; a window the user
+    /// closed stays closed until that peer turns its camera on again.
     /// </summary>
     private CameraFrameDecoder WireHostCamera(RemoteSession session, string peerId, string participant)
     {
