@@ -9,6 +9,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using BelneTor.Client.Services;
 using BelneTor.Client.Services.Nat;
+using BelneTor.Core;
 using BelneTor.Core.Abstractions;
 using BelneTor.Core.Models;
 using BelneTor.Core.Protocol;
@@ -91,7 +92,7 @@ public partial class MainWindow : Window
         {
             // The button is re-enabled only if the input still holds at least 9 characters after
             // trimming. The raw text is measured, so inner dashes and spaces count toward the 9.
-            ConnectButton.IsEnabled = (RemoteIdInput.Text ?? "").Trim().Length >= 9;
+            ConnectButton.IsEnabled = (RemoteIdInput.Text ?? "").Trim().Length >= DeviceId.Length;
         }
     }
 
@@ -146,7 +147,7 @@ public partial class MainWindow : Window
         var audio = _recAudio;
         _recAudio = null;
         var intermediatePath = _recIntermediatePath!;
-        var mkvPath = _recFinalPath!;
+        var finalPath = _recFinalPath!;
         var usesFfmpeg = _recUsesFfmpeg;
         string? savedPath = null;
         try
@@ -155,9 +156,9 @@ public partial class MainWindow : Window
             if (stats.Error != null)
                 AddLog($"Kodlayıcı uyarısı: {ShortenForLog(stats.Error)}");
 
-            // With FFmpeg, the encoder writes an intermediate file that is muxed into the MKV.
-            // Without it, the MKV is written directly and only its existence is checked.
-            if (usesFfmpeg && intermediatePath != null && mkvPath != null && File.Exists(intermediatePath))
+            // With FFmpeg, the encoder writes an intermediate file that is muxed into the final
+            // file. Without it, the final file is written directly and only its existence is checked.
+            if (usesFfmpeg && intermediatePath != null && finalPath != null && File.Exists(intermediatePath))
             {
                 var audioFiles = new List<string>();
                 // System audio is added before the microphone, which fixes the mux input order.
@@ -165,10 +166,10 @@ public partial class MainWindow : Window
                 if (audio?.MicrophonePath is { } mic) audioFiles.Add(mic);
                 AddLog(audioFiles.Count > 0 ? "Ses ve video birleştiriliyor…" : "Video hazırlanıyor…");
                 var (ok, detail) = await FfmpegRecorder.MuxAsync(
-                    intermediatePath, audioFiles, mkvPath, _settings.AudioBitrate, default);
+                    intermediatePath, audioFiles, finalPath, _settings.AudioBitrate, default);
                 if (ok)
                 {
-                    savedPath = mkvPath;
+                    savedPath = finalPath;
                     // The intermediate file is deleted only after a successful mux. On failure it
                     // is kept and renamed.
                     TryDeleteFile(intermediatePath);
@@ -178,10 +179,10 @@ public partial class MainWindow : Window
                 else
                 {
                     // Fallback name in the same folder: "clip.mkv" becomes "clip_kurtarilan.mkv".
-                    // The recording folder is used when mkvPath has no directory.
+                    // The recording folder is used when finalPath has no directory.
                     var recoveredPath = Path.Combine(
-                        Path.GetDirectoryName(mkvPath) ?? _settings.RecordingPath,
-                        $"{Path.GetFileNameWithoutExtension(mkvPath)}_kurtarilan.mkv");
+                        Path.GetDirectoryName(finalPath) ?? _settings.RecordingPath,
+                        $"{Path.GetFileNameWithoutExtension(finalPath)}_kurtarilan.mkv");
                     try
                     {
                         // An existing recovered file is never overwritten. The IOException is
@@ -196,9 +197,9 @@ public partial class MainWindow : Window
                     AddLog($"Birleştirme başarısız: {ShortenForLog(detail)} — video sessiz olarak kaydedildi");
                 }
             }
-            else if (!usesFfmpeg && mkvPath != null && File.Exists(mkvPath))
+            else if (!usesFfmpeg && finalPath != null && File.Exists(finalPath))
             {
-                savedPath = mkvPath;
+                savedPath = finalPath;
             }
 
             AddLog($"Ekran kaydı tamamlandı: {stats.FramesWritten} kare, " +
@@ -226,20 +227,20 @@ public partial class MainWindow : Window
         }
     }
 
-    // ===== SUNUM MODU =====
+    // ===== PRESENTATION MODE =====
 
     /// <summary>
-    /// Sunum devrini bitirir: sunanın ters ekranını kapatır, görünüm penceresini
-    /// kapatır, yayını röleden geri alır, girişleri yeniden açar ve herkese
-    /// sunumun bittiğini bildirir.
-    /// <paramref name="notifyPresenter"/> false ise sunana ayrıca bildirim gönderilmez.
+    /// Ends the presenter handover: turns off the presenter's reverse screen, closes the view
+    /// window, takes the broadcast back from the relay, re-enables input and tells everyone
+    /// that the presentation has ended.
+    /// When <paramref name="notifyPresenter"/> is false, the presenter is not sent a separate notice.
     /// </summary>
     private async Task EndRelayAsync(string reason, bool notifyPresenter = true)
     {
         // End() returns null when no handover was active, which makes a repeated call a no-op.
         var presenterId = _handover.End();
         if (presenterId == null)
-            return; // zaten devredilmiş değil
+            return; // no handover was active
 
         // presenter stays null if that session has already gone. That skips both the re-add and
         // the Stop message.
@@ -250,15 +251,15 @@ public partial class MainWindow : Window
         _presentationView = null;
         view?.CloseByCode();
 
-        if (_broadcaster is { } wasAirborne)
+        if (_broadcaster is { } broadcaster)
         {
             try
             {
-                await wasAirborne.EndRelayAsync();
+                await broadcaster.EndRelayAsync();
                 // Checked again after the await: the presenter rejoins as an ordinary broadcast
                 // client only if its session still exists.
                 if (presenter != null && _hostSessions.ContainsKey(presenterId))
-                    wasAirborne.AddClient(presenterId, presenter.Connection);
+                    broadcaster.AddClient(presenterId, presenter.Connection);
             }
             catch (InvalidOperationException ex)
             {
@@ -274,7 +275,7 @@ public partial class MainWindow : Window
         if (notifyPresenter && presenter != null)
             SendPresenterQuietlyAsync(presenter, new PresenterMessage { Action = PresenterAction.Stop });
 
-        // Tüm client'ları sunum bitmiş hakkında bilgilendir: boş sunan, ev sahibi yeniden sunuyor demek.
+        // Tell every client the presentation is over: an empty presenter means the host presents again.
         var endedToAll = new PresenterMessage { Action = PresenterAction.Changed, PresenterDeviceId = null };
         foreach (var session in _hostSessions.Values)
             SendPresenterQuietlyAsync(session, endedToAll);

@@ -55,7 +55,7 @@ public partial class MainWindow : Window
             return new ConnectResponseMessage { Accepted = false, Reason = "Çok fazla başarısız deneme. Lütfen daha sonra tekrar deneyin." };
         }
 
-        // Katılımsız erişimli uzaktan bağlantı — uygulamanın açık olması gerekiyor.
+        // Remote connection with unattended access — the app has to be running.
         if (_settings.UnattendedAccessEnabled &&
             !string.IsNullOrEmpty(_settings.UnattendedPasswordHash) &&
             !string.IsNullOrEmpty(request.Password))
@@ -64,13 +64,13 @@ public partial class MainWindow : Window
             {
                 // The approval is issued before the rate limiter is reset, so a failed key issue
                 // leaves the failure count unchanged.
-                var a = IssueSessionApproval(request, sourceId);
-                if (a == null) return SessionKeyUnavailable();
+                var approval = IssueSessionApproval(request, sourceId);
+                if (approval == null) return SessionKeyUnavailable();
                 _rateLimiter.ResetDevice(sourceId);
                 _auditLogger.LogConnectionAttempt(sourceId, true, "unattended");
                 _sessionHistory.AddEntry(sourceId, SessionDirection.Incoming, null);
                 Dispatcher.UIThread.Post(() => { AddLog($"{sourceId} katılımsız erişim ile bağlandı"); RefreshRecentPage(); });
-                return a;
+                return approval;
             }
 
             // Only a wrong unattended password counts as a failed attempt; a user rejection from
@@ -92,14 +92,14 @@ public partial class MainWindow : Window
             // accept is a rejection.
             if (result == true && dialog.Accepted)
             {
-                var k = IssueSessionApproval(request, sourceId);
-                if (k == null) return SessionKeyUnavailable();
+                var approval = IssueSessionApproval(request, sourceId);
+                if (approval == null) return SessionKeyUnavailable();
                 _rateLimiter.ResetDevice(sourceId);
                 _auditLogger.LogConnectionAttempt(sourceId, true, "user_accepted");
                 _sessionHistory.AddEntry(sourceId, SessionDirection.Incoming, null);
                 AddLog($"{sourceId} bağlantısı kabul edildi");
                 RefreshRecentPage();
-                return k;
+                return approval;
             }
             else
             {
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         var certificatePin = _listener.CertificateSha256;
         // The pin must be exactly 32 bytes, the SHA-256 length. It is checked before a key is
         // issued, so no session key is created for a response that will not be sent.
-        if (certificatePin == null || certificatePin.Length != 32)
+        if (certificatePin == null || certificatePin.Length != SHA256.HashSizeInBytes)
         {
             _auditLogger.LogConnectionAttempt(sourceId, false, "certificate_pin_unavailable");
             Dispatcher.UIThread.Post(() => AddLog($"[GÜVENLİK] P2P sertifikası hazır değil — {sourceId} bağlantısı reddedildi"));
@@ -160,13 +160,13 @@ public partial class MainWindow : Window
 
         // The route must carry a 32-byte session key and a 32-byte certificate pin. Every exit
         // after this check zeroes the key.
-        if (route.SessionKey is not { Length: 32 })
+        if (route.SessionKey is not { Length: PendingSessionApprovals.KeySize })
         {
             Dispatcher.UIThread.Post(() => AddLog("[GÜVENLİK] Oturum rotası oturum anahtarı içermiyor — kimlik doğrulanamadı, bağlantı reddedildi"));
             return;
         }
 
-        if (route.CertificateSha256 is not { Length: 32 })
+        if (route.CertificateSha256 is not { Length: SHA256.HashSizeInBytes })
         {
             CryptographicOperations.ZeroMemory(route.SessionKey);
             Dispatcher.UIThread.Post(() => AddLog("[GÜVENLİK] Oturum rotası sertifika parmak izi içermiyor — kaynak doğrulanamadı, bağlantı reddedildi"));
@@ -303,7 +303,7 @@ public partial class MainWindow : Window
         // Only host-role tickets are handled, and session ids longer than 64 characters are
         // dropped before they become dictionary keys.
         if (ticket.Role != RelayRole.Host || string.IsNullOrEmpty(ticket.SessionId) ||
-            ticket.SessionId.Length > 64)
+            ticket.SessionId.Length > PendingSessionApprovals.MaxSessionIdLength)
         {
             return;
         }
@@ -413,7 +413,7 @@ public partial class MainWindow : Window
         var localDeviceId = _signaling.DeviceId ?? _localDeviceId;
         var win = new SessionControlWindow(localDeviceId);
         win.ApplyPermissions(_hostPermissions);
-        win.PresenterOfferRequested += ctx => OfferPresentation(ctx);
+        win.PresenterOfferRequested += peerId => OfferPresentation(peerId);
         win.MeetingViewRequested += OpenMeetingWindow;
         win.PresenterRevokeRequested += () => EndRelayAsync("Sunum geri alındı", true);
         win.PermissionsChanged += perms =>
@@ -560,7 +560,6 @@ public partial class MainWindow : Window
             }
             catch (OperationCanceledException)
             {
-                // A newer click cancelled this delay and now owns the display.
                 return; // a newer click superseded this reset — it owns the display now
             }
             CopyIdIcon.Text = "\uE8C8";
