@@ -384,21 +384,21 @@ public sealed class RemoteSession : IAsyncDisposable
         // Screen updates: the viewer accepts them unconditionally; the host only inside the
         // time-boxed reverse-share window (ReverseScreenReadable) — not merely while the flag is set.
         MessageType.ScreenUpdate => (!_isHost || ReverseScreenReadable)
-            ? 1048576 : 0,
+            ? ScreenUpdateMessage.MaxPayloadBytes : 0,
         // RequestScreen is a tiny nudge: the host always accepts it; the viewer only inside
         // the reverse-share window.
         MessageType.ScreenRefreshRequest => (_isHost || ReverseScreenReadable) ? 16 : 0,
-        MessageType.PeerProfile => 1024, // name only
-        MessageType.Presenter => 1024,  // PresenterMessage includes the presenter's name
-        MessageType.MeetingRoster => 4096, // up to 16 entries × (64 name + ID + state)
-        MessageType.Moderation => 256, // device ID only
-        MessageType.CameraRelay => 262272,
-        MessageType.MeetingView => 64, // a single flag (discarded for non-consenting peers but capped first)
-        MessageType.ChatMessage => 16384, // caps chat at 4000 characters; small even with margin
-        MessageType.ClipboardImage => 8388864,
+        MessageType.PeerProfile => PeerProfileMessage.MaxPayloadBytes, // name only
+        MessageType.Presenter => PresenterMessage.MaxPayloadBytes,  // PresenterMessage includes the presenter's name
+        MessageType.MeetingRoster => MeetingRosterMessage.MaxPayloadBytes, // up to 16 entries × (64 name + ID + state)
+        MessageType.Moderation => ModerationMessage.MaxPayloadBytes, // device ID only
+        MessageType.CameraRelay => RelayedCameraMessage.MaxPayloadBytes,
+        MessageType.MeetingView => MeetingViewMessage.MaxPayloadBytes, // a single flag (discarded for non-consenting peers but capped first)
+        MessageType.ChatMessage => ChatMessageData.MaxPayloadBytes, // caps chat at 4000 characters; small even with margin
+        MessageType.ClipboardImage => ClipboardImageMessage.MaxPayloadBytes,
         // RelayedMic = DeviceId + AudioDataMessage fields + MessagePack headers (a small constant).
-        MessageType.MicRelay => 4224,
-        _ => 16777216
+        MessageType.MicRelay => RelayedMicMessage.MaxPayloadBytes,
+        _ => PacketSerializer.DefaultMaxPayloadBytes
     };
 
     // ============================================================
@@ -476,8 +476,8 @@ public sealed class RemoteSession : IAsyncDisposable
         msg.Text ??= "";
         // Truncation counts UTF-16 code units, matching the limit SendChatAsync applies before
         // sending.
-        if (msg.Text.Length > 4000)
-            msg.Text = msg.Text[..4000];
+        if (msg.Text.Length > ChatMessageData.MaxTextLength)
+            msg.Text = msg.Text[..ChatMessageData.MaxTextLength];
 
         ChatReceived?.Invoke(msg);
     }
@@ -540,12 +540,12 @@ public sealed class RemoteSession : IAsyncDisposable
     {
         // Rejects the frame by raw size before deserializing: a 262144-byte JPEG plus 64 bytes for
         // the message overhead.
-        if (payload.Length > 262144 + 64) return;
+        if (payload.Length > CameraFrameMessage.MaxJpegBytes + 64) return;
         var msg = MessagePackSerializer.Deserialize<CameraFrameMessage>(payload, MsgPackOptions);
         var jpeg = msg.Jpeg;
         // FF D8 is the JPEG start-of-image marker. The minimum length of 4 keeps both index reads
         // in range.
-        if (jpeg is null || jpeg.Length is < 4 or > 262144 || jpeg[0] != 0xFF || jpeg[1] != 0xD8)
+        if (jpeg is null || jpeg.Length is < 4 or > CameraFrameMessage.MaxJpegBytes || jpeg[0] != 0xFF || jpeg[1] != 0xD8)
             return;
         CameraFrameReceived?.Invoke(jpeg);
     }
@@ -593,7 +593,7 @@ public sealed class RemoteSession : IAsyncDisposable
     {
         // 4096 bytes before deserializing; RelayedMic's 4224 cap allows this plus 128 bytes for
         // the source ID.
-        if (payload.Length > 4096) return;
+        if (payload.Length > MicStateMessage.MaxMicPayloadBytes) return;
         var msg = MessagePackSerializer.Deserialize<AudioDataMessage>(payload, MsgPackOptions);
         MicAudioReceived?.Invoke(msg);
     }
@@ -687,7 +687,7 @@ public sealed class RemoteSession : IAsyncDisposable
     {
         var msg = MessagePackSerializer.Deserialize<MeetingRosterMessage>(payload, MsgPackOptions);
         // The 16-entry limit matches the 4096-byte MeetingRoster cap.
-        if (msg.Entries == null || msg.Entries.Length > 16) return;
+        if (msg.Entries == null || msg.Entries.Length > MeetingRosterMessage.MaxEntries) return;
         var list = new List<RosterEntry>(msg.Entries.Length);
         foreach (var e in msg.Entries)
         {
@@ -713,7 +713,7 @@ public sealed class RemoteSession : IAsyncDisposable
         var msg = MessagePackSerializer.Deserialize<RelayedCameraMessage>(payload, MsgPackOptions);
         var jpeg = msg.Jpeg;
         if (!IsDeviceNumber(msg.SourceDeviceId)
-            || jpeg is null || jpeg.Length is < 4 or > 262144 || jpeg[0] != 0xFF || jpeg[1] != 0xD8)
+            || jpeg is null || jpeg.Length is < 4 or > CameraFrameMessage.MaxJpegBytes || jpeg[0] != 0xFF || jpeg[1] != 0xD8)
             return;
         RelayedCameraReceived?.Invoke(msg.SourceDeviceId, jpeg);
     }
@@ -881,7 +881,7 @@ public sealed class RemoteSession : IAsyncDisposable
     // Send a chat message
     public async Task SendChatAsync(string text, string senderDeviceId, CancellationToken ct = default)
     {
-        if (text.Length > 4000) text = text[..4000];
+        if (text.Length > ChatMessageData.MaxTextLength) text = text[..ChatMessageData.MaxTextLength];
         var msg = new ChatMessageData { Text = text, SenderDeviceId = senderDeviceId, TimestampUtc = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
         var payload = MessagePackSerializer.Serialize(msg, MsgPackOptions);
         await _connection.SendAsync(MessageType.ChatMessage, payload, ct).ConfigureAwait(false);
