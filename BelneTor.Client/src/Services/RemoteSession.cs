@@ -35,8 +35,8 @@ public sealed class RemoteSession : IAsyncDisposable
     // Receive-direction filters for the reverse screen share. Only while reverse
     // sharing is allowed (ReverseScreen) does the host parse video from its peer,
     // and does the viewer act on the peer's refresh requests.
-    // A short, refreshable window instead of a forever flag (security audit
-    // H-02): revoking the setting lets the window lapse so video parsing stops,
+    // A short, refreshable window instead of a forever flag: revoking the
+    // setting lets the window lapse so video parsing stops,
     // while an in-flight legitimate clip still drains and plays.
     private const int ReverseScreenDrainMs = 5000;
     private long _reverseScreenUntil;
@@ -48,8 +48,8 @@ public sealed class RemoteSession : IAsyncDisposable
 
     /// <summary>Grant/revoke reverse screen reception (duration-limited grant).</summary>
     /// <remarks>
-    /// Uses a <b>monotonic tick</b>, not <see cref="DateTime.UtcNow"/>
-    /// (security audit G-H-01): the wall clock is user-settable, so a system-time
+    /// Uses a <b>monotonic tick</b>, not <see cref="DateTime.UtcNow"/>:
+    /// the wall clock is user-settable, so a system-time
     /// rollback would re-enable a revoked reverse video grant.
     /// </remarks>
     public bool ReverseScreen
@@ -225,8 +225,8 @@ public sealed class RemoteSession : IAsyncDisposable
             try
             {
                 // The payload cap is applied *while* reading, by message type.
-                // Screen-update frames are accepted only where they are legitimate
-                // (security audit H-01/H-02): the viewer always accepts them; the host only
+                // Screen-update frames are accepted only where they are legitimate:
+                // the viewer always accepts them; the host only
                 // while reverse screen share is granted. Ungranted frames are drained (stream
                 // sync keeps) and discarded. Small control messages get an explicitly lowered cap.
                 var message = await _connection.ReceiveAsync(MaxPayloadFor, ct).ConfigureAwait(false);
@@ -370,11 +370,11 @@ public sealed class RemoteSession : IAsyncDisposable
     }
 
     /// <summary>
-    /// Upper bound on a receive payload <b>by message type</b> (a security fix H-05). A 16 MiB generic cap allowed an authenticated
+    /// Upper bound on a receive payload <b>by message type</b>. A 16 MiB generic cap allowed an authenticated
     /// peer to abort the read loop with small chat/control frames that declared MiB-scale payloads.
     /// Messages without an explicit entry keep the generic cap.
     /// <para>
-    /// <b>Security audit H-01/H-02:</b> the reverse screen share direction is honored
+    /// The reverse screen share direction is honored
     /// only while being granted. The host raises its ScreenUpdate cap and the viewer its
     /// RequestScreen cap only while the reverse-share window is open; otherwise the cap is
     /// zero, the messages are drained, discarded, and the loop continues (stream sync keeps).
@@ -980,7 +980,7 @@ public sealed class RemoteSession : IAsyncDisposable
     }
 
     // ============================================================
-    // リソース解放
+    // Disposal
     // ============================================================
 
     private int _disposed;
