@@ -58,18 +58,18 @@ public sealed class CameraFrameDecoder : IDisposable
     {
         do
         {
-            byte[]? task;
-            while (!_disposed && (task = Interlocked.Exchange(ref _pending, null)) is not null)
+            byte[]? frame;
+            while (!_disposed && (frame = Interlocked.Exchange(ref _pending, null)) is not null)
             {
                 // Keep only the newest frame while the UI is busy.
                 if (Volatile.Read(ref _uiPending) == 1)
                 {
                     // Puts the frame back only if no newer one arrived in the meantime.
-                    Interlocked.CompareExchange(ref _pending, task, null);
+                    Interlocked.CompareExchange(ref _pending, frame, null);
                     Thread.Sleep(5);
                     continue;
                 }
-                var bitmap = Decode(task);
+                var bitmap = Decode(frame);
                 if (bitmap is not null)
                 {
                     Volatile.Write(ref _uiPending, 1);

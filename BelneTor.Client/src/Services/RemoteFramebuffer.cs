@@ -123,7 +123,7 @@ public sealed class RemoteFramebuffer
                 return false;
             var sourceStride = Width * 4;
             var changedBytes = (_dirtyRight - _dirtyLeft) * 4;
-            var source = (byte*)destination;
+            var target = (byte*)destination;
             fixed (byte* sourcePixels = _pixels)
                 for (var row = _dirtyTop; row < _dirtyBottom; row++)
                 {
@@ -131,7 +131,7 @@ public sealed class RemoteFramebuffer
                     // per row.
                     Buffer.MemoryCopy(
                         sourcePixels + (long)row * sourceStride + _dirtyLeft * 4,
-                        source + (long)row * destinationStride + _dirtyLeft * 4,
+                        target + (long)row * destinationStride + _dirtyLeft * 4,
                         changedBytes, changedBytes);
                 }
             _dirtyRight = _dirtyLeft; // consumed: the next call copies nothing until new tiles arrive

@@ -111,8 +111,8 @@ public sealed partial class RtmpKeyRelay : IAsyncDisposable
             for (int attempt = 0; attempt < MaxAcceptAttempts && !_cts.IsCancellationRequested; attempt++)
             {
                 // A true result from RelayAsync ends the loop. False moves on to the next attempt.
-                var server = await _listener.AcceptTcpClientAsync(_cts.Token).ConfigureAwait(false);
-                if (await RelayAsync(server).ConfigureAwait(false)) return;
+                var client = await _listener.AcceptTcpClientAsync(_cts.Token).ConfigureAwait(false);
+                if (await RelayAsync(client).ConfigureAwait(false)) return;
             }
         }
         catch (Exception ex) when (ex is OperationCanceledException
