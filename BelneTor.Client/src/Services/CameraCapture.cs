@@ -134,7 +134,7 @@ public sealed partial class CameraCapture : IDisposable
 
         // A bounded wait for FFmpeg to exit, so its last error lines can reach the tail. It throws
         // if the process is no longer usable.
-        try { process.WaitForExit(StderrTailChars); }
+        try { process.WaitForExit(2000); }
         catch (InvalidOperationException) { }
         Faulted?.Invoke(DescribeFailure());
     }
