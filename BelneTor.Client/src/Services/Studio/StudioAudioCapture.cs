@@ -58,7 +58,7 @@ public sealed class StudioAudioCapture : IDisposable
             {
                 if (micDeviceIndex < 0 || micDeviceIndex >= WaveInEvent.DeviceCount)
                     throw new ArgumentException("Mikrofon bulunamadı");
-                var format = new WaveFormat(48000, 16, 1);
+                var format = new WaveFormat(StudioAudioMixer.SampleRate, 16, 1);
                 // 48 kHz 16-bit mono matches the mixer rate, so this converter needs no resampler
                 // and only copies each sample to both channels. 20 ms buffers give 960 frames per
                 // callback.

@@ -374,7 +374,7 @@ public sealed partial class StudioOutput : IAsyncDisposable
                 client = await _audioListener.AcceptTcpClientAsync().ConfigureAwait(false);
                 client.NoDelay = true;
                 var stream = client.GetStream();
-                var bytes = new byte[48000 * 2 * sizeof(float)];
+                var bytes = new byte[StudioAudioMixer.SampleRate * StudioAudioMixer.Channels * sizeof(float)];
                 await foreach (var (sound, samples) in _audio.Reader.ReadAllAsync())
                 {
                     Buffer.BlockCopy(sound, 0, bytes, 0, samples * sizeof(float));
