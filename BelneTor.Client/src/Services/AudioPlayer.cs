@@ -21,9 +21,9 @@ public sealed class AudioPlayer : IDisposable
 
     private volatile bool _silenced;
 
-    public BelneTor.Core.Audio.VoiceMeter Meter { get; set; }
+    public VoiceMeter Meter { get; set; }
     public bool Silenced { get => _silenced; set => _silenced = value; }
-    public float Volume { get => Volatile.Read(ref _volume); set => Volatile.Write(ref _volume, BelneTor.Core.Audio.PcmGain.Clamp(value)); }
+    public float Volume { get => Volatile.Read(ref _volume); set => Volatile.Write(ref _volume, PcmGain.Clamp(value)); }
     private float _volume = 1.0f;
 
     public bool IsPlaying => _waveOut?.PlaybackState == PlaybackState.Playing;
@@ -103,7 +103,7 @@ public sealed class AudioPlayer : IDisposable
             {
                 return;
             }
-            BelneTor.Core.Audio.PcmGain.Apply(pcm.AsSpan(0, decoded * channels), Volume);
+            PcmGain.Apply(pcm.AsSpan(0, decoded * channels), Volume);
             // Example: 960 stereo samples give 960 × 2 × 2 = 3840 bytes.
             var bytes = new byte[decoded * channels * sizeof(short)];
             Buffer.BlockCopy(pcm, 0, bytes, 0, bytes.Length);
@@ -134,7 +134,7 @@ public sealed class AudioPlayer : IDisposable
         try
         {
             using var enumerator = new MMDeviceEnumerator();
-            using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia);
+            using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
             var volume = device.AudioEndpointVolume;
             var description = $"çıkış \"{device.FriendlyName}\" %{volume.MasterVolumeLevelScalar * 100f:0}{(volume.Mute ? " (SESSİZE ALINMIŞ)" : "")}";
             var manager = device.AudioSessionManager;

@@ -86,7 +86,7 @@ public sealed partial class RtmpKeyRelay : IAsyncDisposable
     /// commands FFmpeg sends hold the token where the relay expects it and
     /// where it substitutes the real target's values.
     /// </summary>
-    public System.Collections.Generic.IReadOnlyList<string> FfmpegOutputArgs =>
+    public IReadOnlyList<string> FfmpegOutputArgs =>
         ["-rtmp_app", Token, "-rtmp_playpath", Token, LocalUrl];
 
     public static RtmpKeyRelay Start(

@@ -50,7 +50,7 @@ public sealed class StudioEngine : IDisposable
     private readonly byte[] _canvas, _next, _from, _preview;
     private readonly CursorCompositor _cursor = new();
     private byte[] _scratch = [], _cursorFrame = [];
-    private List<Services.WindowEnumerator.WindowInfo> _windows = new();
+    private List<WindowEnumerator.WindowInfo> _windows = new();
     private long _windowsAt = long.MinValue / 2;
     private StudioDocument _document;
     private string? _programId;
@@ -296,7 +296,7 @@ public sealed class StudioEngine : IDisposable
                 // The window list is read at most once a second; titles change, so a window of the
                 // same process stands in when the exact title is gone.
                 if (Environment.TickCount64 - _windowsAt > 1000)
-                    (_windows, _windowsAt) = (Services.WindowEnumerator.GetVisibleWindows(), Environment.TickCount64);
+                    (_windows, _windowsAt) = (WindowEnumerator.GetVisibleWindows(), Environment.TickCount64);
                 var window = _windows.FirstOrDefault(w => w.Title == source.WindowTitle && w.ProcessName == source.WindowProcess)
                     ?? _windows.FirstOrDefault(w => w.ProcessName == source.WindowProcess);
                 if (window == null)
@@ -304,7 +304,7 @@ public sealed class StudioEngine : IDisposable
                     error = "Pencere bulunamadı: " + source.WindowTitle;
                     break;
                 }
-                var bounds = Services.WindowEnumerator.GetWindowBounds(window.Handle);
+                var bounds = WindowEnumerator.GetWindowBounds(window.Handle);
                 bitmap = Capture(0, new PixelRect(bounds.Left, bounds.Top, bounds.Width, bounds.Height), source.ShowCursor, out error);
                 break;
             case StudioSourceKind.Image:
