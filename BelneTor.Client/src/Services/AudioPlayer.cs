@@ -75,8 +75,7 @@ public sealed class AudioPlayer : IDisposable
         }
         // A frame may be at most 120 ms: at 48000 Hz that is 5760 samples per channel. Channels
         // must match Start. Empty packets and packets over 1500 bytes are rejected.
-        var invalid = channels != _channels || frameSize <= 0 || frameSize > _sampleRate * 120 / 1000 || opusData.Length > MaxOpusPacketBytes || opusData.Length == 0;
-        if (invalid)
+        if (channels != _channels || frameSize <= 0 || frameSize > _sampleRate * 120 / 1000 || opusData.Length > MaxOpusPacketBytes || opusData.Length == 0)
         {
             return;
         }

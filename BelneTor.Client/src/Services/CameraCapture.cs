@@ -184,9 +184,7 @@ public sealed partial class CameraCapture : IDisposable
             TryKill(process);
             throw;
         }
-        var text = await stderr.ConfigureAwait(false);
-
-        return ParseDeviceList(text);
+        return ParseDeviceList(await stderr.ConfigureAwait(false));
     }
 
     /// <summary>
