@@ -376,7 +376,7 @@ public sealed class RemoteSession : IAsyncDisposable
     /// <para>
     /// The reverse screen share direction is honored
     /// only while being granted. The host raises its ScreenUpdate cap and the viewer its
-    /// RequestScreen cap only while the reverse-share window is open; otherwise the cap is
+    /// ScreenRefreshRequest cap only while the reverse-share window is open; otherwise the cap is
     /// zero, the messages are drained, discarded, and the loop continues (stream sync keeps).
     /// </para></summary>
     private int MaxPayloadFor(MessageType type) => type switch
@@ -385,7 +385,7 @@ public sealed class RemoteSession : IAsyncDisposable
         // time-boxed reverse-share window (ReverseScreenReadable) — not merely while the flag is set.
         MessageType.ScreenUpdate => (!_isHost || ReverseScreenReadable)
             ? ScreenUpdateMessage.MaxPayloadBytes : 0,
-        // RequestScreen is a tiny nudge: the host always accepts it; the viewer only inside
+        // ScreenRefreshRequest is a tiny nudge: the host always accepts it; the viewer only inside
         // the reverse-share window.
         MessageType.ScreenRefreshRequest => (_isHost || ReverseScreenReadable) ? 16 : 0,
         MessageType.PeerProfile => PeerProfileMessage.MaxPayloadBytes, // name only
