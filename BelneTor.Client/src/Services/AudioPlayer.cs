@@ -21,9 +21,9 @@ public sealed class AudioPlayer : IDisposable
 
     private volatile bool _silenced;
 
-    public BelneTor.Core.Audio.VoiceMeter Meter { get; set; }
+    public VoiceMeter Meter { get; set; }
     public bool Silenced { get => _silenced; set => _silenced = value; }
-    public float Volume { get => Volatile.Read(ref _volume); set => Volatile.Write(ref _volume, BelneTor.Core.Audio.PcmGain.Clamp(value)); }
+    public float Volume { get => Volatile.Read(ref _volume); set => Volatile.Write(ref _volume, PcmGain.Clamp(value)); }
     private float _volume = 1.0f;
 
     public bool IsPlaying => _waveOut?.PlaybackState == PlaybackState.Playing;
@@ -75,8 +75,7 @@ public sealed class AudioPlayer : IDisposable
         }
         // A frame may be at most 120 ms: at 48000 Hz that is 5760 samples per channel. Channels
         // must match Start. Empty packets and packets over 1500 bytes are rejected.
-        var invalid = channels != _channels || frameSize <= 0 || frameSize > _sampleRate * 120 / 1000 || opusData.Length > MaxOpusPacketBytes || opusData.Length == 0;
-        if (invalid)
+        if (channels != _channels || frameSize <= 0 || frameSize > _sampleRate * 120 / 1000 || opusData.Length > MaxOpusPacketBytes || opusData.Length == 0)
         {
             return;
         }
@@ -103,7 +102,7 @@ public sealed class AudioPlayer : IDisposable
             {
                 return;
             }
-            BelneTor.Core.Audio.PcmGain.Apply(pcm.AsSpan(0, decoded * channels), Volume);
+            PcmGain.Apply(pcm.AsSpan(0, decoded * channels), Volume);
             // Example: 960 stereo samples give 960 × 2 × 2 = 3840 bytes.
             var bytes = new byte[decoded * channels * sizeof(short)];
             Buffer.BlockCopy(pcm, 0, bytes, 0, bytes.Length);
@@ -134,7 +133,7 @@ public sealed class AudioPlayer : IDisposable
         try
         {
             using var enumerator = new MMDeviceEnumerator();
-            using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia);
+            using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
             var volume = device.AudioEndpointVolume;
             var description = $"çıkış \"{device.FriendlyName}\" %{volume.MasterVolumeLevelScalar * 100f:0}{(volume.Mute ? " (SESSİZE ALINMIŞ)" : "")}";
             var manager = device.AudioSessionManager;
