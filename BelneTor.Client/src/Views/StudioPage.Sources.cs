@@ -527,7 +527,7 @@ namespace BelneTor.Client.Views;
         private void FitTextToContent(StudioSource source)
         {
             var (width, height) = CanvasSize;
-            if (StudioTextRenderer.MeasureText(source, height) is var (pixelWidth, pixelHeight))
+            if (StudioCompositor.MeasureText(source, height) is var (pixelWidth, pixelHeight))
             {
                 // The measured pixel size becomes a canvas fraction clamped to [MinSize, 1]. For
                 // example, 480 px of text on a 1920-wide canvas gives 0.25. If measuring yields

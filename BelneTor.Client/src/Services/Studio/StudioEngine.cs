@@ -314,7 +314,7 @@ public sealed class StudioEngine : IDisposable
             case StudioSourceKind.Text:
                 var key = $"{source.Text}\u0001{source.FontSize}\u0001{source.Bold}\u0001{source.TextColor}\u0001{source.TextBackground}";
                 if (!_texts.TryGetValue(source.Id, out var text) || text.Key != key)
-                    _texts[source.Id] = text = (key, StudioTextRenderer.RenderText(source, Height));
+                    _texts[source.Id] = text = (key, StudioCompositor.RenderText(source, Height));
                 bitmap = text.Bitmap;
                 break;
             case StudioSourceKind.Video:

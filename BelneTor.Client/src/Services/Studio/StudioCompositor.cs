@@ -6,7 +6,7 @@ namespace BelneTor.Client.Services.Studio;
 /// Text sources: measures and draws the text with Skia. FontSize is in pixels of a 1080-line
 /// canvas, so the text keeps its share of the picture at every output height.
 /// </summary>
-public static class StudioTextRenderer
+public static class StudioCompositor
 {
     private const double ReferenceHeight = 1080;
     private const uint BackgroundColor = 0x99000000;
