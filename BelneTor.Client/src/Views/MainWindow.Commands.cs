@@ -227,20 +227,20 @@ public partial class MainWindow : Window
         }
     }
 
-    // ===== PRESENTATION MODE =====
+    // ===== SUNUM MODU =====
 
     /// <summary>
-    /// Ends the presenter handover: turns off the presenter's reverse screen, closes the view
-    /// window, takes the broadcast back from the relay, re-enables input and tells everyone
-    /// that the presentation has ended.
-    /// When <paramref name="notifyPresenter"/> is false, the presenter is not sent a separate notice.
+    /// Sunum devrini bitirir: sunanın ters ekranını kapatır, görünüm penceresini
+    /// kapatır, yayını röleden geri alır, girişleri yeniden açar ve herkese
+    /// sunumun bittiğini bildirir.
+    /// <paramref name="notifyPresenter"/> false ise sunana ayrıca bildirim gönderilmez.
     /// </summary>
     private async Task EndRelayAsync(string reason, bool notifyPresenter = true)
     {
         // End() returns null when no handover was active, which makes a repeated call a no-op.
         var presenterId = _handover.End();
         if (presenterId == null)
-            return; // no handover was active
+            return; // zaten devredilmiş değil
 
         // presenter stays null if that session has already gone. That skips both the re-add and
         // the Stop message.
@@ -275,7 +275,7 @@ public partial class MainWindow : Window
         if (notifyPresenter && presenter != null)
             SendPresenterQuietlyAsync(presenter, new PresenterMessage { Action = PresenterAction.Stop });
 
-        // Tell every client the presentation is over: an empty presenter means the host presents again.
+        // Tüm client'ları sunum bitmiş hakkında bilgilendir: boş sunan, ev sahibi yeniden sunuyor demek.
         var endedToAll = new PresenterMessage { Action = PresenterAction.Changed, PresenterDeviceId = null };
         foreach (var session in _hostSessions.Values)
             SendPresenterQuietlyAsync(session, endedToAll);

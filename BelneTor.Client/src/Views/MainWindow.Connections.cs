@@ -55,7 +55,7 @@ public partial class MainWindow : Window
             return new ConnectResponseMessage { Accepted = false, Reason = "Çok fazla başarısız deneme. Lütfen daha sonra tekrar deneyin." };
         }
 
-        // Remote connection with unattended access — the app has to be running.
+        // Katılımsız erişimli uzaktan bağlantı — uygulamanın açık olması gerekiyor.
         if (_settings.UnattendedAccessEnabled &&
             !string.IsNullOrEmpty(_settings.UnattendedPasswordHash) &&
             !string.IsNullOrEmpty(request.Password))

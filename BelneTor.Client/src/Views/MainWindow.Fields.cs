@@ -159,7 +159,7 @@ public partial class MainWindow : Window
     private bool _populatingMicCombo;
     private List<(int DeviceNumber, string Name)> _micDevices;
     private readonly ConcurrentDictionary<RemoteSession, string> _remoteMicsOn;
-    // Highest microphone level received since the last UI update
+    // Son UI güncellemesinden beri gelen en yüksek mikrofon seviyesi
     private float _micLevelPeak;
     private int _micLevelPostPending;
     private readonly ConcurrentDictionary<RemoteSession, AudioPlayer> _micPlayers;

@@ -454,7 +454,7 @@ namespace BelneTor.Client.Views
             };
 
         /// <summary>
-        /// Writes a device id from history or a recent chip into the connect box and focuses it (one-click reconnect).
+        /// Bir geçmiş/anlık cihaz kimliğini bağlantı kutusuna yazar ve odak verir (tek tıkla tekrar bağlanma).
         /// </summary>
         private void FillConnectInput(string deviceId)
         {
@@ -501,7 +501,7 @@ namespace BelneTor.Client.Views
         }
 
         /// <summary>
-        /// Small icon square with a soft background for list rows and badges (the Fluent "tile" pattern).
+        /// Liste satırları/rozetler için yumuşak arka planlı küçük ikon karesi (Fluent "tile" deseni).
         /// </summary>
         private Border BuildIconTile(string glyph, string backgroundKey, string foregroundKey) =>
             new()

@@ -27,14 +27,14 @@ namespace BelneTor.Client.Views;
 public partial class MainWindow
 {
     /// <summary>
-    /// Lets the user mute or unmute a participant <b>on this computer</b>.
-    /// The audio stream is not touched; nothing is sent to the other side.
+    /// Kullanıcının <b>bu bilgisayarda</b> bir katılımcıyı sessize alması/açması.
+    /// Ses akışına dokunmaz; hiçbir şey karşı tarafa gönderilmez.
     /// </summary>
     private Speaker AddSpeaker(RemoteSession session, string? deviceIdText, string name)
     {
         var speaker = _speakers.Add(session, deviceIdText, name);
 
-        // When the participant leaves, its row does not stay in the panel.
+        // Katılımcı ayrıldığında panelde satırı kalmasın.
         session.Closed += () => _speakers.Remove(session);
 
         // Last logged mute state. Volume or silence changes raise AudioChanged too, and they must
@@ -58,24 +58,24 @@ public partial class MainWindow
         return speaker;
     }
 
-    /// <summary>A participant's in-app name, or else its device number.</summary>
+    /// <summary>Bir katılımcının uygulama içi adı; yoksa cihaz numarası.</summary>
     private string ParticipantName(string peerId) =>
         _hostSessions.TryGetValue(peerId, out var s) && _speakers.Find(s) is { } sp
             ? sp.Name
             : FormatDeviceId(peerId);
 
-    // ---- On-screen panel ------------------------------------------------------
+    // ---- Ekran üzeri paneli ---------------------------------------------------
 
-    /// <summary>Opens the speaker panel as a window separate from the main window.</summary>
+    /// <summary>Konuşan panelini ana pencereden ayrı bir pencere olarak açar.</summary>
     private void EnsureSpeakerOverlay()
     {
-        // Do nothing when the indicator is off or the panel is already open.
+        // Gösterge kapalıysa ya da panel zaten açıksa bir şey yapma.
         if (SpeakersOff || _speakerOverlay is not null) { return; }
         _speakerOverlay = new SpeakerOverlayWindow(_speakers, SpeakersRight);
         _speakerOverlay.Show();
     }
 
-    /// <summary>Closes the speaker panel.</summary>
+    /// <summary>Konuşan panelini kapatır.</summary>
     private void CloseSpeakerOverlay()
     {
         // Safe to call when no overlay is open. The field is cleared either way.
@@ -120,7 +120,7 @@ public partial class MainWindow
         else if (_speakerOverlay is not null) { _speakerOverlay.SetCorner(SpeakersRight); }
         else if (!_hostSessions.IsEmpty) { EnsureSpeakerOverlay(); }
 
-        // The active call window shares the same indicator.
+        // Etkin görüşme penceresi de aynı göstergeyi paylaşıyor.
         var viewerWin = _viewerWindow;
         if (viewerWin is not null)
         {
@@ -148,7 +148,7 @@ public partial class MainWindow
         catch (Exception ex) when (ex is IOException or ObjectDisposedException
             or InvalidOperationException or TimeoutException or OperationCanceledException)
         {
-            // If it cannot be sent, the panel keeps the device number; this is not a fatal error.
+            // Gönderilemese de panelde cihaz numarası kalır; bu ölümcül bir hata değil.
         }
     }
 
@@ -165,18 +165,18 @@ public partial class MainWindow
         catch (Exception ex) when (ex is IOException or ObjectDisposedException
             or InvalidOperationException or TimeoutException or OperationCanceledException)
         {
-            // If the connection dropped, the other side could not have started presenting anyway.
+            // Bağlantı kopmuşsa karşı taraf zaten sunum moduna geçemedi.
             return false;
         }
     }
 
-    // ---- Presenter handover: host ----------------------------------------------
+    // ---- Sunum devri: ev sahibi ------------------------------------------------
 
     private void WireHostPresenter(RemoteSession session, string peerId)
     {
         session.PresenterReceived += msg => Dispatcher.UIThread.Post(() => OnHostPresenterMessage(session, peerId, msg));
 
-        // The presenter's screen goes out on the broadcast; at most one local draw waits in the queue.
+        // Sunanın ekranı yayına aktarılır; yerel gösterim için en fazla bir çizim sırada bekler.
         var presentQueued = 0;
         session.ScreenUpdated += screen =>
         {
@@ -200,7 +200,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// A participant joining while someone else is presenting learns who presents.
+    /// Katılımcı toplantıya girdiğinde başkası şu an sunuyorsa kimin sunduğunu öğrenir.
     /// </summary>
     private void JoinMeetingInProgress(RemoteSession session)
     {
@@ -258,7 +258,7 @@ public partial class MainWindow
             }
             UpdatePresenterUi();
 
-            // With no offers pending there is no need to keep the timer running.
+            // Bekleyen teklif kalmadıysa sayacı çalışır tutmaya gerek yok.
             if (_handover.Offered(NowMs).Count == 0)
             {
                 _offerTimer?.Stop();
@@ -310,7 +310,7 @@ public partial class MainWindow
         UpdatePresenterUi();
     }
 
-    /// <summary>Starts the mode that relays the presenter's screen to everyone.</summary>
+    /// <summary>Sunan kişinin ekranını herkese ileten modu başlatır.</summary>
     private async Task StartRelayAsync(RemoteSession presenter, string peerId, string name)
     {
         var broadcaster = _broadcaster;
@@ -322,14 +322,13 @@ public partial class MainWindow
             return;
         }
 
-        // The presenter's screen is received from this session in the reverse direction.
+        // Sunanın ekranı bu oturumdan ters yönde alınır.
         presenter.ReverseScreen = true;
-        // No one's own machine, the presenter's included, is controlled any more.
+        // Sunan dahil kimsenin gerçek uçbirimi artık kontrol edilmiyor.
         foreach (var session in _hostSessions.Values) { session.InputSuspended = true; }
         _remoteCursors.HideAll();
 
-        // The presenter is taken off the broadcast so it does not get its own screen back; the
-        // broadcast relays the presenter's screen.
+        // Sunan kendi ekranını geri almasın diye yayından çıkarılır; yayın sunanın ekranını aktarır.
         broadcaster.RemoveClient(peerId);
         // The relay must be running before the view opens and everyone is told who presents.
         await broadcaster.BeginRelayAsync();
@@ -347,7 +346,7 @@ public partial class MainWindow
         UpdatePresenterUi();
     }
 
-    /// <summary>If the presenter's link drops, the screen reaches no one, so the handover ends by itself.</summary>
+    /// <summary>Sunan kişinin bağlantısı koptuysa ekran kimseye ulaşmaz; devir kendiliğinden biter.</summary>
     private void OnMeetingPeerLeft(string peerId)
     {
         // If the presenter leaves, the relay ends. For anyone else, only their pending offer is
@@ -360,13 +359,13 @@ public partial class MainWindow
         {
             _handover.PeerLeft(peerId);
         }
-        // A "mute for everyone" set on this computer no longer concerns that participant.
+        // Bu bilgisayarda verilen "herkes için sessize alma" artık o katılımcıyı ilgilendirmiyor.
         _mutedForAll.TryRemove(peerId, out _);
         UpdatePresenterUi();
         BroadcastRoster();
     }
 
-    /// <summary>The name the viewer shows for the other side: its alias, or else its device number.</summary>
+    /// <summary>İzleyicinin karşı tarafa gösterdiği ad: etiket adı, yoksa cihaz numarası.</summary>
     private string ViewerHostName()
     {
         // With no target device there is no alias or id to show.
@@ -374,7 +373,7 @@ public partial class MainWindow
         return _deviceManager.FindDevice(id) is { Alias: { Length: > 0 } alias } ? alias : FormatDeviceId(id);
     }
 
-    // ---- Viewer: meeting ---------------------------------------------------------
+    // ---- İzleyici: toplantı ------------------------------------------------------
 
     private void WireViewerMeeting(RemoteSession session, string hostName)
     {
@@ -394,14 +393,14 @@ public partial class MainWindow
         {
             if (_speakers.FindRelayed(session, source) is { } peer) { SubmitMeetingCamera(peer, jpeg); }
         };
-        // When the host asks for the screen again, the presented broadcast is refreshed.
+        // Ev sahibi ekranı yeniden isterse sunulan yayın tazelenir.
         session.ScreenRefreshRequested += () => _presentBroadcaster?.RequestRefresh(PresenterBroadcastKey);
         // Everything tied to this host is reset, so a later session starts without stale
         // presenter, roster or mute state. A newer session that is already active keeps its own.
         session.Closed += () => Dispatcher.UIThread.Post(() =>
         {
             if (_viewerSession is { } current && !ReferenceEquals(current, session)) { return; }
-            // When the link closes, a pending presenter request and a running presentation are dropped.
+            // Bağlantı kapanınca bekleyen sunum isteği ve süren sunum bırakılır.
             _presentOfferDialog?.Close(null);
             StopPresentingLocal(session, null);
             _viewerPresenterName = null;
@@ -447,7 +446,7 @@ public partial class MainWindow
 
     private async Task AskToPresentAsync(RemoteSession session)
     {
-        // One request at a time: a new one is refused while a question is open or a share runs.
+        // Aynı anda tek istek: açık bir soru ya da süren bir sunum varken yenisi reddedilir.
         if (_presentOfferDialog is not null || _presentBroadcaster is not null)
         {
             // Another request is refused outright rather than queued.
@@ -465,7 +464,7 @@ public partial class MainWindow
         _presentOfferDialog = dialog;
         var timeout = new DispatcherTimer
         {
-            // Closes a little before the host's offer expires; the host ignores a late answer anyway.
+            // Ev sahibinin onay süresinden biraz önce kapanır; geç kalan cevabı ev sahibi zaten yok sayar.
             Interval = PresenterHandover.OfferTimeout - TimeSpan.FromSeconds(2),
         };
         timeout.Tick += (_, _) => { timeout.Stop(); dialog.Close(null); };
@@ -507,8 +506,8 @@ public partial class MainWindow
         // If the host connection drops, sharing stops locally.
         broadcaster.ClientDisconnected += _ => Dispatcher.UIThread.Post(() => StopPresentingLocal(session, "Sunum bağlantısı koptu"));
 
-        // The screen is sent in reverse over the connection already open to the host; no separate
-        // sharing connection is opened.
+        // Ekran, ev sahibiyle zaten açık olan bağlantı üzerinden ters yönde gönderilir; ayrı bir
+        // paylaşım bağlantısı açılmaz.
         session.ReverseScreen = true;
         try
         {
@@ -561,15 +560,15 @@ public partial class MainWindow
         if (reason is not null) { AddLog($"[Sunum] {reason}"); }
     }
 
-    // ---- Call window -------------------------------------------------------------
+    // ---- Görüşme penceresi --------------------------------------------------------
 
-    /// <summary>Attaches the call panel to the active viewer window.</summary>
+    /// <summary>Etkin izleyici penceresine görüşme panelini bağlar.</summary>
     private void AttachViewerMeeting(RemoteViewerWindow window, RemoteSession session)
     {
         if (!SpeakersOff) { window.AttachSpeakers(_speakers, SpeakersRight); }
         if (_speakers.Find(session) is { } ownSpeaker)
         {
-            // The host's real name instead of "Ev sahibi".
+            // "Ev sahibi" yerine ev sahibinin gerçek adı.
             window.SetRemoteCameraLabel(ownSpeaker.Name);
             window.SetHostSpeaker(ownSpeaker);
         }
@@ -581,7 +580,7 @@ public partial class MainWindow
         window.MeetingViewChanged += open => SendMeetingViewQuietlyAsync(session, open);
     }
 
-    /// <summary>The viewer's meeting grid: itself, the host and the other participants on the roster.</summary>
+    /// <summary>İzleyicinin toplantı ızgarası: kendisi, ev sahibi ve listedeki diğer katılımcılar.</summary>
     private IReadOnlyList<Speaker> ViewerMeetingParticipants(RemoteSession session)
     {
         var list = new List<Speaker> { _selfSpeaker };
@@ -601,7 +600,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Wires a participant's microphone, camera and mute requests on the host.
+    /// Katılımcının mikrofonunu, kamerasını ve sessize alma isteklerini ev sahibinde bağlar.
     /// </summary>
     private void WireHostMeetingAudio(RemoteSession session, string peerId)
     {
@@ -611,14 +610,14 @@ public partial class MainWindow
             Dispatcher.UIThread.Post(() => OnModerationRequest(peerId, target, muted));
         };
 
-        // The participant's camera is relayed to the other participants and also shown on the host.
+        // Katılımcının kamerası diğer katılımcılara iletilir ve ev sahibinde de gösterilir.
         session.CameraFrameReceived += jpeg =>
         {
             RelayCamera(peerId, jpeg);
             // The speaker may not be registered yet. The frame is still relayed above.
             if (_speakers.Find(session) is { } speaker) { SubmitMeetingCamera(speaker, jpeg); }
         };
-        // When the camera turns on or off, the participant list is updated too.
+        // Kamera açılıp kapanınca katılımcı listesi de güncellenir.
         session.CameraStateReceived += on => Dispatcher.UIThread.Post(() =>
         {
             if (_speakers.Find(session) is { } speaker) { speaker.CameraOn = on; }
@@ -626,7 +625,7 @@ public partial class MainWindow
         });
     }
 
-    /// <summary>Relays a participant's camera to the other participants. Not in test mode.</summary>
+    /// <summary>Bir katılımcının kamerasını diğer katılımcılara iletir. Test modunda yok.</summary>
     private void RelayCamera(string fromPeerId, byte[] jpeg)
     {
         if (_testModeActive) { return; }
@@ -636,14 +635,14 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>Hands a camera frame to the open meeting views.</summary>
+    /// <summary>Kamera karesini açık toplantı görünümlerine verir.</summary>
     private void SubmitMeetingCamera(Speaker speaker, byte[] jpeg)
     {
         _viewerWindow?.MeetingView.SubmitCamera(speaker, jpeg);
         _meetingWindow?.Grid.SubmitCamera(speaker, jpeg);
     }
 
-    /// <summary>The own tile shows the mic as off while no microphone is being captured.</summary>
+    /// <summary>Kendi kutucuğu, mikrofon yakalanmıyorsa kapalı görünür.</summary>
     private bool MeetingMicOff(Speaker speaker) => ReferenceEquals(speaker, _selfSpeaker) && _mic is null;
 
     private IReadOnlyList<Speaker> HostMeetingParticipants()
@@ -656,7 +655,7 @@ public partial class MainWindow
         return list;
     }
 
-    /// <summary>Opens the host's video meeting grid window.</summary>
+    /// <summary>Ev sahibinin görüntülü toplantı ızgara penceresini açar.</summary>
     private void OpenMeetingWindow()
     {
         // Only one grid window exists. A second request brings the open one to the front.
@@ -669,7 +668,7 @@ public partial class MainWindow
 
     private void RelayMic(string fromPeerId, AudioDataMessage frame)
     {
-        // There is no meeting in test mode; audio from someone muted for everyone is not relayed.
+        // Test modunda toplantı yoktur; herkes için sessize alınanın sesi iletilmez.
         if (_testModeActive || _mutedForAll.ContainsKey(fromPeerId)) { return; }
         foreach (var (id, session) in _hostSessions)
         {
@@ -678,8 +677,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Mutes or unmutes a participant for everyone: their audio is not relayed to the others,
-    /// and the state is announced to everyone with the participant list.
+    /// Bir katılımcıyı herkes için sessize alır ya da açar: sesi diğer katılımcılara iletilmez
+    /// ve durum katılımcı listesiyle herkese bildirilir.
     /// </summary>
     private void SetMutedForAll(string peerId, bool muted, string? by = null)
     {
@@ -691,7 +690,7 @@ public partial class MainWindow
         var speaker = _speakers.Find(session);
         // The speaker flag is written even when unchanged, keeping it in step with the set.
         if (speaker is not null) { speaker.MutedForAll = muted; }
-        if (!changed) { return; } // An unchanged state is neither logged nor announced.
+        if (!changed) { return; } // Durum değişmediyse günlüğe yazma ve herkese bildirme.
 
         var name = ParticipantName(peerId);
         var who = by is null ? "" : $" ({by} tarafından)";
@@ -702,8 +701,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// A mute request from a participant is applied once <see cref="PresenterHandover.MayMuteForAll"/>
-    /// confirms the sender may make it. A refused request is only logged.
+    /// Katılımcıdan gelen sessize alma isteği, yetkisi <see cref="PresenterHandover.MayMuteForAll"/>
+    /// ile doğrulanınca uygulanır. Reddedilen istek yalnızca kaydedilir.
     /// </summary>
     private void OnModerationRequest(string senderId, string targetId, bool muted)
     {

@@ -30,7 +30,7 @@ namespace BelneTor.Client.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Lists the camera devices with FFmpeg; the test pattern is added at the end of the list.
+    /// Kamera aygıtlarını FFmpeg ile listeler; listenin sonuna test görüntüsü eklenir.
     /// </summary>
     private async Task LoadCameraDevicesAsync()
     {
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
         _settings.Save();
     }
 
-    /// <summary>Offers to download FFmpeg when it is missing; if confirmed, downloads it and has the devices scanned again.</summary>
+    /// <summary>FFmpeg yoksa indirmeyi önerir; onaylandıysa indirir ve aygıtların yeniden taranmasını sağlar.</summary>
     private async Task<string?> AskDownloadFfmpegForCameraAsync()
     {
         var dialog = new ConfirmDialog(
@@ -113,13 +113,13 @@ public partial class MainWindow : Window
         var path = await FfmpegRecorder.DownloadFfmpegAsync(
             status => Dispatcher.UIThread.Post(() => CameraDeviceCombo.PlaceholderText = status));
         if (path is null) { AddLog("FFmpeg indirilemedi"); return null; }
-        // devices are scanned on the next open (ffmpeg is installed now)
+        // aygıtlar bir sonraki açılışta taranır (ffmpeg artık kurulu)
         _cameraDevicesLoaded = false;
         return path;
     }
 
-    /// <summary>Sessions the microphone goes to: in test mode all host sessions,
-    /// otherwise all sessions.</summary>
+    /// <summary>Mikrofonun gideceği oturumlar: test modunda tüm host oturumları,
+    /// aksi halde tüm oturumlar.</summary>
     private List<RemoteSession> MicTargets()
         => _testModeActive ? [.. _hostSessions.Values] : AllSessions();
 
@@ -142,12 +142,13 @@ public partial class MainWindow : Window
         };
     }
 
-    /// <summary>Plays the other side's microphone frame; the player opens on the first frame.</summary>
+    /// <summary>Karşı tarafın mikrofon karesini çalar; ilk karede oynatıcı açılır.</summary>
     private void PlayRemoteMic(RemoteSession session, BelneTor.Core.Protocol.AudioDataMessage msg)
     {
         if (!_audioEnabled) return;
         if (!_micPlayers.TryGetValue(session, out var player))
         {
+            // konuşmacı kaydı varsa ölçer, sessize alma ve ses düzeyi ondan alınır
             var speaker = _speakers.Find(session);
             // A new player takes the meter, mute state and volume of the speaker entry when one
             // exists. Otherwise it plays at full volume with no meter.
@@ -202,7 +203,7 @@ public partial class MainWindow : Window
             var mic = new MicrophoneCapture();
             mic.FrameReady += OnLocalMicFrame;
             mic.Level += OnLocalMicLevel;
-            // PCM frames feed the meter of the own speaking indicator
+            // kendi konuşma göstergem için PCM kareleri ölçere aktarılır
             mic.PcmFrame += pcm => _selfSpeaker.Meter.Push(pcm, 1, 48000, Environment.TickCount64);
             mic.Faulted += reason => Dispatcher.UIThread.Post(() =>
             {
@@ -243,14 +244,14 @@ public partial class MainWindow : Window
         if (logMessage is not null) AddLog(logMessage);
     }
 
-    /// <summary>Called on the frame path; the frame is queued on every target session.</summary>
+    /// <summary>Kare yolunda çağrılır; kare her hedef oturumun kuyruğuna eklenir.</summary>
     private void OnLocalMicFrame(AudioDataMessage frame)
     {
         foreach (var session in MicTargets())
             session.QueueMicAudio(frame);
     }
 
-    // The level reaches the UI thinned out; the bar uses a square-root scale
+    // Seviye UI'a seyrekleştirilerek aktarılır; çubukta karekök ölçeği kullanılır
     private void OnLocalMicLevel(float level)
     {
         if (level > _micLevelPeak) _micLevelPeak = level;
@@ -289,7 +290,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            // never waits forever (ghost connection or slow line): gives up after 5 s
+            // asla sonsuz beklemez (hayalet bağlantı/yavaş hat): 5 sn'de vazgir
             await session.SendMicStateAsync(enabled).WaitAsync(TimeSpan.FromSeconds(5));
         }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or InvalidOperationException
@@ -322,7 +323,7 @@ public partial class MainWindow : Window
 
     private void InitStudio()
     {
-        // custom stream server addresses in the settings move to the encrypted store
+        // ayarlardaki özel yayın sunucusu adresleri şifreli depoya taşınır
         var streamServers = new StreamServerStore();
         // Settings are saved only when addresses were actually moved into the store.
         if (StudioController.MoveCustomServersToStore(_settings, streamServers))
@@ -378,7 +379,7 @@ public partial class MainWindow : Window
         // close.
         _shuttingDown = true;
         StopUpdateChecks();
-        // Closing during a recording cancels the close, finishes the recording and closes the window again.
+        // Kayıt sürerken kapatılırsa kapanış iptal edilir, kayıt tamamlanır ve pencere yeniden kapatılır.
         if (!_closingAfterRecording
             && (_recSession is not null || _recStopTask is { IsCompleted: false }))
         {
@@ -393,7 +394,7 @@ public partial class MainWindow : Window
         // window is closed again. _closingAfterStudio stops the repeat.
         if (!_closingAfterStudio && _studio is { IsStreaming: true } or { IsRecording: true })
         {
-            e.Cancel = true; // the stream or recording closes first, then the window
+            e.Cancel = true; // yayın/kayıt önce kapatılır, ardından pencere kapanır
             _closingAfterStudio = true;
             AddLog("Canlı yayın/kayıt kapatılıyor, uygulama ardından kapanacak…");
             await _studio.DisposeAsync();

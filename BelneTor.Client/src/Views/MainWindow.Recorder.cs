@@ -155,12 +155,12 @@ public partial class MainWindow : Window
             return dst;
         }
 
-        /// <summary>Converts a window's bounds into recorded frame coordinates.</summary>
+        /// <summary>Pencere sınırını kaydedilen kare koordinatlarına çevirir.</summary>
         private static CaptureRect? GetWindowRegion(WindowEnumerator.WindowInfo window, int capW, int capH, int originX, int originY)
         {
             var rect = WindowEnumerator.GetWindowBounds(window.Handle);
             // Screen coordinates are taken relative to the captured monitor's origin.
-            // DWM bounds can reach past the monitor (shadow margin, several monitors); keep within the frame.
+            // DWM sınırı monitör dışında kalabilir (gölge payı, çoklu monitör); kareyi aşmamalı.
             int x = Math.Max(0, rect.Left - originX);
             int y = Math.Max(0, rect.Top - originY);
             int w = Math.Min(rect.Width, capW - x);
@@ -188,7 +188,7 @@ public partial class MainWindow : Window
 
             StopLivePreview();
 
-            // Wait for the preview to stop; the capturer may be locked meanwhile.
+            // Önizlemenin durmasını bekle; yakalayıcı bu süreçte kilitli olabilir.
             if (task != null)
                 await Task.WhenAny(task, Task.Delay(2000));
         }
@@ -209,7 +209,7 @@ public partial class MainWindow : Window
         }
 
         /// <summary>
-        /// Opening the capture can fail while DWM or the compositor is briefly off; a few retries ride it out.
+        /// DWM/compositor geçici kapalıyken yakalama açılışı düşebilir; birkaç deneme ile dayan.
         /// </summary>
         private async Task<IScreenCapture?> InitializeCaptureWithRetryAsync(int monitorIndex)
         {
@@ -481,7 +481,7 @@ public partial class MainWindow : Window
 
         // ── FFmpeg status dialog ────────────────────────────────────────────────
 
-        /// <summary>When FFmpeg is not found, asks the user for a clear choice: download / AVI / cancel.</summary>
+        /// <summary>FFmpeg bulunamadığında kullanıcıya açık bir seçim sorar: indir / AVI / iptal.</summary>
         private async Task<string> AskFfmpegMissingAsync()
         {
             var dialog = new ConfirmDialog(
@@ -497,7 +497,7 @@ public partial class MainWindow : Window
             return await dialog.ShowDialog<string>(this);
         }
 
-        /// <summary>When an MP4/MKV recording needs FFmpeg (audio, logo or text), downloads it while showing the status panel.</summary>
+        /// <summary>MP4/MKV kaydı FFmpeg'e (ses, logo/yazı) ihtiyaç duyunca, durum panelini göstererek indirir.</summary>
         private async Task<bool> DownloadFfmpegForRecordingAsync()
         {
             RecStatusPanel.IsVisible = true;
@@ -575,7 +575,7 @@ public partial class MainWindow : Window
             };
         }
 
-        /// <summary>FFmpeg drawtext is sensitive: the text is cut down to one line and long text is capped.</summary>
+        /// <summary>FFmpeg drawtext hassas: tek satıra indirir ve uzun metni sınırlar.</summary>
         private static string SanitizeOverlayText(string? text)
         {
             var value = (text ?? "").ReplaceLineEndings(" ").Trim();
@@ -611,7 +611,7 @@ public partial class MainWindow : Window
             SaveRecorderSettings();
         }
 
-        /// <summary>Whether the file can go to ffmpeg as a logo (it exists, we can read it and its size is safe).</summary>
+        /// <summary>Logo olarak ffmpeg'e verilebilir mi (var, okuyabildiğimiz ve güvenli boyutta).</summary>
         private static bool IsUsableLogo(string? path)
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return false;
@@ -621,7 +621,7 @@ public partial class MainWindow : Window
             return new FileInfo(path).Length <= MaxLogoBytes;
         }
 
-        /// <summary>The image's pixel size, from the logo loaded for preview if there is one, otherwise by opening the file.</summary>
+        /// <summary>Görselin piksel boyutu; önizleme için yüklenmiş logo varsa ondan, yoksa dosyayı açarak okur.</summary>
         private (int W, int H) GetImagePixelSize(string path)
         {
             // Reuses the bitmap already loaded for preview when it is the same path, avoiding a
@@ -808,7 +808,7 @@ public partial class MainWindow : Window
 
         private void UpdateRecPreview(byte[] bgraData, int width, int height)
         {
-            // If a crop is set, apply it to the live preview too
+            // Kırpma uygulandıysa canlı önizlemede de uygula
             var (cx, cy, cw, ch) = GetCurrentCropRect(width, height);
             // This crop is applied on the UI thread after any window crop, so the preview matches
             // the recorded framing.
@@ -838,8 +838,8 @@ public partial class MainWindow : Window
         }
 
         /// <summary>
-        /// Returns the rectangle to show in the live preview → (x, y, w, h).
-        /// The crop values and the aspect choice are taken into account together.
+        /// Canlı önizlemede gösterilecek dikdörtgeni döndürür → (x, y, w, h).
+        /// Kırpma değerleri ve oran seçimi birlikte dikkate alınır.
         /// </summary>
         private (int x, int y, int w, int h) GetCurrentCropRect(int frameW, int frameH)
         {

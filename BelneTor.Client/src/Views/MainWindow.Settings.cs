@@ -219,7 +219,7 @@ public partial class MainWindow : Window
         SelectComboByTag(OutputVideoCodecCombo, _settings.VideoCodec);
         SelectComboByTag(OutputBitrateCombo, _settings.VideoBitrate.ToString());
 
-        // FPS choices: a wide list up to the monitor's refresh rate
+        // FPS varyantları: monitör tarama hızına kadar geniş liste
         var maxRefreshRate = ScreenCaptureFactory.GetMonitors()
             .Select(m => m.RefreshRate)
             .DefaultIfEmpty(0)
@@ -294,7 +294,7 @@ public partial class MainWindow : Window
         foreach (var fps in options)
         {
             var label = fps == refreshRate ? $"{fps} FPS (monitör maks.)" : $"{fps} FPS";
-            // Pro badge when above the max FPS
+            // Maks FPS aşarsa Pro rozeti
             if (maxFps > 0 && fps > maxFps) label += " · Pro";
             combo.Items.Add(new ComboBoxItem { Content = label, Tag = fps.ToString() });
         }
@@ -393,7 +393,7 @@ public partial class MainWindow : Window
             UpdateServiceStatus();
             AddLog("Ayarlar kaydedildi");
 
-            // Apply the port mapping at once.
+            // Port eşlemesini hemen uygula.
             if (upnpChanged) await RefreshPortMappingAsync();
         }
         finally
@@ -496,8 +496,8 @@ public partial class MainWindow : Window
             // The field is cleared before the end call starts, so nothing reuses a session that is
             // being torn down. The call is not awaited.
             _viewerSession = null;
-            // The remote device may already be gone; close without getting stuck
-            // on either side — it must never stall the UI flow.
+            // Uzak cihaz zaten kapanmış olabilir; taraf başına takılmadan
+            // kapat — UI akışını asla durdurmasın.
             _ = EndSessionQuietlyAsync(viewer);
 
             _audioPlayer?.Dispose();

@@ -32,8 +32,8 @@ namespace BelneTor.Client.Views;
 
 public partial class MainWindow : Window
 {
-    // A "Son Oturumlar" row: icon + device name/id + direction +
-    // session result badge + "bağlan" shortcut.
+    // "Son Oturumlar" satırı: ikon + cihaz adı/kimliği + yön +
+    // oturum sonucu rozeti + "bağlan" kısayolu.
     private Control BuildRecentSessionRow(SessionHistoryEntry entry)
     {
         // An unknown result shows a dash with neutral brushes.
@@ -51,7 +51,7 @@ public partial class MainWindow : Window
         var timeText = entry.StartedAtUtc.ToLocalTime().ToString("dd.MM HH:mm");
         // The id is copied into a local so the click handler uses this entry's id.
         var capturedId = entry.DeviceId;
-        // List body (name + id · direction · time).
+        // Liste gövdesi (isim + kimlik · yön · zaman).
         var body = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
         body.Children.Add(new TextBlock
         {
@@ -109,18 +109,18 @@ public partial class MainWindow : Window
         return WrapListRow(rowGrid);
     }
 
-    // One row of the "Kaydedilen Cihazlar" list: initials box +
-    // alias + id + "bağlan" button.
+    // "Kaydedilen Cihazlar" listesindeki tek satır: baş harf kutusu +
+    // etiket + kimlik + "bağlan" düğmesi.
     private Control BuildSavedDeviceRow(SavedDevice device)
     {
         var idText = FormatDeviceId(device.DeviceId);
         var primaryText = string.IsNullOrWhiteSpace(device.Alias) ? idText : device.Alias;
-        // Initials of the alias's first two words; a neutral "#" without an alias.
+        // Etiketin ilk iki kelimesinin baş harfleri; etiket yoksa nötr "#".
         var initials = string.IsNullOrWhiteSpace(device.Alias)
             ? "#"
             : string.Concat(device.Alias.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(2).Select(w => char.ToUpperInvariant(w[0])));
         var capturedId = device.DeviceId;
-        // List body (alias + id).
+        // Liste gövdesi (etiket + kimlik).
         var body = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
         body.Children.Add(new TextBlock
         {
@@ -430,8 +430,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Wires the viewer window: theme, camera and mic buttons,
-    /// local camera preview and meeting view.
+    /// Görüntüleyici penceresini bağlar: tema, kamera/mikrofon düğmeleri,
+    /// yerel kamera önizlemesi ve toplantı görünümü.
     /// </summary>
     private void AttachViewerWindow(RemoteViewerWindow window, RemoteSession session)
     {
@@ -544,8 +544,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Wires the remote camera decoder to the viewer session; frames that cannot be
-    /// shown are released at once so they do not leak.
+    /// Uzak kamera çözücüsünü görüntüleyici oturumuna bağlar; gösterilemeyen
+    /// kareler sızma olmasın diye hemen bırakılır.
     /// </summary>
     private CameraFrameDecoder WireViewerCamera(RemoteSession session)
     {
@@ -576,8 +576,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// On the host side, opens a separate camera window for each peer; a window the user
-    /// closed stays closed until that peer turns its camera on again.
+    /// Konak tarafında her eş için ayrı kamera penceresi açar; kullanıcının
+    /// kapattığı pencere, eş kamerasını yeniden açana kadar kapalı kalır.
     /// </summary>
     private CameraFrameDecoder WireHostCamera(RemoteSession session, string peerId, string participant)
     {

@@ -29,8 +29,8 @@ using System.IO;
 namespace BelneTor.Client.Views;
 
 /// <summary>
-/// BelneTor - main window.
-/// Banner/icon, page layout with navigation on the left.
+/// BelneTor - Ana pencere.
+/// Banner/icon, sol navigasyonlu sayfa mimarisi.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -98,12 +98,12 @@ public partial class MainWindow : Window
         StartUpdateChecks();
 
         UpnpToggle.IsChecked = _settings.EnableUpnp;
-        // Show the LAN IP
+        // LAN IP'sini göster
         LanIpText.Text = BelneTor.Core.NetworkUtils.GetLocalIpAddress();
         // The test mode button only appears when DeveloperTestMode is set.
         TestModeBtn.IsVisible = DeveloperTestMode;
 
-        // Initial state of the unattended access card
+        // Sürekli erişim ayarı kartı başlangıcı
         UnattendedToggle.IsChecked = _settings.UnattendedAccessEnabled;
         PasswordPanel.IsVisible = _settings.UnattendedAccessEnabled;
         UpdateUnattendedStatus();
@@ -121,12 +121,12 @@ public partial class MainWindow : Window
         _clipboardService.ImageChanged += OnLocalClipboardImage;
 
 
-        // Fill the device name field on the Settings - Advanced page
+        // Ayarlar - Gelişmiş sayfasındaki cihaz adı alanını doldur
         DeviceNameText.Text = _settings.DeviceName;
 
         InitSpeakerIndicatorCombo();
 
-        // Fill the timeout combo
+        // Timeout combo'yu doldur
         TimeoutCombo.SelectedIndex = _settings.SessionTimeoutMinutes switch
         {
             15 => 0,
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             _ => 3
         };
 
-        // When the service indicator changes colour, sync the badge in the title bar.
+        // Servis göstergesinin rengi değiştiğinde üst çerçevedeki rozeti eşitle.
         HeaderSvcDot.PropertyChanged += (_, e) =>
         {
             // PropertyChanged fires for every property of the dot, so only Fill changes resync the
@@ -146,7 +146,7 @@ public partial class MainWindow : Window
             }
         };
 
-        // When the system colours change, reapply the theme if "system" is chosen.
+        // Sistem renkleri değiştiğinde, "system" teması seçiliyse temayı yeniden uygula.
         if (Avalonia.Application.Current?.PlatformSettings is { } platform)
         {
             // Post runs the handler on the UI thread, because it touches controls. The theme is
@@ -162,20 +162,20 @@ public partial class MainWindow : Window
             });
         }
 
-        // Apply the theme
+        // Temayı uygula
         ApplyThemeVisuals(ResolveTheme(_settings.Theme));
         UpdateThemeCards();
         // The Fill handler only reacts to later changes, so the badge is synced once here for the
         // state at startup.
         SyncHeaderServicePill();
 
-        // Load the recent sessions page
+        // Son Oturumlar sayfasını yükle
         RefreshRecentPage();
 
-        // Fill the home page metrics
+        // Ana sayfa metriklerini doldur
         RefreshHomePage();
 
-        // Devices page
+        // Cihazlar sayfası
         RefreshDevicesPage();
         RefreshSavedDevicesCombo();
 
@@ -185,8 +185,8 @@ public partial class MainWindow : Window
 
         InitStudio();
 
-        // The listener is hooked up as soon as the window is built, so that
-        // the second-start event lands on THIS instance.
+        // İkinci başlatma olayı BU örneğe düşecek şekilde dinleyiciyi
+        // pencere kurulduğu anda bağlarız.
         Program.Instance?.ListenForActivation(() =>
             Avalonia.Threading.Dispatcher.UIThread.Post(BringToFrontFromSecondStart));
         // Opened and Closing are hooked last, after all controls have their initial state.
@@ -199,12 +199,12 @@ public partial class MainWindow : Window
         // A second start during shutdown must not show the window again.
         if (_shuttingDown) return;
 
-        // Even when hidden (in the tray) it is shown and brought to the front directly.
+        // Gizliyken (tray'de) de doğrudan kaldırıp öne getiririz.
         if (!IsVisible) Show();
         if (WindowState == WindowState.Minimized)
             WindowState = WindowState.Normal;
         Activate();
-        // Make sure the window comes to the front when raised from the background.
+        // Arka plandan açıldığında pencerenin önüne gelmesini garantile.
         Topmost = true;
         // Turning Topmost off straight after setting it raises the window once without pinning it
         // above other windows afterwards.
@@ -213,9 +213,9 @@ public partial class MainWindow : Window
         AddLog("BelneTor yeniden başlatıldı; açık olan pencere öne getirildi");
     }
 
-    // ==================== PAGE NAVIGATION ====================
+    // ==================== SAYFA NAVİGASYONU ====================
 
-    /// <summary>Page switch from the left menu — hides or shows every page.</summary>
+    /// <summary>Sol menü sayfa geçişi — tüm sayfaları gizle/göster.</summary>
     private void NavigateTo(PageType page)
     {
         // _currentPage must be set before UpdateNavButtons, because SetNavClass reads it.
@@ -230,8 +230,8 @@ public partial class MainWindow : Window
         SettingsPage.IsVisible = page == PageType.Settings;
         HelpPage.IsVisible = page == PageType.Help;
 
-        // The stream page is told when it is hidden; when it becomes visible
-        // it is told again below.
+        // Yayın sayfası gizlenirken bilgilendirilir; görünür olduğunda
+        // aşağıda yeniden gösterilir.
         if (page != PageType.Stream)
         {
             // OnHidden is called on every move to another page, even when the stream page was
@@ -301,7 +301,7 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>Updates the active style of the navigation buttons.</summary>
+    /// <summary>Navigasyon butonlarının aktif stilini güncelle.</summary>
     private void UpdateNavButtons()
     {
         SetNavClass(NavHome, PageType.Home);
@@ -323,7 +323,7 @@ public partial class MainWindow : Window
         btn.Classes.Add(_currentPage == page ? "nav-active" : "nav-item");
     }
 
-    // Navigation button click handlers
+    // Navigasyon butonları click handler'ları
     private void NavHome_Click(object sender, RoutedEventArgs e) => NavigateTo(PageType.Home);
     /// <summary>
     /// Each nav button sends its page to NavigateTo, which refreshes that page's data where needed.
@@ -337,13 +337,13 @@ public partial class MainWindow : Window
     private void NavSettings_Click(object sender, RoutedEventArgs e) => NavigateTo(PageType.Settings);
     private void NavHelp_Click(object sender, RoutedEventArgs e) => NavigateTo(PageType.Help);
 
-    /// <summary>Goes from the "Oturumda" badge in the title bar to the remote connection page.</summary>
+    /// <summary>Üst çerçevedeki "Oturumda" rozetinden uzak bağlantı sayfasına geç.</summary>
     private void HeaderSessionBadge_Click(object? sender, Avalonia.Input.PointerPressedEventArgs e)
     {
         NavigateTo(PageType.Remote);
     }
 
-    /// <summary>Switches to Settings from the "Bildirimleri Kontrol Et" link on the security tab.</summary>
+    /// <summary>Güvenlik sekmesindeki "Bildirimleri Kontrol Et" bağlantısından Ayarlar'a geçiş.</summary>
     private void GoSecuritySettings_Click(object sender, RoutedEventArgs e)
     {
         NavigateTo(PageType.Settings);
@@ -351,7 +351,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The theme cards in Settings.
+    /// Ayarlar'daki tema değiştir kartları.
     /// </summary>
     private void ThemeDark_Click(object? sender, Avalonia.Input.PointerPressedEventArgs e)
         => ApplyTheme("dark");
@@ -430,9 +430,9 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Theme colours are SolidColorBrushes in the application resource dictionary;
-    /// each brush's colour is changed in place, so Background and other
-    /// properties bound to them update.
+    /// Tema renkleri uygulama kaynak sözlüğündeki SolidColorBrush'lardır;
+    /// fırçaların rengi yerinde değiştirilir, böylece onlara bağlı
+    /// Background vb. özellikler güncellenir.
     /// </summary>
     private static void ApplyPalette(string resolvedTheme)
     {
@@ -506,7 +506,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Theme picker: the selected card gets an accent border, the others a neutral one.
+    /// Tema seçici: seçili kart accent çerçeveyle, diğerleri nötr çerçeveyle.
     /// </summary>
     private void UpdateThemeCards()
     {
@@ -523,8 +523,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Theme option card — selected, it shows an accent border and bold text;
-    /// unselected, a neutral border.
+    /// Tema seçenek kartı — seçim accent çerçevesiyle, kalın yazıyla,
+    /// seçili değilken nötr renkli bir çerçeveyle gösterilir.
     /// </summary>
     private void StyleThemeCard(Border card, TextBlock label, bool selected)
     {
@@ -543,11 +543,11 @@ public partial class MainWindow : Window
         button.Classes.Add(active ? "seg-active" : "seg");
     }
 
-    // ==================== SERVICE BADGE ====================
+    // ==================== SERVİS ROZETİ ====================
 
     /// <summary>
-    /// Colours the service badge in the title bar by the colour of the service
-    /// indicator (success, error, warning or neutral).
+    /// Üst çerçevedeki servis rozetini, servis göstergesinin rengine göre
+    /// (başarılı, hata, uyarı ya da nötr) renklendirir.
     /// </summary>
     private void SyncHeaderServicePill()
     {
