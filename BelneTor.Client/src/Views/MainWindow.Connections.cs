@@ -450,6 +450,7 @@ public partial class MainWindow : Window
             {
                 await session.EndAsync();
                 await session.DisposeAsync();
+                _sessionHistory.CompleteEntry(peerId, SessionResult.Completed);
             }
             _broadcaster?.RemoveClient(peerId);
             _audioBroadcaster?.RemoveClient(peerId);
@@ -483,6 +484,7 @@ public partial class MainWindow : Window
                 {
                     await session.EndAsync();
                     await session.DisposeAsync();
+                    _sessionHistory.CompleteEntry(peerId, SessionResult.Completed);
                 }
                 _broadcaster?.RemoveClient(peerId);
                 _audioBroadcaster?.RemoveClient(peerId);

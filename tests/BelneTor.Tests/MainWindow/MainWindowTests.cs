@@ -57,6 +57,23 @@ public class MainWindowTests
     private static void Press(Window dialog, string label) =>
         Click(dialog.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == label));
 
+    private static object? Field(Main window, string name) =>
+        typeof(Main).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window);
+
+    /// <summary>A viewer joins the window's own listener with a key the window approved, as a signaled viewer does.</summary>
+    private static async Task<StreamConnection> JoinAsync(Main window, string deviceId)
+    {
+        var listener = (PeerListener)Field(window, "_listener")!;
+        var sessionId = Guid.NewGuid().ToString("N");
+        Assert.True(((PendingSessionApprovals)Field(window, "_pendingApprovals")!).TryIssue(sessionId, deviceId, ConnectionPermissions.All, out var key));
+        var link = await PeerListener.ConnectAsync("127.0.0.1", listener.Port, listener.CertificateSha256);
+        await link.SendAsync(MessageType.SessionJoin, MessagePackSerializer.Serialize(new SessionJoinMessage
+        {
+            DeviceId = deviceId, SessionId = sessionId, DisplayName = "izleyici", SessionKey = key
+        }, MessagePackSerializerOptions.Standard));
+        return link;
+    }
+
     [AvaloniaFact]
     public async Task Window_opens_on_Home_with_its_services_and_the_local_server()
     {
@@ -121,26 +138,12 @@ public class MainWindowTests
     public async Task A_viewer_joining_again_with_its_id_keeps_its_new_session_when_the_old_link_ends()
     {
         var window = await OpenAsync();
-        object Field(string name) => typeof(Main).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
-        var approvals = (PendingSessionApprovals)Field("_pendingApprovals");
-        var listener = (PeerListener)Field("_listener");
-        var sessions = (ConcurrentDictionary<string, RemoteSession>)Field("_hostSessions");
-        async Task<StreamConnection> JoinAsync()
-        {
-            var sessionId = Guid.NewGuid().ToString("N");
-            Assert.True(approvals.TryIssue(sessionId, "111222333", ConnectionPermissions.All, out var key));
-            var link = await PeerListener.ConnectAsync("127.0.0.1", listener.Port, listener.CertificateSha256);
-            await link.SendAsync(MessageType.SessionJoin, MessagePackSerializer.Serialize(new SessionJoinMessage
-            {
-                DeviceId = "111222333", SessionId = sessionId, DisplayName = "izleyici", SessionKey = key
-            }, MessagePackSerializerOptions.Standard));
-            return link;
-        }
+        var sessions = (ConcurrentDictionary<string, RemoteSession>)Field(window, "_hostSessions");
 
-        var first = await JoinAsync();
+        var first = await JoinAsync(window, "111222333");
         RemoteSession? old = null, current = null;
         await Wait.Until(() => sessions.TryGetValue("111222333", out old));
-        var second = await JoinAsync();
+        var second = await JoinAsync(window, "111222333");
         await Wait.Until(() => sessions.TryGetValue("111222333", out current) && current != old);
         // Once the old session has closed, the peer's entry is still its new session.
         await first.DisposeAsync();
@@ -148,6 +151,31 @@ public class MainWindowTests
         Assert.True(sessions.TryGetValue("111222333", out var kept) && ReferenceEquals(kept, current));
         await second.DisposeAsync();
         await Wait.Until(() => sessions.IsEmpty);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Sessions_the_host_ends_from_its_panel_complete_their_history_entries()
+    {
+        var history = new SessionHistoryService();
+        history.AddEntry("444555666", SessionDirection.Incoming);
+        history.AddEntry("444555666", SessionDirection.Incoming);
+        var window = await OpenAsync();
+        int Completed() => new SessionHistoryService().GetAll().Count(e => e.DeviceId == "444555666" && e.Result == SessionResult.Completed);
+        async Task EndFromPanelAsync(Func<Button, bool> button, int completed)
+        {
+            await using var link = await JoinAsync(window, "444555666");
+            Window? panel = null;
+            await Wait.Until(() => (panel = Field(window, "_sessionControlWindow") as Window)?.GetLogicalDescendants()
+                .OfType<Button>().Any(b => b.Tag as string == "444555666") == true);
+            Click(panel!.GetLogicalDescendants().OfType<Button>().First(button));
+            // The next viewer joins once the ended session's broadcaster is gone.
+            await Wait.Until(() => Completed() == completed && Field(window, "_broadcaster") == null);
+        }
+
+        // One viewer ended with its "X" in the session panel, the next with "Tüm Bağlantıları Kes".
+        await EndFromPanelAsync(b => b.Content as string == "X", 1);
+        await EndFromPanelAsync(b => b.Content as string == "Tüm Bağlantıları Kes", 2);
         window.Close();
     }
 
